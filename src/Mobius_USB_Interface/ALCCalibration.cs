@@ -137,11 +137,6 @@ namespace Mobius_USB_Interface
             get { return m_FrequencyPowerOffsetList; }
         }
 
-        public string DependenciesFolderPath
-        {
-          get { return System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\National Instruments\\NI-VNA\\Dependencies"; }
-        }
-
         /// <summary>
         /// This is the number of points to collect per sweep.
         /// </summary>

@@ -247,7 +247,11 @@ namespace Mobius_USB_Interface
       ALCCalPowerSweep = 1,
       PowerCalFreqSweep = 2,
       PowerCalPowerSweep = 3,
-      None = 4
+      None = 4,
+      UserNPortPowerCal = 5,
+      NPortPowerCal = 6,
+      UserNPortPowerSweepPowerCal = 7,
+      NPortPowerSweepPowerCal = 8
 
     }
 
@@ -456,6 +460,13 @@ namespace Mobius_USB_Interface
               SrcPower[j][i] = (float)pwls[j].PwrList[i];
             }
           }
+
+        // The N-port modes run as the single-port ones: with the user cal applied as
+        // PowerCalPowerSweep, on the ALC tables alone as ALCCalPowerSweep.
+        if (powerCalMode == PowerCalMode.UserNPortPowerSweepPowerCal)
+          powerCalMode = PowerCalMode.PowerCalPowerSweep;
+        else if (powerCalMode == PowerCalMode.NPortPowerSweepPowerCal)
+          powerCalMode = PowerCalMode.ALCCalPowerSweep;
 
         switch (powerCalMode)
         {
@@ -689,6 +700,13 @@ namespace Mobius_USB_Interface
 
       if (!PowerCalNotApplied)
       {
+        // The N-port modes run as the single-port ones: with the user cal applied as
+        // PowerCalFreqSweep, on the ALC tables alone as ALCCalFreqSweep.
+        if (powerCalMode == PowerCalMode.UserNPortPowerCal)
+          powerCalMode = PowerCalMode.PowerCalFreqSweep;
+        else if (powerCalMode == PowerCalMode.NPortPowerCal)
+          powerCalMode = PowerCalMode.ALCCalFreqSweep;
+
         switch (powerCalMode)
         {
           case PowerCalMode.ALCCalFreqSweep:

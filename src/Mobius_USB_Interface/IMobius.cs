@@ -223,6 +223,8 @@ namespace Mobius_USB_Interface
         Reverse = 1,
         Both = 2,
         Unassigned = 3,
+        Measurement_Forward = 1,    // MEAS_CONFIGURATION.Measuremt_Direction values (port 1 / port 2),
+        Measurement_Reverse = 2,    // as DspConst.MEASUREMENT_DIRECTION.DIRECTION_FORWARD / DIRECTION_REVERSE
     };
 
     public enum SweepType
@@ -231,6 +233,7 @@ namespace Mobius_USB_Interface
         Power = 1,
         Segmented = 2,
         Unassigned = 3,
+        Continuous = Frequency,
     };
 
     public enum PowerMeterModel

@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Xml;
 using AC_MiddleTierPublic;
-using HardwareConfiguration;
+using static Mobius_USB_Interface.HardwareConfiguration;
 
 namespace Mobius_USB_Interface
 {
@@ -221,7 +221,7 @@ namespace Mobius_USB_Interface
                     measurementConfigurationInfo.Single_Sweep = (int)MTEnum.TrueFalse.FALSE;
                     measurementConfigurationInfo.SweepType = (int)MTEnum.SweepType.STEPPED;
 
-                    measurementConfigurationInfo.Delay_Per_Point_En = (short)MTEnum.TrueFalse.FALSE;
+                    measurementConfigurationInfo.Delay_Per_Point_En = (byte)MTEnum.TrueFalse.FALSE;
                     measurementConfigurationInfo.Delay_Per_Point_usec = 0;
                     measurementConfigurationInfo.IFBW = 1000;
                     port = this.PortNumber == MTEnum.PortNumberEnum.PORT_1 ? HardwareConfiguration.PortNumber.Port1 :
@@ -617,7 +617,7 @@ namespace Mobius_USB_Interface
                     measurementConfigurationInfo.Single_Sweep = (int)MTEnum.TrueFalse.FALSE;
                     measurementConfigurationInfo.SweepType = (int)MTEnum.SweepType.STEPPED;
 
-                    measurementConfigurationInfo.Delay_Per_Point_En = (short)MTEnum.TrueFalse.FALSE;
+                    measurementConfigurationInfo.Delay_Per_Point_En = (byte)MTEnum.TrueFalse.FALSE;
                     measurementConfigurationInfo.Delay_Per_Point_usec = 0;
                     measurementConfigurationInfo.IFBW = 1000;
                     port = this.PortNumber == MTEnum.PortNumberEnum.PORT_1 ? HardwareConfiguration.PortNumber.Port1 :

@@ -1430,6 +1430,22 @@ namespace Mobius_USB_Interface_Vesuvius
         }
 
         /// <summary>
+        /// Reads all 21 cal results: indices 0-6 fill VTDac1, 7-13 VTDac2 and 14-20 VTDac3.
+        /// </summary>
+        public unsafe void GetVCOCalResults(ref VTDAC_CAL_Data VTDacCalData)
+        {
+            fixed (short* ptrVTDac1 = VTDacCalData.VTDac1, ptrVTDac2 = VTDacCalData.VTDac2, ptrVTDac3 = VTDacCalData.VTDac3)
+            {
+                for (int i = 0; i < 7; i++)
+                {
+                    ptrVTDac1[i] = GetVCOCalResults(i);
+                    ptrVTDac2[i] = GetVCOCalResults(i + 7);
+                    ptrVTDac3[i] = GetVCOCalResults(i + 14);
+                }
+            }
+        }
+
+        /// <summary>
         /// Reads two bytes from address 19. Both versions are 0 when the read fails, and the cached
         /// versions are updated either way.
         /// </summary>
