@@ -143,4 +143,22 @@ namespace Mobius_USB_Interface
         bool SendFrequencyIndices(ref List<int> indices);
         bool SendPowerIndices(ref List<int> indices, MeasurementDirection direction);
     }
+
+    /// <summary>
+    /// The USB layer's driver return codes, as the Krakatoa front end compares them.
+    /// </summary>
+    public static class USBInterface
+    {
+        public enum Driver_RetType
+        {
+            WD_STATUS_SUCCESS = 0,
+        };
+    }
+
+    /// <summary>
+    /// The configuration interface's constants; the front end imports it but uses none of them.
+    /// </summary>
+    public static class ConfigIF
+    {
+    }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 
-using System.Data;
 using System.ComponentModel;
 
 
@@ -855,7 +854,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                SetCalMode((uint)DspConst.CAL_MODE.FULL_2PORT_FWD_REV);
+                SetCalMode((byte)DspConst.CAL_MODE.FULL_2PORT_FWD_REV);
             }
             catch (Exception e)
             {
@@ -959,7 +958,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                if ((sweepType == SweepType.CW) ||
+                if ((sweepType == SweepType.Frequency) ||
                     (sweepType == SweepType.Segmented))
                 {
                     TotalNumberOfPoints = dataPointAttributeInformation.FreqSweepPoints;

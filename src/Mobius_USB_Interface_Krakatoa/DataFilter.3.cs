@@ -101,7 +101,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 Marshal.StructureToPtr(ifFilterCalInformation, objToPass, false);
                 handle.Free();
 
-                WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_IF_FLTR_CAL_DATA, ref buffer, ref size);
+                success = WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_IF_FLTR_CAL_DATA, ref buffer, ref size);
 
                 buffer = null;
             }

@@ -561,7 +561,7 @@ namespace Mobius_USB_Interface_Krakatoa
         Byte* pRefChannelGains = (Byte*)tempRefChannelGains;
         for (int i = 0; i < (buf_size); i++)
         {
-          gains[i] = (Byte)*pRefChannelGains++;
+          gains[i] = (Byte)(*pRefChannelGains++);
         }
       }
       buf_size = sizeof(KFactorGainStruct);

@@ -331,9 +331,9 @@ namespace Mobius_USB_Interface_Krakatoa
                 SelfTestPerformStatus = status;
 
                 // return the selftest calibration as PASS/FAIL
-                if (this.ay != null)
+                if (this.HardwareCalEvent != null)
                 {
-                    this.ay.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
+                    this.HardwareCalEvent.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
                                                                                                                          status,
                                                                                                                          calStatus));
                 }
@@ -371,9 +371,9 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 timeBaseCalStatus = status;
 
-                if (this.ay != null)
+                if (this.HardwareCalEvent != null)
                 {
-                    this.ay.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
+                    this.HardwareCalEvent.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
                                                                                                                          status,
                                                                                                                          calStatus));
                 }
@@ -389,9 +389,9 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             // Unlike the other Inform methods, this one raises the event on every call, without
             // checking for a change.
-            if (this.ay != null)
+            if (this.HardwareCalEvent != null)
             {
-                this.ay.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
+                this.HardwareCalEvent.Invoke(this, new ThreeParamEventArgs<DspConst.START_FUNCTION, NIOSQueryStatus, CalStatus>(type,
                                                                                                                      status,
                                                                                                                      calStatus));
             }

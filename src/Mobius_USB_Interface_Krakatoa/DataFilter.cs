@@ -6,7 +6,6 @@ using System.ComponentModel;
 
 using AC_MiddleTierPublic;
 using DriverWrapper_Krakatoa;
-using DriverConstants = DriverWrapper_Krakatoa.DriverConstants;
 
 using System.Timers;
 
