@@ -269,10 +269,9 @@ namespace Mobius_USB_Interface_Krakatoa
                     FrequencyPlanRevision = SrcBoardRevisonType.NewPhaseDetectorFreq;
                 }
                 else if (SRC1_DetectorFreqChip == SRC2_DetectorFreqChip
-                         && SRC2_DetectorFreqChip == LO_DetectorFreqChip
-                         && LO_DetectorFreqChip == SrcBoardRevisonType.OldPhaseDetectorFreq)
+                         && SRC2_DetectorFreqChip == LO_DetectorFreqChip)
                 {
-                    FrequencyPlanRevision = SrcBoardRevisonType.OldPhaseDetectorFreq;
+                    FrequencyPlanRevision = LO_DetectorFreqChip;
                 }
                 else
                 {

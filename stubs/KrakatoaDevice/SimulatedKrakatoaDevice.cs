@@ -38,6 +38,7 @@ namespace DriverWrapper_Krakatoa
             IFGainNominal = new float[] { 1, 0, 1, 0, 1, 0, 1, 0 };
             IFGainAlternate = new float[] { 1, 0, 1, 0, 1, 0, 1, 0 };
             IFGainNeeded = 1;
+            IFFilterCodes = new byte[] { 0x40, 0x42, 0x3E, 0x41 };
             Sample = DefaultSample;
         }
 
@@ -78,6 +79,8 @@ namespace DriverWrapper_Krakatoa
         public float[] IFGainAlternate { get; set; }
         /// <summary>The xGainNeeded byte of every record: 1 when the IF path gain is in the data.</summary>
         public byte IFGainNeeded { get; set; }
+        /// <summary>The fine bandwidth code the IF filter cal finds for each channel's filter.</summary>
+        public byte[] IFFilterCodes { get; set; }
         /// <summary>The waves at the receivers at a point: a1, b1, b2, a2, real and imaginary.</summary>
         public Func<int, float[]> Sample { get; set; }
         public ushort CurrentTimeBaseDac { get; private set; }
@@ -223,6 +226,7 @@ namespace DriverWrapper_Krakatoa
                     reply = BitConverter.GetBytes((int)RETURN_STATUS_INFO.NIOS_RET_PC_SUCCESS);
                     break;
                 case MessageType.ISR_RUN_AND_RET_IF_FLTR_CAL_STATUS:
+                    received[(int)MessageType.ISR_NIOS_GET_IF_FLTR_CAL_DATA] = IFFilterCalTable();
                     reply = BitConverter.GetBytes((int)RETURN_STATUS_INFO.NIOS_RET_PC_SUCCESS);
                     break;
                 case MessageType.ISR_SET_SINGLE_FREQ_AND_RET_STATUS:
@@ -372,6 +376,16 @@ namespace DriverWrapper_Krakatoa
                 w.Write(f);
             }
             w.Write((short)Math.Round(TemperatureC * 100));
+            return data;
+        }
+
+        /// <summary>IF_FILTER_CAL_CONFIG: a zero time stamp, the fine bandwidth codes, the
+        /// temperature in hundredths, reserved and checksum.</summary>
+        private byte[] IFFilterCalTable()
+        {
+            byte[] data = new byte[36];
+            IFFilterCodes.CopyTo(data, 24);
+            BitConverter.GetBytes((short)Math.Round(TemperatureC * 100)).CopyTo(data, 28);
             return data;
         }
 
