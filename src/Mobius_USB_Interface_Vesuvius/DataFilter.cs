@@ -2333,12 +2333,29 @@ namespace Mobius_USB_Interface_Vesuvius
         //
         // Private support methods
         //
+        /// <summary>
+        /// Writes the row of qData for gainSetting to path, one point a line as real, imaginary.
+        /// </summary>
         private void writeQDataRaw(string path, Complex[,] qData, uint gainSetting)
         {
+            using (StreamWriter writer = new StreamWriter(path))
+            {
+                for (int i = 0; i < qData.GetLength(1); i++)
+                {
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0}, {1}", qData[gainSetting, i].real, qData[gainSetting, i].imaginary));
+                }
+            }
         }
 
         private void writeQData(string path, Complex[] qData)
         {
+            using (StreamWriter writer = new StreamWriter(path))
+            {
+                for (int i = 0; i < qData.Length; i++)
+                {
+                    writer.WriteLine(String.Format(CultureInfo.InvariantCulture, "{0}, {1}", qData[i].real, qData[i].imaginary));
+                }
+            }
         }
 
         /// <summary>
@@ -5212,8 +5229,29 @@ namespace Mobius_USB_Interface_Vesuvius
             Marshal.StructureToPtr(configData, packet, false);
             pinnedPacket.Free();
 
+            do
+            {
+            } while (BulkTransferInProgress() == true);
+
+            WriteBufferFull(0x00);
+            WriteWaitFlag(0x01);
+
+            numBytes = 1;
+            byte[] Data = new byte[numBytes];
+            Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.SetTimeBaseCalConfig);
+            USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numBytes);
+            do
+            {
+            } while (WaitFlag() == true);
+            do
+            {
+            } while (Busy() == true);
+
             numBytes = sizeof(TIME_BASE_CAL_CONFIG);
-            WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG, ref obuff, ref numBytes);
+            WriteSettingData(ref obuff, ref numBytes);
+            do
+            {
+            } while (BulkTransferInProgress() == true);
             MTEnum.CalStatus returnStatus;
 
             returnStatus = MTEnum.CalStatus.COMPLETED;
@@ -5668,6 +5706,7 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             int numberOfBytesToWrite = Marshal.SizeOf(CalData);
             byte[] myData = new byte[numberOfBytesToWrite];
+            CalData.TemperatureSensor = (short)(CalData.TemperatureSensor * 100);
             int i = 0;
             fixed (TIME_STAMP_STRUCT* ptrST = &CalData.time_stamp)
             {

@@ -36,8 +36,8 @@ namespace DriverWrapper_Vesuvius
             LockFailPoint = -1;
             MaxTransfer = BlockSize;
             Sample = DefaultSample;
-            // Factory K factors: unity gain at 10, 20 and 30 dB.
-            tables[(byte)QUEUE_MSG_COMMAND_VAL.ReqKFactorCal] = Floats(1, 0, 1, 0, 1, 0, 64);
+            IFGainFactors = new float[] { 1, 0, 1, 0, 1, 0 };
+            tables[(byte)QUEUE_MSG_COMMAND_VAL.ReqKFactorCal] = KFactorTable();
         }
 
         /// <summary>The device behind index 0. Reset puts a new device there.</summary>
@@ -79,6 +79,9 @@ namespace DriverWrapper_Vesuvius
         /// A1B1, A2B2 on side A, real and imaginary) at a point; records carry the sum over the
         /// configured samples per point.</summary>
         public Func<int, int[]> Sample { get; set; }
+        /// <summary>The reference-channel gain steps of 10, 20 and 30 dB (real, imaginary) that a
+        /// K-factor cal measures.</summary>
+        public float[] IFGainFactors { get; set; }
         public ushort CurrentTimeBaseDac { get; private set; }
         public ushort SavedTimeBaseDac { get; private set; }
         public byte[] CalibrationTimeStamp { get; private set; }
@@ -221,6 +224,9 @@ namespace DriverWrapper_Vesuvius
                 case (byte)QUEUE_MSG_COMMAND_VAL.ListIn:
                 case (byte)QUEUE_MSG_COMMAND_VAL.RepSweepIn:
                     Sweep();
+                    break;
+                case (byte)QUEUE_MSG_COMMAND_VAL.CoFactorCal:
+                    tables[(byte)QUEUE_MSG_COMMAND_VAL.ReqKFactorCal] = KFactorTable();
                     break;
                 case (byte)QUEUE_MSG_COMMAND_VAL.VCOCalIn:
                     for (int i = 0; i < 21; i++)
@@ -441,14 +447,21 @@ namespace DriverWrapper_Vesuvius
             Put16(address + 2, (ushort)(value >> 16));
         }
 
-        private static byte[] Floats(float a, float b, float c, float d, float e, float f, int size)
+        /// <summary>
+        /// The 64-byte K-factor record: the six gain factors, the temperature in hundredths, and
+        /// the calibration time stamp last sent.
+        /// </summary>
+        private byte[] KFactorTable()
         {
-            byte[] data = new byte[size];
+            byte[] data = new byte[64];
             BinaryWriter w = new BinaryWriter(new MemoryStream(data));
-            foreach (float x in new[] { a, b, c, d, e, f })
+            foreach (float x in IFGainFactors)
             {
                 w.Write(x);
             }
+            w.Write((short)Math.Round(TemperatureC * 100));
+            w.Write((ushort)0);
+            w.Write(CalibrationTimeStamp ?? new byte[24]);
             return data;
         }
     }
