@@ -421,10 +421,10 @@ namespace Mobius_USB_Interface
                     #endregion
 
                     //This is for saving data to file into dependencies folder.
-                    String calFileName = DependenciesFolderPath + "\\FlatPowerCal\\Ch1_" + this.PortNumber.ToString() + "FlatnessCal.xml";
+                    String calFileName = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "FlatnessCal.xml";
                     String strSerializeFilePath = DependenciesFolderPath + "\\" + "Serialization";
                     // Directory creation errors are swallowed by MakeSurePathExists, and the
-                    // return values are ignored here. A missing FlatPowerCal folder only shows up
+                    // return values are ignored here. A missing Serialization folder only shows up
                     // when saveCalDataFile fails to create the file.
                     this.MakeSurePathExists(DependenciesFolderPath);
                     this.MakeSurePathExists(strSerializeFilePath);
@@ -825,7 +825,7 @@ namespace Mobius_USB_Interface
                     #endregion
 
                     //This is for saving data to file into dependencies folder.
-                    String calFileName = DependenciesFolderPath + "\\FlatPowerCal\\Ch1_" + this.PortNumber.ToString() + "FlatnessCal.xml";
+                    String calFileName = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "FlatnessCal.xml";
                     String strSerializeFilePath = DependenciesFolderPath + "\\" + "Serialization";
                     this.MakeSurePathExists(DependenciesFolderPath);
                     this.MakeSurePathExists(strSerializeFilePath);

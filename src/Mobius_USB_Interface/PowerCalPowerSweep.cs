@@ -324,9 +324,9 @@ namespace Mobius_USB_Interface
                     }
 
 
-                    // The port enum name goes into the file name, for example
-                    // "Ch1_PORT_ONELinearCal.xml" for port one.
-                    string strFilePath = DependenciesFolderPath + "\\LinearPowerCal\\Ch1_" + this.PortNumber.ToString() + "LinearCal.xml";
+                    // The port goes into the file name, for example "Ch1_Port1LinearCal.xml"
+                    // for port one, the file DspConfig loads.
+                    string strFilePath = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "LinearCal.xml";
                     string strBinFilePath = DependenciesFolderPath + "\\Serialization";
 
                     MakeSurePathExists(DependenciesFolderPath);

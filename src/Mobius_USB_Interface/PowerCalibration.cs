@@ -145,8 +145,9 @@ namespace Mobius_USB_Interface
         /// Secant (Newton) search for the source setting at which the power meter reads
         /// targetPower. Each step sets the source power through the ALC tables, sends it to the
         /// instrument, lets it settle and reads the meter. On success powerOffsetFound is the
-        /// setting found minus sourcePower. Returns false when the meter reading cannot be parsed,
-        /// when the calibration is aborted, or when the search does not converge.
+        /// setting found minus sourcePower, or -100 when the source reports it cannot level. Returns
+        /// false when the meter reading cannot be parsed, when the calibration is aborted, or when
+        /// the search does not converge.
         /// </summary>
         /// <param name="reserved">Not used; the callers pass null.</param>
         protected bool SetHardwarePowerLevelandReadSensor_Newton(double frequency,
@@ -199,9 +200,11 @@ namespace Mobius_USB_Interface
                                         ref byteCount);
 
                     mobius.ConfigurePowerCalibration(pcAction, REQUEST_STATUS_INFO.PC_REQ_ALC_LEVEL, out retStatus);
-                    if (retStatus != RETURN_STATUS_INFO.NIOS_RET_PC_LEVEL)
+                    // A source that cannot level marks the point as not calibrated: offset -100.
+                    if (retStatus == RETURN_STATUS_INFO.NIOS_RET_PC_UNLEVEL)
                     {
-                        AC_EventLog.ManagedEventLog.GetInstance().WriteErrorFromSource(AC_EventLog.ManagedEventLog.LogSources.VirtualNA, "ConfigurePowerCalibration " + retStatus);
+                        powerOffsetFound = -100;
+                        return (true);
                     }
 
                     // Same settling time as the ALC calibration gives the source.

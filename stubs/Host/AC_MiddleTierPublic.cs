@@ -41,7 +41,7 @@ namespace AC_MiddleTierPublic
         }
 
         public enum DisplayInfoType { DATA_STATUS, NotApplicable }
-        public enum PortNumberEnum { PORT_1, PORT_2, PORT_ONE, PORT_TWO, port1, bothports }
+        public enum PortNumberEnum { PORT_1 = 0, PORT_ONE = 0, port1 = 0, PORT_2 = 1, PORT_TWO = 1, bothports = 2 }
         public enum PowerMeterChannel { A, B }
         public enum SweepType { STEPPED }
         public enum TrueFalse { FALSE, TRUE }

@@ -282,16 +282,43 @@ namespace DriverWrapper_Krakatoa
             }
         }
 
-        /// <summary>The source is levelled and both PLLs lock at any single frequency.</summary>
-        private static RETURN_STATUS_INFO LevelStatus(REQUEST_STATUS_INFO request)
+        /// <summary>Both PLLs lock at any single frequency; the source is levelled while its ALC
+        /// DAC is within the loop's range, 0x3800 to 0xF000.</summary>
+        private RETURN_STATUS_INFO LevelStatus(REQUEST_STATUS_INFO request)
         {
+            ushort dac = BitConverter.ToUInt16(SourceSettings(), 12);
             switch (request)
             {
                 case REQUEST_STATUS_INFO.PC_REQ_ABORT: return RETURN_STATUS_INFO.NIOS_RET_PC_ABORT;
-                case REQUEST_STATUS_INFO.PC_REQ_ALC_LEVEL: return RETURN_STATUS_INFO.NIOS_RET_PC_LEVEL;
+                case REQUEST_STATUS_INFO.PC_REQ_ALC_LEVEL: return (dac >= 0x3800 && dac <= 0xF000) ? RETURN_STATUS_INFO.NIOS_RET_PC_LEVEL : RETURN_STATUS_INFO.NIOS_RET_PC_UNLEVEL;
                 case REQUEST_STATUS_INFO.PC_REQ_LO_STATUS: return RETURN_STATUS_INFO.NIOS_RET_PC_PLL1_LOCKED_PLL2_LOCKED;
                 default: return RETURN_STATUS_INFO.NIOS_RET_PC_SUCCESS;
             }
+        }
+
+        /// <summary>
+        /// The power (dBm) the source puts out at the first point of the frequency list last sent,
+        /// on the port of the last power-cal request. In a closed-loop band the ALC DAC sets the
+        /// level, in a fixed-gain band the gain; the output falls 0.5 dB per GHz.
+        /// </summary>
+        public double OutputPower()
+        {
+            byte[] synth = SourceSettings();
+            double frequency = BitConverter.ToUInt64(synth, 0);
+            ushort dac = BitConverter.ToUInt16(synth, 12);
+            bool fixedGain = synth[15] == (byte)HardwareConfiguration.AlcMode.FixedGain;
+            return (fixedGain ? (dac - 52000) / 500.0 : (dac - 36000) / 600.0) - 0.5 * frequency / 1e9;
+        }
+
+        /// <summary>The 32-byte synthesizer settings of the source driving the port (scratch int 0:
+        /// 2 port 2, else port 1): Src2 reverse at offset 104 of the point, Src1 forward at 8.</summary>
+        private byte[] SourceSettings()
+        {
+            byte[] list = Received(MessageType.ISR_OUT_DATA_READY) ?? new byte[PointSize];
+            int[] scratch = Ints(Received(MessageType.ISR_SCRATCH_8_INT_CONFIG));
+            byte[] synth = new byte[32];
+            Array.Copy(list, (scratch.Length > 0 && scratch[0] == 2) ? 104 : 8, synth, 0, 32);
+            return synth;
         }
 
         /// <summary>

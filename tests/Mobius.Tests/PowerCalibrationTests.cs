@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using AC_MiddleTierPublic;
+using DriverWrapper_Krakatoa;
+using Mobius_USB_Interface;
+using Mobius_USB_Interface_Krakatoa;
+using PowerMeterStandIn;
+using Xunit;
+using static Mobius_USB_Interface.HardwareConfiguration;
+
+namespace Mobius.Tests
+{
+    /// <summary>
+    /// The power calibrations as the host runs them: constructed with the power meter, a time
+    /// stamp and a port, MobiusLayer set to the Krakatoa DataFilter, then Perform. The simulated
+    /// device puts out (DAC - 36000) / 600 dBm in closed-loop bands, less 0.5 dB per GHz.
+    /// </summary>
+    public class PowerCalibrationTests : IDisposable
+    {
+        private readonly SimulatedKrakatoaDevice device = SimulatedKrakatoaDevice.Reset();
+        private readonly DataFilter filter = new DataFilter();
+        private readonly SimulatedPowerMeter meter = new SimulatedPowerMeter();
+        private readonly List<MTEnum.CalStatus> statuses = new List<MTEnum.CalStatus>();
+        private static readonly string Folder = new PowerCalFrequencySweep().DependenciesFolderPath;
+        private static readonly string FlatnessFile = Folder + "\\Serialization\\Ch1_Port1FlatnessCal.xml";
+        private static readonly string LinearFile = Folder + "\\Serialization\\Ch1_Port1LinearCal.xml";
+
+        public PowerCalibrationTests()
+        {
+            filter.SetDeviceIdx(0, false);
+            Dispose();
+        }
+
+        public void Dispose()
+        {
+            foreach (string file in new[] { FlatnessFile, LinearFile }.Where(File.Exists))
+            {
+                File.Delete(file);
+            }
+        }
+
+        // The factory ALC tables of one closed-loop band, matching the device's DAC rule.
+        private static List<POWER_DAC> PowerDacTable()
+        {
+            return new List<POWER_DAC>
+            {
+                new POWER_DAC { dac = 0x3800, power = (0x3800 - 36000) / 600f },
+                new POWER_DAC { dac = 0xD000, power = (0xD000 - 36000) / 600f },
+            };
+        }
+
+        private static List<FREQ_POWER_POWEROFFSET> OffsetTable()
+        {
+            return new List<FREQ_POWER_POWEROFFSET> { new FREQ_POWER_POWEROFFSET { frequency = 1e9 } };
+        }
+
+        private static List<FREQ_BANDS> Bands()
+        {
+            return new List<FREQ_BANDS> { new FREQ_BANDS { Frequency = 8.6e9, ALCMode = AlcMode.ClosedLoop, AlcDacLimit = new ALC_DAC_LIMIT { Min = 0x3800, Max = 0xF000 } } };
+        }
+
+        private PowerCalFrequencySweep Flatness(float target, params double[] frequencies)
+        {
+            PowerCalFrequencySweep cal = new PowerCalFrequencySweep(meter, new TimeStampForTest(), MTEnum.PortNumberEnum.PORT_1, target, PowerDacTable(), OffsetTable());
+            cal.MobiusLayer = filter;
+            cal.ALCBandList = Bands();
+            cal.SweepType = SweepType.Continuous;
+            cal.FrequencyList = frequencies;
+            cal.NumberOfPoints = (uint)frequencies.Length;
+            cal.SourcePower = target;
+            cal.PowerCalStatusEvent += (s, e) => statuses.Add(e.Param);
+            return cal;
+        }
+
+        private PowerCalPowerSweep Linear(params float[] powers)
+        {
+            PowerCalPowerSweep cal = new PowerCalPowerSweep(meter, new TimeStampForTest(), MTEnum.PortNumberEnum.PORT_ONE, powers[0], powers[powers.Length - 1], PowerDacTable(), OffsetTable());
+            cal.MobiusLayer = filter;
+            cal.ALCBandList = Bands();
+            cal.CWFrequency = 2e9;
+            cal.NumberOfPowerPoints = powers.Length;
+            cal.NumberOfPoints = (uint)powers.Length;
+            cal.SrcPowerList = powers.ToList();
+            cal.TargetPowerList = powers.ToList();
+            cal.PowerCalStatusEvent += (s, e) => statuses.Add(e.Param);
+            return cal;
+        }
+
+        [Fact]
+        public void AlcCalibrationWithTheBuiltInBandsSavesTheMeasuredTables()
+        {
+            // The host installs the dependencies folder; there is no Bands.config.
+            Directory.CreateDirectory(Folder.Replace('\\', '/'));
+            ALCCalibration cal = new ALCCalibration(meter, new TimeStampForTest(), MTEnum.PortNumberEnum.port1, -30, 10);
+            cal.MobiusLayer = filter;
+            cal.PowerCalStatusEvent += (s, e) => statuses.Add(e.Param);
+            cal.CalPercentageChangeEvent += (s, e) => { };
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(MTEnum.CalStatus.SUCCESS, Assert.Single(statuses));
+            List<FREQ_POWER_POWEROFFSET> offsets = new List<FREQ_POWER_POWEROFFSET>();
+            List<POWER_DAC> powers = new List<POWER_DAC>();
+            cal.LoadALCCalFrequencyPowerOffsetData(Folder + "\\ALCCalibration_1.alc", ref offsets);
+            cal.LoadALCCalPowerDacData(Folder + "\\ALCCalibration_1.alc", ref powers);
+            // Band 2 is levelled at its 1 GHz centre; at 2 GHz the output is 0.5 dB lower.
+            Assert.Equal(0.5, offsets.Single(r => r.frequency == 2e9).powerOffset, 2);
+            POWER_DAC step = powers.First(r => r.band == 2 && r.dac == 0xD000);
+            Assert.Equal((0xD000 - 36000) / 600.0 - 0.5, step.power, 2);
+        }
+
+        [Fact]
+        public void FlatnessCalFindsTheOffsetsThatMakeTheMeterReadTheTarget()
+        {
+            PowerCalFrequencySweep cal = Flatness(-10, 1e9, 2e9, 4e9);
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(MTEnum.CalStatus.CalSuccessful, Assert.Single(statuses));
+            Assert.Equal(-10, double.Parse(meter.GetPower(), System.Globalization.CultureInfo.InvariantCulture), 1);
+            PowerCalFrequencySweep saved = new PowerCalFrequencySweep();
+            saved.LoadPowerCalFrequencyOffsetData(FlatnessFile);
+            Assert.Equal(new[] { 0.5, 1.0, 2.0 }, saved.FrequencyPowerOffsetList.Select(r => Math.Round(r.powerOffset * 10) / 10));
+            Assert.Equal(4e9, saved.FrequencyPowerOffsetList[2].frequency);
+        }
+
+        [Fact]
+        public void SegmentedFlatnessCalUsesEachSegmentPointsSourcePower()
+        {
+            PowerCalFrequencySweep cal = Flatness(-10, 0);
+            cal.SweepType = SweepType.Segmented;
+            cal.NumberOfPoints = 2;
+            cal.SegmentedFrequencyPowerList = new List<SegmentConfigInfo>
+            {
+                new SegmentConfigInfo { m_dFrequency = 2e9, m_fPort1SrcPower = -12 },
+                new SegmentConfigInfo { m_dFrequency = 6e9, m_fPort1SrcPower = -5 },
+            };
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(new[] { 3.0, -2.0 }, cal.FrequencyPowerOffsetList.Select(r => Math.Round(r.powerOffset * 10) / 10));
+        }
+
+        [Fact]
+        public void LinearCalFindsTheOffsetOfEachPowerAtTheCWFrequency()
+        {
+            PowerCalPowerSweep cal = Linear(-20, -10, 0);
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(MTEnum.CalStatus.Ready, Assert.Single(statuses));
+            Assert.All(cal.CWFrequencyPowerOffsetList, r => Assert.Equal(1.0, r.powerOffset, 1));
+            Assert.True(File.Exists(LinearFile));
+        }
+
+        [Fact]
+        public void DspConfigLoadsTheSavedUserCalibrations()
+        {
+            Flatness(-10, 1e9, 2e9).Perform();
+            Linear(-20, -10, 0).Perform();
+
+            DspConfig dsp = new DspConfig(filter);
+
+            Assert.Empty(dsp.FrequencySweepPowerCalCoeffients[1].FrequencyPowerOffsetList);
+            Assert.Equal(2, dsp.FrequencySweepPowerCalCoeffients[0].FrequencyPowerOffsetList.Count);
+            Assert.Equal(3, dsp.PowerSweepPowerCalCoeffients[0].CWFrequencyPowerOffsetList.Count);
+            Assert.Equal(-10f, dsp.PowerSweepPowerCalCoeffients[0].CWFrequencyPowerOffsetList[1].targetpower);
+        }
+
+        [Fact]
+        public void MalformedCalFileIsNotLoaded()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FlatnessFile.Replace('\\', '/')));
+            File.WriteAllText(FlatnessFile, "<PowerCalFrequencySweep><PortNum>one</PortNum>");
+
+            DspConfig dsp = new DspConfig(filter);
+
+            Assert.Empty(dsp.FrequencySweepPowerCalCoeffients[0].FrequencyPowerOffsetList);
+        }
+
+        [Fact]
+        public void PointThatCannotLevelFailsTheCalAfterTheFileIsSaved()
+        {
+            PowerCalFrequencySweep cal = Flatness(45, 1e9);
+
+            Assert.Equal(1, cal.Perform());
+
+            Assert.Equal(MTEnum.CalStatus.CalError, Assert.Single(statuses));
+            Assert.Equal(-100f, cal.FrequencyPowerOffsetList[0].powerOffset);
+            Assert.True(File.Exists(FlatnessFile));
+        }
+
+        [Fact]
+        public void AbortStopsTheSearch()
+        {
+            PowerCalFrequencySweep cal = Flatness(-10, 1e9, 2e9, 4e9);
+            cal.CalPercentageChangeEvent += (s, e) => cal.AbortCal();
+
+            Assert.Equal(1, cal.Perform());
+
+            Assert.Equal(MTEnum.CalStatus.CalAborted, Assert.Single(statuses));
+            Assert.Single(cal.FrequencyPowerOffsetList);
+            Assert.False(File.Exists(FlatnessFile));
+        }
+
+        [Fact]
+        public void PointsBelowTheSensorRangeTakeTheFirstMeasuredOffset()
+        {
+            PowerCalFrequencySweep cal = Flatness(-10, 5e6, 1e9, 2e9);
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(5e6, cal.FrequencyPowerOffsetList[0].frequency);
+            Assert.Equal(cal.FrequencyPowerOffsetList[1].powerOffset, cal.FrequencyPowerOffsetList[0].powerOffset);
+        }
+    }
+}
