@@ -149,6 +149,8 @@ namespace Mobius_USB_Interface
         CURRENT_TIME_BASE_DAC_0 = 0x1E8,
         CURRENT_TIME_BASE_DAC_1 = 0x1E9,
         READY_FOR_TRIGGER = 0x4B,
+        DELAY_PER_POINT_0 = 0x43,
+        DELAY_PER_POINT_EN = 0x47,
     }
 
     /// <summary>
@@ -214,6 +216,17 @@ namespace Mobius_USB_Interface
         ISR_NIOS_RETURN_ALC_CAL_VERSION = 0x06,
         ISR_NIOS_GET_LO_CAL_VERSION = 0x07,
         ISR_NIOS_RETURN_LO_CAL_VERSION = 0x08,
+
+        ISR_NIOS_GET_FLAT_POWER_CAL_DATA = 0x0E,
+        ISR_NIOS_RETURN_FLAT_POWER_CAL_DATA = 0x1F,
+
+        ISR_TS_DEFAULT_MODE = 0x2A,
+        ISR_TS_HW_PROG_FREQ_MODE = 0x2B,
+        ISR_TS_READ_PROG_FREQ_MODE = 0x2C,
+        ISR_TS_WRITE_PROG_FREQ_MODE = 0x2D,
+        ISR_TS_SOURCE_VCO_TUNING_MODE = 0x2E,
+        ISR_TS_LO_VCO_TUNING_MODE = 0x2F,
+        ISR_TS_REF_VCO_TUNING_MODE = 0x30,
 
     };
 

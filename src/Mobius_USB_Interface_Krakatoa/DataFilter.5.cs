@@ -910,7 +910,7 @@ namespace Mobius_USB_Interface_Krakatoa
       int buf_size = 4;
       Byte[] buf = new Byte[buf_size];
       buf_size = 1;
-      // Only a 0 or 1 flag byte is prepared. delay_us doesn't go into the buffer.
+      // The enable flag goes to its register, then, when enabled, the delay little-endian.
       if (delay_en == true)
       {
         buf[0] = (Byte)1;
@@ -918,6 +918,13 @@ namespace Mobius_USB_Interface_Krakatoa
       else
       {
         buf[0] = (Byte)0;
+      }
+      retVal = USBWrite(hDevice, 0xFE, RegRamType.DELAY_PER_POINT_EN, ref buf, ref buf_size);
+      if (retVal && delay_en)
+      {
+        buf_size = 4;
+        BitConverter.GetBytes(delay_us).CopyTo(buf, 0);
+        retVal = USBWrite(hDevice, 0xFE, RegRamType.DELAY_PER_POINT_0, ref buf, ref buf_size);
       }
       return retVal;
     }

@@ -556,18 +556,17 @@ namespace Mobius_USB_Interface_Krakatoa
 
             lock (accessLock)
             {
-                TIME_BASE_CAL_CONFIG tbcConfig = new TIME_BASE_CAL_CONFIG();
-                tbcConfig.time_stamp = new TIME_STAMP_STRUCT();
-
-                try
+                // Both load overloads store the one TIME_BASE_CAL_CONFIG, read here as the 100 MHz one.
+                DspConst.HWC_100MHZ_CAL_COEFF config = new DspConst.HWC_100MHZ_CAL_COEFF();
+                bool retV = GetTimeBaseCalConfig(ref config);
+                if (retV)
                 {
-                    // This overload always throws. No 10 MHz configuration is read.
-                    throw new Exception("No implementation in Krakatoa yet! GetTimeBaseCalConfig in the DataFilter");
+                    coeff.time_stamp = config.time_stamp;
+                    coeff.dac = config.dac;
+                    coeff.TemperatureSensor = config.TemperatureSensor;
+                    coeff.Checksum = config.Checksum;
                 }
-                catch (Exception)
-                {
-                    throw;
-                }
+                return (retV);
             }
         }
 
@@ -617,9 +616,9 @@ namespace Mobius_USB_Interface_Krakatoa
 
                     coeff.Checksum              = tbcConfig.Checksum;
                     coeff.dac                   = tbcConfig.DacNum;
-                    // TemperatureSensor is copied as stored here. The load methods store it
-                    // multiplied by 100.
-                    coeff.TemperatureSensor      = tbcConfig.TemperatureSensor;
+                    // The load methods store the temperature in hundredths; it is cut to whole
+                    // degrees here.
+                    coeff.TemperatureSensor      = (short)(tbcConfig.TemperatureSensor / 100);
                     coeff.time_stamp.Date        = tbcConfig.time_stamp.Date;
                     coeff.time_stamp.Hour        = tbcConfig.time_stamp.Hour;
                     coeff.time_stamp.Minute      = tbcConfig.time_stamp.Minute;

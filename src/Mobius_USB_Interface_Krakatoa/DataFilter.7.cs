@@ -193,14 +193,34 @@ namespace Mobius_USB_Interface_Krakatoa
 
         #region Flat Power Cal
 
+        /// <summary>
+        /// The temperature arrives in hundredths and is cut to whole degrees.
+        /// </summary>
         public bool GetFlatPowerCalData(ref FlatPwrCalStruct CalData)
         {
-            throw new Exception("Not applicable to Krakatoa");
+            byte[] bytes = new byte[Marshal.SizeOf(typeof(FlatPwrCalStruct))];
+            object reply = null;
+
+            bool success = WriteMsgAndReadReply(CommandType.QUERY, MessageType.ISR_NIOS_RETURN_FLAT_POWER_CAL_DATA, ref bytes);
+            if (success)
+            {
+                ConvertByteArrayToStruct(bytes, typeof(FlatPwrCalStruct), ref reply);
+                CalData = (FlatPwrCalStruct)reply;
+                CalData.TemperatureSensor = (short)(CalData.TemperatureSensor / 100);
+            }
+            return (success);
         }
 
+        /// <summary>
+        /// The caller's temperature is left in hundredths after the call.
+        /// </summary>
         public bool LoadFlatPowerCalData(ref FlatPwrCalStruct CalData)
         {
-            throw new Exception("Not applicable to Krakatoa");
+            CalData.TemperatureSensor = (short)(CalData.TemperatureSensor * 100);
+            int numBytes = Marshal.SizeOf(CalData);
+            byte[] buffer = new byte[numBytes];
+            ConvertStucturetoByteArray(CalData, typeof(FlatPwrCalStruct), ref buffer);
+            return (WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_FLAT_POWER_CAL_DATA, ref buffer, ref numBytes));
         }
 
         #endregion
@@ -512,37 +532,49 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public bool StartTSDefault()
         {
-            throw new Exception("Not applicable to Krakatoa");
+            return (WriteMsgOnly(CommandType.EXEC, MessageType.ISR_TS_DEFAULT_MODE));
         }
 
         public bool StartTSSrcVCOTuning()
         {
-            throw new Exception("Not applicable to Krakatoa");
+            return (WriteMsgOnly(CommandType.EXEC, MessageType.ISR_TS_SOURCE_VCO_TUNING_MODE));
         }
 
         public bool StartTSLOVCOTuning()
         {
-            throw new Exception("Not applicable to Krakatoa");
+            return (WriteMsgOnly(CommandType.EXEC, MessageType.ISR_TS_LO_VCO_TUNING_MODE));
         }
 
         public bool StartTSRefVCOTuning()
         {
-            throw new Exception("Not applicable to Krakatoa");
+            return (WriteMsgOnly(CommandType.EXEC, MessageType.ISR_TS_REF_VCO_TUNING_MODE));
         }
 
         public bool StartTSProgFreq()
         {
-            throw new Exception("Not applicable to Krakatoa");
+            return (WriteMsgOnly(CommandType.EXEC, MessageType.ISR_TS_HW_PROG_FREQ_MODE));
         }
 
         public bool GetTSProgFreqInfo(ref DebugParameterStruct FreqInfo)
         {
-            throw new Exception("Not applicable to Krakatoa");
+            byte[] bytes = new byte[Marshal.SizeOf(typeof(DebugParameterStruct))];
+            object reply = null;
+
+            bool success = WriteMsgAndReadReply(CommandType.QUERY, MessageType.ISR_TS_READ_PROG_FREQ_MODE, ref bytes);
+            if (success)
+            {
+                ConvertByteArrayToStruct(bytes, typeof(DebugParameterStruct), ref reply);
+                FreqInfo = (DebugParameterStruct)reply;
+            }
+            return (success);
         }
 
         public bool SendTSProgFreqInfo(ref DebugParameterStruct FreqInfo)
         {
-            throw new Exception("Not applicable to Krakatoa");
+            int numBytes = Marshal.SizeOf(FreqInfo);
+            byte[] buffer = new byte[numBytes];
+            ConvertStucturetoByteArray(FreqInfo, typeof(DebugParameterStruct), ref buffer);
+            return (WriteMsgData(CommandType.CONFIG, MessageType.ISR_TS_WRITE_PROG_FREQ_MODE, ref buffer, ref numBytes));
         }
 
         #endregion

@@ -40,6 +40,7 @@ namespace DriverWrapper_Krakatoa
             IFGainNeeded = 1;
             IFFilterCodes = new byte[] { 0x40, 0x42, 0x3E, 0x41 };
             Sample = DefaultSample;
+            LockFailPoint = -1;
         }
 
         /// <summary>The device behind index 0. Reset puts a new device there.</summary>
@@ -83,6 +84,12 @@ namespace DriverWrapper_Krakatoa
         public byte[] IFFilterCodes { get; set; }
         /// <summary>The waves at the receivers at a point: a1, b1, b2, a2, real and imaginary.</summary>
         public Func<int, float[]> Sample { get; set; }
+        /// <summary>The point whose record carries LockFailBits, or -1 for none.</summary>
+        public int LockFailPoint { get; set; }
+        public uint LockFailBits { get; set; }
+        /// <summary>The Adler-32 sent on the scratch channel before each image.</summary>
+        public uint FirmwareChecksum { get; private set; }
+        public uint FpgaChecksum { get; private set; }
         public ushort CurrentTimeBaseDac { get; private set; }
         public ushort SavedTimeBaseDac { get; private set; }
         public bool TimeDomainEnabled { get; private set; }
@@ -244,6 +251,14 @@ namespace DriverWrapper_Krakatoa
                 case MessageType.ISR_TIMEDOMAIN_DISABLE:
                     TimeDomainEnabled = false;
                     break;
+                case MessageType.ISR_UPDATE_NIOS_FIRMWARE:
+                    FirmwareChecksum = (uint)scratch[0];
+                    break;
+                case MessageType.ISR_UPDATE_FPGA:
+                    FpgaChecksum = (uint)scratch[0];
+                    break;
+                case MessageType.ISR_NIOS_RETURN_FLAT_POWER_CAL_DATA:
+                case MessageType.ISR_TS_READ_PROG_FREQ_MODE:
                 case MessageType.ISR_NIOS_RETURN_ALC_CAL_DATA:
                 case MessageType.ISR_NIOS_RETURN_LO_CAL_DATA:
                 case MessageType.ISR_NIOS_RETURN_IF_FLTR_CAL_DATA:
@@ -278,6 +293,8 @@ namespace DriverWrapper_Krakatoa
                 case MessageType.ISR_NIOS_RETURN_LO_CAL_DATA: return MessageType.ISR_NIOS_GET_LO_CAL_DATA;
                 case MessageType.ISR_NIOS_RETURN_IF_FLTR_CAL_DATA: return MessageType.ISR_NIOS_GET_IF_FLTR_CAL_DATA;
                 case MessageType.ISR_NIOS_RETURN_TIME_BASE_CAL_CONFIG: return MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG;
+                case MessageType.ISR_NIOS_RETURN_FLAT_POWER_CAL_DATA: return MessageType.ISR_NIOS_GET_FLAT_POWER_CAL_DATA;
+                case MessageType.ISR_TS_READ_PROG_FREQ_MODE: return MessageType.ISR_TS_WRITE_PROG_FREQ_MODE;
                 default: return MessageType.ISR_NIOS_GET_FIRST_USE_TIME_STAMP;
             }
         }
@@ -345,7 +362,7 @@ namespace DriverWrapper_Krakatoa
                 MemoryStream record = new MemoryStream(RecordSize);
                 BinaryWriter w = new BinaryWriter(record);
                 w.Write((uint)p);
-                w.Write(0u);
+                w.Write(p == LockFailPoint ? LockFailBits : 0u);
                 for (int c = 0; c < 4; c++)
                 {
                     double re = wave[2 * c], im = -wave[2 * c + 1];
