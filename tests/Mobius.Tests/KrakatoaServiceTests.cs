@@ -394,13 +394,6 @@ namespace Mobius.Tests
         [Fact]
         public void ServiceCommandsReachTheDeviceAndDebugParametersRoundTrip()
         {
-            DebugParameterStruct sent = new DebugParameterStruct
-            {
-                VNA2ControlRegister = 0xA5A5A5A5, Attenuator = 31, RFProgrammingData = new uint[8], LOProgrammingData = new uint[8],
-                B2A2BIFLevelDAC = 700, RefVCXOPresteerDac = 0xBEEF,
-            };
-            sent.LOProgrammingData[7] = 0x12345678;
-            DebugParameterStruct read = new DebugParameterStruct { RFProgrammingData = new uint[8], LOProgrammingData = new uint[8] };
             RETURN_STATUS_INFO status;
 
             Assert.True(filter.StartTSDefault());
@@ -409,17 +402,11 @@ namespace Mobius.Tests
             Assert.True(filter.StartTSRefVCOTuning());
             Assert.True(filter.StartTSProgFreq());
             Assert.True(filter.SetSingleFrequency());
-            Assert.True(filter.SendTSProgFreqInfo(ref sent));
-            Assert.True(filter.GetTSProgFreqInfo(ref read));
+            Tables.AssertDebugParametersRoundTrip(filter);
             Assert.True(filter.ConfigurePowerCalibration(PC_TRIG_ACTION.PC_TRIG_PWR_CAL2, REQUEST_STATUS_INFO.PC_REQ_LO_STATUS, out status));
 
             Assert.Equal(new[] { MessageType.ISR_TS_DEFAULT_MODE, MessageType.ISR_TS_SOURCE_VCO_TUNING_MODE, MessageType.ISR_TS_LO_VCO_TUNING_MODE, MessageType.ISR_TS_REF_VCO_TUNING_MODE, MessageType.ISR_TS_HW_PROG_FREQ_MODE, MessageType.ISR_SET_SINGLE_FREQUENCY },
                 device.Messages.Skip(device.Messages.Count - 10).Take(6).ToArray());
-            Assert.Equal(0xA5A5A5A5, read.VNA2ControlRegister);
-            Assert.Equal(31, read.Attenuator);
-            Assert.Equal(0x12345678u, read.LOProgrammingData[7]);
-            Assert.Equal(700, read.B2A2BIFLevelDAC);
-            Assert.Equal(0xBEEF, read.RefVCXOPresteerDac);
             Assert.Equal(new[] { 2, (int)REQUEST_STATUS_INFO.PC_REQ_LO_STATUS }, Ints(device.Received(MessageType.ISR_SCRATCH_8_INT_CONFIG)));
             Assert.Equal(RETURN_STATUS_INFO.NIOS_RET_PC_PLL1_LOCKED_PLL2_LOCKED, status);
         }

@@ -32,6 +32,26 @@ namespace Mobius.Tests
             Assert.Equal(99, read.Checksum);
         }
 
+        public static void AssertDebugParametersRoundTrip(IMobius filter)
+        {
+            DebugParameterStruct sent = new DebugParameterStruct
+            {
+                VNA2ControlRegister = 0xA5A5A5A5, Attenuator = 31, RFProgrammingData = new uint[8], LOProgrammingData = new uint[8],
+                B2A2BIFLevelDAC = 700, RefVCXOPresteerDac = 0xBEEF,
+            };
+            sent.LOProgrammingData[7] = 0x12345678;
+            DebugParameterStruct read = new DebugParameterStruct { RFProgrammingData = new uint[8], LOProgrammingData = new uint[8] };
+
+            Assert.True(filter.SendTSProgFreqInfo(ref sent));
+            Assert.True(filter.GetTSProgFreqInfo(ref read));
+
+            Assert.Equal(0xA5A5A5A5, read.VNA2ControlRegister);
+            Assert.Equal(31, read.Attenuator);
+            Assert.Equal(0x12345678u, read.LOProgrammingData[7]);
+            Assert.Equal(700, read.B2A2BIFLevelDAC);
+            Assert.Equal(0xBEEF, read.RefVCXOPresteerDac);
+        }
+
         private static FlatPwrCalStruct NewFlatPowerTable()
         {
             FlatPwrCalStruct table = new FlatPwrCalStruct { Freq = new uint[100], PwrCal = new FlatPwrCal_Param[3] };

@@ -314,30 +314,16 @@ namespace Mobius.Tests
         [Fact]
         public void ServiceCommandsReachTheDeviceAndDebugParametersRoundTrip()
         {
-            DebugParameterStruct sent = new DebugParameterStruct
-            {
-                VNA2ControlRegister = 0xA5A5A5A5, Attenuator = 31, RFProgrammingData = new uint[8], LOProgrammingData = new uint[8],
-                B2A2BIFLevelDAC = 700, RefVCXOPresteerDac = 0xBEEF,
-            };
-            sent.LOProgrammingData[7] = 0x12345678;
-            DebugParameterStruct read = new DebugParameterStruct { RFProgrammingData = new uint[8], LOProgrammingData = new uint[8] };
-
             filter.StartTSDefault();
             filter.StartTSSrcVCOTuning();
             filter.StartTSLOVCOTuning();
             filter.StartTSRefVCOTuning();
             filter.StartTSProgFreq();
             filter.SetSingleFrequency();
-            filter.SendTSProgFreqInfo(ref sent);
-            Assert.True(filter.GetTSProgFreqInfo(ref read));
+            Tables.AssertDebugParametersRoundTrip(filter);
             filter.SetTunningMode(true);
 
             Assert.Equal(new byte[] { 42, 46, 47, 48, 43, 4 }, device.Commands.Skip(device.Commands.Count - 8).Take(6));
-            Assert.Equal(0xA5A5A5A5, read.VNA2ControlRegister);
-            Assert.Equal(31, read.Attenuator);
-            Assert.Equal(0x12345678u, read.LOProgrammingData[7]);
-            Assert.Equal(700, read.B2A2BIFLevelDAC);
-            Assert.Equal(0xBEEF, read.RefVCXOPresteerDac);
             Assert.Equal(65535f * 3 / 1000, Packets.Points(Sweep(0)[0][0])[0].a1.real);
         }
     }
