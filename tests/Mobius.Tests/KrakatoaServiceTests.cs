@@ -389,6 +389,7 @@ namespace Mobius.Tests
             Assert.Equal(2026u, later.FirstUseTimeStamp.Year);
             Assert.Equal(12u, later.FirstUseTimeStamp.Month);
             Assert.Equal(30u, later.FirstUseTimeStamp.Second);
+            later.AbortThread();
         }
 
         [Fact]

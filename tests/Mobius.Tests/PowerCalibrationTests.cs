@@ -30,10 +30,16 @@ namespace Mobius.Tests
         public PowerCalibrationTests()
         {
             filter.SetDeviceIdx(0, false);
-            Dispose();
+            DeleteCalFiles();
         }
 
         public void Dispose()
+        {
+            filter.AbortThread();
+            DeleteCalFiles();
+        }
+
+        private static void DeleteCalFiles()
         {
             foreach (string file in new[] { FlatnessFile, LinearFile }.Where(File.Exists))
             {

@@ -28,7 +28,7 @@ namespace Mobius.Tests
     }
 
     /// <summary>Calibration, tables, self-test, firmware, option key and service jobs on Vesuvius.</summary>
-    public class VesuviusServiceTests
+    public class VesuviusServiceTests : IDisposable
     {
         private readonly SimulatedVesuviusDevice device = SimulatedVesuviusDevice.Reset();
         private readonly DataFilter filter = new DataFilter();
@@ -36,6 +36,12 @@ namespace Mobius.Tests
         public VesuviusServiceTests()
         {
             filter.SetDeviceIdx(0, false);
+        }
+
+        // The host releases the filter; an unreleased one stops the next test's sweep from its finalizer.
+        public void Dispose()
+        {
+            filter.AbortThread();
         }
 
         private List<byte[][]> Sweep(float power)
@@ -309,6 +315,7 @@ namespace Mobius.Tests
             Assert.Equal(2026u, later.FirstUseTimeStamp.Year);
             Assert.Equal(12u, later.FirstUseTimeStamp.Month);
             Assert.Equal(30u, later.FirstUseTimeStamp.Second);
+            later.AbortThread();
         }
 
         [Fact]

@@ -11,13 +11,21 @@ using Xunit;
 namespace Mobius.Tests
 {
     /// <summary>Bind, identify, configure, sweep and shut down the Vesuvius front end.</summary>
-    public class VesuviusSweepTests
+    public class VesuviusSweepTests : IDisposable
     {
         private readonly SimulatedVesuviusDevice device = SimulatedVesuviusDevice.Reset();
+        private readonly List<DataFilter> filters = new List<DataFilter>();
+
+        // The host releases each filter; an unreleased one stops the next test's sweep from its finalizer.
+        public void Dispose()
+        {
+            filters.ForEach(f => f.AbortThread());
+        }
 
         private DataFilter Bound()
         {
             DataFilter filter = new DataFilter();
+            filters.Add(filter);
             Assert.True(filter.SetDeviceIdx(0, false));
             return filter;
         }
@@ -181,7 +189,7 @@ namespace Mobius.Tests
         public void SubscribedWorkerReceivesThePackets()
         {
             List<byte[][]> received = new List<byte[][]>();
-            BackgroundWorker worker = new BackgroundWorker();
+            BackgroundWorker worker = new BackgroundWorker { WorkerSupportsCancellation = true };
             worker.DoWork += (s, e) => { lock (received) { received.Add((byte[][])e.Argument); } };
             DataFilter filter = Bound();
             filter.Subscribe(worker, true);
