@@ -514,6 +514,7 @@ namespace Mobius_USB_Interface
                             {
                                 SingleSweepPort++;
                                 SingleSweepPort = 0;
+                                StopSweep();
                                 doSingleSweep = false;
                             }
                         }
@@ -2025,13 +2026,12 @@ namespace Mobius_USB_Interface
         {
             try
             {
-                // Any exception, including one for no Q-data, is swallowed and the method still
-                // reports true.
+                // Any exception, including one for no Q-data, makes the method report false.
                 qDataCls.Serialize(pathName);
             }
             catch (Exception ex)
             {
-
+                return false;
             }
 
             return true;
@@ -2042,7 +2042,7 @@ namespace Mobius_USB_Interface
             try
             {
                 // On success the loaded object replaces the current one and its arrays are copied
-                // into q_S21 and q_S12. On failure the previous Q-data stays.
+                // into q_S21 and q_S12. On failure the previous Q-data stays and false is returned.
                 qDataCls = qData.DeSerialize(pathName);
 
                 //Assign this qDataCls to our local Q Data
@@ -2050,7 +2050,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception ex)
             {
-
+                return false;
             }
 
             return true;
@@ -2542,47 +2542,48 @@ namespace Mobius_USB_Interface
 
         // Here the DataBuffer - should hold all the chars as sent by the firmware
         // The number of points is computed as the total size in bytes upon the sizeof(YodaMeasurementData)
+        // Every call takes the next chunk, after the bytes left from the last one (a record split
+        // across two chunks, or records past the end of the last sweep that open the next).
         unsafe public bool GetRawData(ref int numCount)
         {
             int totalSizeOfByteChars = sizeof(YodaMeasurementData);
 
-            YodaMeasurementData myYodaMeasurementData = new YodaMeasurementData();
-            byte* myYodaMeasurementDataPtr = (byte*)&myYodaMeasurementData;
+            byte[] myDataLeft = new byte[ByteCounter];
 
-            if (ByteCounter < totalSizeOfByteChars)
+            int myByteCounter = 0;
+            if (ByteCounter > 0)
             {
-                int myByteCounter = 0;
-                if (ByteCounter > 0)
+                while (myByteCounter < ByteCounter)
                 {
-                    while (myByteCounter < ByteCounter)
-                    {
-                        *myYodaMeasurementDataPtr = DataBuffer[TotalBytes - ByteCounter + myByteCounter];
-                        myByteCounter++;
-                        myYodaMeasurementDataPtr++;
-                    }
+                    myDataLeft[myByteCounter] = DataBuffer[TotalBytes - ByteCounter + myByteCounter];
+                    myByteCounter++;
                 }
-
-                int numBytes = NUM_BYTES_TO_GET_AT_ONE_TIME;
-
-                DataBuffer = new byte[NUM_BYTES_TO_GET_AT_ONE_TIME];
-                try
-                {
-
-                    if (!GetMeasurementData(ref DataBuffer, ref numBytes))
-                    {
-                        return false;
-                    }
-
-                    //This gives us the total number a/b pairs, based on the number of bytes returned.
-                    numCount = (int)numBytes / totalSizeOfByteChars;
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
-                ByteCounter = numBytes;
-                TotalBytes = numBytes;
             }
+
+            int numBytes = NUM_BYTES_TO_GET_AT_ONE_TIME;
+
+            byte[] myNewData = new byte[NUM_BYTES_TO_GET_AT_ONE_TIME];
+            try
+            {
+
+                if (!GetMeasurementData(ref myNewData, ref numBytes))
+                {
+                    return false;
+                }
+                DataBuffer = new byte[myByteCounter + numBytes];
+                Array.Copy(myDataLeft, DataBuffer, myByteCounter);
+                Array.Copy(myNewData, 0, DataBuffer, myByteCounter, numBytes);
+                numBytes += myByteCounter;
+
+                //This gives us the total number a/b pairs, based on the number of bytes returned.
+                numCount = (int)numBytes / totalSizeOfByteChars;
+            }
+            catch (Exception ex)
+            {
+                throw ex;
+            }
+            ByteCounter = numBytes;
+            TotalBytes = numBytes;
             return true;
         }
 
@@ -2656,14 +2657,13 @@ namespace Mobius_USB_Interface
         }
 
         /// <summary>
-        /// Sizes the read by VNAMeasurementData while filling a YodaMeasurementData. Both sizes
-        /// must agree for the copy to stay inside the record.
+        /// Reads one YodaMeasurementData record, joining one split across two reads.
         /// </summary>
         unsafe public bool GetSingleMeasurement(ref YodaMeasurementData MeasurementData)
         {
             YodaMeasurementData myYodaMeasurementData = new YodaMeasurementData();
 
-            int totalSizeOfByteChars = sizeof(VNAMeasurementData);
+            int totalSizeOfByteChars = sizeof(YodaMeasurementData);
 
             byte* myYodaMeasurementDataPtr = (byte*)&myYodaMeasurementData;
 
@@ -2682,10 +2682,9 @@ namespace Mobius_USB_Interface
 
                 int numBytes = totalSizeOfByteChars;
 
+                DataBuffer = new byte[totalSizeOfByteChars];
                 try
                 {
-                    // Reuses the existing DataBuffer, so that buffer must already exist and be at
-                    // least one record long.
                     if (!GetMeasurementData(ref DataBuffer, ref numBytes))
                     {
                         return false;
@@ -2724,8 +2723,8 @@ namespace Mobius_USB_Interface
         }
 
         /// <summary>
-        /// Yoda bridge streaming decoder. The packet size is the number of records in the newly
-        /// read chunk, capped at the points left in the sweep. It returns 0 with a single null
+        /// Yoda bridge streaming decoder. The packet size is the number of whole records buffered
+        /// once the new chunk is read, capped at the points left in the sweep. It returns 0 with a single null
         /// packet when no new chunk was read.
         /// </summary>
         unsafe private UInt32 GetRawTraceDataBytesFromYodaBridge(out byte[][] tracePointsInByteFake)
@@ -3445,7 +3444,7 @@ namespace Mobius_USB_Interface
                 }//end while
 
                 //If we've just completed the final sweep then display an update to status line.
-                if (iQDataGainSetting == 0 && (NumberOfPointsProcessed == TotalNumberOfPoints - 1) && DisplayStatusEvent != null)
+                if (iQDataGainSetting == 0 && (NumberOfPointsProcessed == TotalNumberOfPoints) && DisplayStatusEvent != null)
                 {
                     DisplayStatusEvent(this, new AC_MiddleTierPublic.TwoParamEventArgs<String, AC_MiddleTierPublic.MTEnum.DisplayInfoType>("High-Sensitivity cal completed.", AC_MiddleTierPublic.MTEnum.DisplayInfoType.DATA_STATUS));
                 }
@@ -3962,7 +3961,16 @@ namespace Mobius_USB_Interface
             }
 
             FileStream fpgaFile = new FileStream(fpgaPath, FileMode.Open, FileAccess.Read);
-            FileStream optionFile = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+            FileStream optionFile;
+            try
+            {
+                optionFile = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+            }
+            catch (Exception)
+            {
+                fpgaFile.Close();
+                throw;
+            }
             int packetSize = 512; //512 bytes per chunk
             byte[] Data = new byte[fpgaFile.Length];
             byte[] opData = new byte[optionFile.Length];

@@ -167,9 +167,8 @@ namespace Mobius_USB_Interface_Vesuvius
         public event EventHandler<TwoParamEventArgs<string, MTEnum.DisplayInfoType>> DisplayStatusEvent;
 
         /// <summary>
-        /// Same sweep handling as the parameterless USBManager, with two differences. The packet
-        /// hand-off and the end-of-sweep work stay inside AccessLock, and a single sweep ends with
-        /// StopSweep. threadContext is not read.
+        /// Same sweep handling as the parameterless USBManager, except that the packet hand-off
+        /// and the end-of-sweep work stay inside AccessLock. threadContext is not read.
         /// </summary>
         private void USBManager(object threadContext)
         {
@@ -365,6 +364,7 @@ namespace Mobius_USB_Interface_Vesuvius
                         {
                             SingleSweepPort++;
                             SingleSweepPort = 0;
+                            StopSweep();
                             doSingleSweep = false;
                         }
                     }
@@ -2254,6 +2254,7 @@ namespace Mobius_USB_Interface_Vesuvius
             }
             catch (Exception)
             {
+                return (false);
             }
             return (true);
         }
@@ -2269,6 +2270,7 @@ namespace Mobius_USB_Interface_Vesuvius
             }
             catch (Exception)
             {
+                return (false);
             }
             return (true);
         }
@@ -2780,63 +2782,56 @@ namespace Mobius_USB_Interface_Vesuvius
         }
 
         /// <summary>
-        /// Refills DataBuffer only when less than one YodaMeasurementData record remains. numCount
-        /// is written only on a refill, as the number of whole records in the new block; for
-        /// example 1280 bytes of 40-byte records gives 32. When enough bytes were still buffered,
-        /// numCount keeps the caller's value.
+        /// Takes the driver's next block on every call, after the bytes still buffered: a record
+        /// split across two blocks, or records past the end of the last sweep that open the next.
+        /// numCount is set to the number of whole records then buffered; for example 36 bytes left
+        /// and a 1280-byte block of 64-byte records give 20. A failed read leaves the buffer as it
+        /// was and numCount unchanged.
         /// </summary>
         public unsafe bool GetRawData(ref int numCount)
         {
-            byte* ptr;
             int measurementDataSize = Marshal.SizeOf(typeof(YodaMeasurementData));
             int index = 0;
-            YodaMeasurementData tempMeasurementData = new YodaMeasurementData();
-
-            // Given that we might not have all the data in hand.....
-            ptr = (byte*)&tempMeasurementData;
+            byte[] dataLeft = new byte[ByteCounter];
 
             //
-            // if we don't have all the date with us, ie if byteCounter is empty, get new data
+            // save the current data left into the buffer and start again
             //
-            if (ByteCounter < measurementDataSize)
+            if (ByteCounter > 0)
             {
-                //
-                // save the current data left into the buffer and start again
-                //
-                if (ByteCounter > 0)
+                while (index < ByteCounter)
                 {
-                    while (index < ByteCounter)
-                    {
-                        *ptr = DataBuffer[TotalBytes - ByteCounter + index];
-                        index++;
-                        ptr++;
-                    }
+                    dataLeft[index] = DataBuffer[TotalBytes - ByteCounter + index];
+                    index++;
                 }
-                //
-                // get new data
-                //
-                int numOfBytesToGet = NUM_BYTES_TO_GET_AT_ONE_TIME;
-
-                DataBuffer = new byte[NUM_BYTES_TO_GET_AT_ONE_TIME];
-
-                try
-                {
-                    if (GetMeasurementData(ref DataBuffer, ref numOfBytesToGet) != true)
-                    {
-                        return (false);
-                    }
-                    // Integer division leaves a trailing partial record out of the count; its
-                    // bytes stay counted in ByteCounter.
-                    numCount = numOfBytesToGet / measurementDataSize;
-                }
-                catch (Exception e)
-                {
-                    throw e;
-                }
-                ByteCounter = numOfBytesToGet;
-                TotalBytes = numOfBytesToGet;
-
             }
+            //
+            // get new data
+            //
+            int numOfBytesToGet = NUM_BYTES_TO_GET_AT_ONE_TIME;
+
+            byte[] newData = new byte[NUM_BYTES_TO_GET_AT_ONE_TIME];
+
+            try
+            {
+                if (GetMeasurementData(ref newData, ref numOfBytesToGet) != true)
+                {
+                    return (false);
+                }
+                DataBuffer = new byte[index + numOfBytesToGet];
+                Array.Copy(dataLeft, DataBuffer, index);
+                Array.Copy(newData, 0, DataBuffer, index, numOfBytesToGet);
+                numOfBytesToGet += index;
+                // Integer division leaves a trailing partial record out of the count; its
+                // bytes stay counted in ByteCounter.
+                numCount = numOfBytesToGet / measurementDataSize;
+            }
+            catch (Exception e)
+            {
+                throw e;
+            }
+            ByteCounter = numOfBytesToGet;
+            TotalBytes = numOfBytesToGet;
 
             return (true);
         }
@@ -2926,7 +2921,7 @@ namespace Mobius_USB_Interface_Vesuvius
         public unsafe bool GetSingleMeasurement(ref YodaMeasurementData MeasurementData)
         {
             byte* ptr;
-            int measurementDataSize = Marshal.SizeOf(typeof(VNAMeasurementData));
+            int measurementDataSize = Marshal.SizeOf(typeof(YodaMeasurementData));
             int index = 0;
             YodaMeasurementData tempMeasurementData = new YodaMeasurementData();
 
@@ -2954,6 +2949,8 @@ namespace Mobius_USB_Interface_Vesuvius
                 // get new data
                 //
                 int numOfBytesToGet = measurementDataSize;
+
+                DataBuffer = new byte[measurementDataSize];
 
                 try
                 {
@@ -3016,7 +3013,7 @@ namespace Mobius_USB_Interface_Vesuvius
             MemoryStream tracePointsOrg = new MemoryStream();
             MemoryStream tracePoints2Org = new MemoryStream();
             Queue<YodaMeasurementData> rawPointData = null;
-            // count stays 0 unless GetRawData fetched a fresh block, so packets are built only on
+            // count stays 0 when GetRawData could not read a block, so packets are built only on
             // calls that bring in new data.
             GetRawData(ref count);
 
@@ -3661,7 +3658,7 @@ namespace Mobius_USB_Interface_Vesuvius
                         break;
                     }
                 }
-                if ((iQDataGainSetting == 0) && NumberOfPointsProcessed == TotalNumberOfPoints - 1)
+                if ((iQDataGainSetting == 0) && NumberOfPointsProcessed == TotalNumberOfPoints)
                 {
                     if (DisplayStatusEvent != null)
                     {
@@ -4179,7 +4176,16 @@ namespace Mobius_USB_Interface_Vesuvius
             }
 
             FileStream fpgaFileStream = new FileStream(fpgaPath, FileMode.Open, FileAccess.Read);
-            FileStream optionFileStream = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+            FileStream optionFileStream;
+            try
+            {
+                optionFileStream = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+            }
+            catch (Exception)
+            {
+                fpgaFileStream.Close();
+                throw;
+            }
 
             int transfer_size = 512;
             byte[] buff = new byte[fpgaFileStream.Length];

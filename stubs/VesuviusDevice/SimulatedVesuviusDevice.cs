@@ -35,6 +35,7 @@ namespace DriverWrapper_Vesuvius
             GainSettingBitmap = 1;
             LockFailPoint = -1;
             MaxTransfer = BlockSize;
+            RepeatSweeps = 1;
             Sample = DefaultSample;
             IFGainFactors = new float[] { 1, 0, 1, 0, 1, 0 };
             tables[(byte)QUEUE_MSG_COMMAND_VAL.ReqKFactorCal] = KFactorTable();
@@ -69,6 +70,8 @@ namespace DriverWrapper_Vesuvius
 
         /// <summary>The most bytes one read of stream 1 delivers.</summary>
         public int MaxTransfer { get; set; }
+        /// <summary>The sweeps a repeat sweep runs before the device stops.</summary>
+        public int RepeatSweeps { get; set; }
         public uint SerialNumber { get; set; }
         public float TemperatureC { get; set; }
         public ushort GainSettingBitmap { get; set; }
@@ -222,8 +225,10 @@ namespace DriverWrapper_Vesuvius
                     SetFlags(0);
                     break;
                 case (byte)QUEUE_MSG_COMMAND_VAL.ListIn:
+                    Sweep(1);
+                    break;
                 case (byte)QUEUE_MSG_COMMAND_VAL.RepSweepIn:
-                    Sweep();
+                    Sweep(RepeatSweeps);
                     break;
                 case (byte)QUEUE_MSG_COMMAND_VAL.CoFactorCal:
                     tables[(byte)QUEUE_MSG_COMMAND_VAL.ReqKFactorCal] = KFactorTable();
@@ -309,9 +314,11 @@ namespace DriverWrapper_Vesuvius
         /// <summary>
         /// One record per configured point, built from the sweep registers: the point count at
         /// START_FREQ + 8, the samples per point at START_FREQ + 12 and the direction register.
-        /// The callback is raised once per block of records, as the hardware interrupt is.
+        /// The callback is raised once per block of records, as the hardware interrupt is; the
+        /// sweeps of a repeat sweep follow each other in the stream, a block running on into the
+        /// next sweep.
         /// </summary>
-        private void Sweep()
+        private void Sweep(int sweeps)
         {
             SweepsStarted++;
             registers[(int)QUEUE_MSG_ADDRESS.ISR_TO_PC_READY_FOR_TRIGGER] = 1;
@@ -322,8 +329,9 @@ namespace DriverWrapper_Vesuvius
             {
                 direction = 3;
             }
-            for (int p = 0; p < points; p++)
+            for (int n = 0; n < points * sweeps; n++)
             {
+                int p = (int)(n % points);
                 MemoryStream record = new MemoryStream(RecordSize);
                 BinaryWriter w = new BinaryWriter(record);
                 w.Write((ushort)p);
@@ -343,7 +351,7 @@ namespace DriverWrapper_Vesuvius
                     measurementStream.Enqueue(b);
                 }
             }
-            int blocks = (int)((points * RecordSize + BlockSize - 1) / BlockSize);
+            int blocks = (int)((points * sweeps * RecordSize + BlockSize - 1) / BlockSize);
             for (int i = 0; i < blocks && Callback != null; i++)
             {
                 Callback(0);

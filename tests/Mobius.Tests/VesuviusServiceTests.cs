@@ -283,10 +283,11 @@ namespace Mobius.Tests
             string path = Path.GetTempFileName();
             filter.DeserializeQData(path);
             Assert.False(filter.QDataValid());
+            Assert.False(filter.SerializeQData(path + ".copy"));
             File.WriteAllLines(path, new[] { "2", "0.5 0.25 1 -1", "2 0 3 4" });
 
             filter.DeserializeQData(path);
-            filter.SerializeQData(path + ".copy");
+            Assert.True(filter.SerializeQData(path + ".copy"));
             filter.DeserializeQData(path + ".copy");
 
             Complex[] s21 = new Complex[2], s12 = new Complex[2];

@@ -167,6 +167,47 @@ namespace Mobius.Tests
         }
 
         [Fact]
+        public void SingleSweepStopsTheDeviceAtItsLastPoint()
+        {
+            DataFilter filter = Bound();
+            filter.WriteConfiguration(1000000, 1004000, 1000, 5, 3, true);
+            filter.StartThread();
+
+            filter.StartSweep(false);
+
+            Assert.Single(filter.TraceDataQueue);
+            Assert.Equal((byte)QUEUE_MSG_COMMAND_VAL.Abort, device.Commands[device.Commands.Count - 1]);
+        }
+
+        [Fact]
+        public void RecordSplitAcrossTwoBlocksIsJoined()
+        {
+            DataFilter filter = Sweep(DspConst.MEASUREMENT_DIRECTION.measdir_A1B, 25);
+            device.MaxTransfer = 100;
+
+            filter.StartSweep(false);
+
+            filter.TraceDataQueue.Dequeue();
+            byte[] second = filter.TraceDataQueue.Dequeue()[0];
+            Assert.Equal(1u, Packets.Head(second).TraceStartIndex);
+            Assert.Equal(300f / 65535, Packets.Points(second)[1].b1.real, 6);
+        }
+
+        [Fact]
+        public void RepeatSweepGoesOnPastABlockHoldingTheNextSweep()
+        {
+            DataFilter filter = Sweep(DspConst.MEASUREMENT_DIRECTION.measdir_A1B, 21);
+            device.RepeatSweeps = 2;
+
+            filter.StartSweep(true);
+
+            Assert.Equal(3, filter.TraceDataQueue.Count);
+            byte[] next = filter.TraceDataQueue.ToArray()[2][0];
+            Assert.Equal(0u, Packets.Head(next).TraceStartIndex);
+            Assert.Equal(21, Packets.Points(next).Count);
+        }
+
+        [Fact]
         public void RecordSplitAcrossTwoReadsIsJoined()
         {
             DataFilter filter = Bound();
@@ -182,6 +223,22 @@ namespace Mobius.Tests
 
             Assert.Equal(1, record.PointNumber);
             Assert.Equal(200, record.A1B1RealB);
+            Assert.Equal(3, record.MeasurementDirection);
+        }
+
+        [Fact]
+        public void SingleMeasurementsTakeWholeRecords()
+        {
+            DataFilter filter = Bound();
+            filter.WriteMeasurementType(DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B);
+            filter.WriteConfiguration(1000000, 1002000, 1000, 3, 1, false);
+            filter.StartSweep(false);
+            YodaMeasurementData record = new YodaMeasurementData();
+
+            Assert.True(filter.GetSingleMeasurement(ref record));
+            Assert.True(filter.GetSingleMeasurement(ref record));
+
+            Assert.Equal(1, record.PointNumber);
             Assert.Equal(3, record.MeasurementDirection);
         }
 
