@@ -2724,8 +2724,8 @@ namespace Mobius_USB_Interface
 
         /// <summary>
         /// Yoda bridge streaming decoder. The packet size is the number of whole records buffered
-        /// once the new chunk is read, capped at the points left in the sweep. It returns 0 with a single null
-        /// packet when no new chunk was read.
+        /// once the new chunk is read, capped at the points left in the sweep. It returns 0 with a
+        /// single null packet when no new chunk was read.
         /// </summary>
         unsafe private UInt32 GetRawTraceDataBytesFromYodaBridge(out byte[][] tracePointsInByteFake)
         {
