@@ -212,11 +212,11 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             try
             {
-                // Errors are swallowed, and the method returns true even when nothing was written.
                 qDataCls.Serialize(pathName);
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -227,13 +227,12 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             try
             {
-                // On failure, the earlier correction data and local arrays stay in place, and the
-                // method still returns true.
                 qDataCls = qData.DeSerialize(pathName);
                 AssignQDatatoLocal();
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -832,10 +831,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public unsafe bool GetSingleMeasurement(ref KrakatoaMeasurementData MeasurementData)
         {
-            // The record length is taken from VNAMeasurementData while the bytes are written into
-            // a KrakatoaMeasurementData. Both sizes have to be kept in mind if either struct
-            // changes.
-            int measurementSize = sizeof(VNAMeasurementData);
+            int measurementSize = sizeof(KrakatoaMeasurementData);
             KrakatoaMeasurementData measurement = new KrakatoaMeasurementData();
             byte* pDest = (byte*)&measurement;
             int byteIdx;
@@ -855,9 +851,9 @@ namespace Mobius_USB_Interface_Krakatoa
                     }
                 }
 
-                // Exactly one record's worth of bytes is requested, and the existing DataBuffer is
-                // reused, so it must already be at least that large.
+                // Exactly one record's worth of bytes is requested.
                 int numberOfBytes = measurementSize;
+                DataBuffer = new byte[numberOfBytes];
                 try
                 {
                     if (!GetMeasurementData(ref DataBuffer, ref numberOfBytes))

@@ -745,24 +745,23 @@ namespace Mobius_USB_Interface_Krakatoa
       buf_size = 4;
       // The checksum is sent before the image so the device already holds it when the image
       // arrives.
-      WriteMsgData(CommandType.CONFIG, MessageType.ISR_SCRATCH_8_INT_CONFIG, ref checksum, ref buf_size);
+      returnStatus = WriteMsgData(CommandType.CONFIG, MessageType.ISR_SCRATCH_8_INT_CONFIG, ref checksum, ref buf_size);
 
       //
       // Now program the core on the main board
       //
-      WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_FPGA, ref image, ref bytes2Read);
+      returnStatus = returnStatus && WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_FPGA, ref image, ref bytes2Read);
       //
       // Now program the options register
       //
       bytes2Read = (int)optionStream.Length;
-      WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_FPGA_OPTIONS, ref optionWord, ref bytes2Read);
+      returnStatus = returnStatus && WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_FPGA_OPTIONS, ref optionWord, ref bytes2Read);
 
       fpgaStream.Close();
       optionStream.Close();
 
 
-      firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_SUCCESS;
-      returnStatus = true;
+      firmwareUpdateStatus = returnStatus ? MTEnum.UpdateFirmwareStatus.INSTALL_SUCCESS : MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
       return returnStatus;
     }
 
@@ -827,17 +826,19 @@ namespace Mobius_USB_Interface_Krakatoa
       checksum[2] = (byte)((checksum_32 >> 16) & 0x000ff);
       checksum[3] = (byte)((checksum_32 >> NUM_PERIOD_BIT24) & 0x000ff);
 
-      WriteMsgData(CommandType.CONFIG, MessageType.ISR_SCRATCH_8_INT_CONFIG, ref checksum, ref buf_size);
+      returnStatus = WriteMsgData(CommandType.CONFIG, MessageType.ISR_SCRATCH_8_INT_CONFIG, ref checksum, ref buf_size);
       //
       // Update NIOS
       //
-      WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_NIOS_FIRMWARE, ref image, ref bytes2Read);
+      returnStatus = returnStatus && WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_NIOS_FIRMWARE, ref image, ref bytes2Read);
 
       sr.Close();
 
       // UpdateFPGA passes false here, so success is only reported after the FPGA image and option
       // word have also been sent.
-      if (updateStatus)
+      if (!returnStatus)
+        firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
+      else if (updateStatus)
         firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_SUCCESS;
 
       return returnStatus;

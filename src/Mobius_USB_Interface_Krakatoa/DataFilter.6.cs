@@ -595,7 +595,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 byte[] bytes = new byte[one_value_32bit_only];
 
-                if ((Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref one_value_32bit_only, 0) != Driver_RetType.WD_STATUS_SUCCESS)
+                if (!retV || (Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref one_value_32bit_only, 0) != Driver_RetType.WD_STATUS_SUCCESS)
                 {
                     retV = false;
                 }
@@ -674,20 +674,22 @@ namespace Mobius_USB_Interface_Krakatoa
 
             size = sizeof(TIME_BASE_CAL_CONFIG);
 
+            bool success = false;
             try
             {
-                WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG, ref bytesTimeBaseCalConfig, ref size);
+                success = WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG, ref bytesTimeBaseCalConfig, ref size);
             }
             catch (Exception)
             {
                 throw;
             }
 
-            // SAVED is always reported and true is always returned, whatever the write did.
             CalStatus calStatus = CalStatus.SAVED;
+            if (!success)
+                calStatus = CalStatus.NOT_SAVED;
             this.InformTimeBaseCalStatus(DspConst.START_FUNCTION.SRC1_CAL, NIOSQueryStatus.FINISH_STATE, calStatus);
 
-            return true;
+            return success;
         }
 
         public unsafe bool LoadTimeBaseCalConfig(DspConst.HWC_100MHZ_CAL_COEFF coeff)
@@ -719,9 +721,10 @@ namespace Mobius_USB_Interface_Krakatoa
 
             size = sizeof(TIME_BASE_CAL_CONFIG);
 
+            bool success = false;
             try
             {
-                WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG, ref bytesTimeBaseCalConfig, ref size);
+                success = WriteMsgData(CommandType.CONFIG, MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG, ref bytesTimeBaseCalConfig, ref size);
             }
             catch (Exception e)
             {
@@ -729,11 +732,13 @@ namespace Mobius_USB_Interface_Krakatoa
             }
 
             CalStatus calStatus = CalStatus.SAVED;
+            if (!success)
+                calStatus = CalStatus.NOT_SAVED;
             // This overload reports CAL_FACTOR_GET_TEMP, not SRC1_CAL, and logs write errors
             // instead of throwing them.
             this.InformTimeBaseCalStatus(DspConst.START_FUNCTION.CAL_FACTOR_GET_TEMP, NIOSQueryStatus.FINISH_STATE, calStatus);
 
-            return true;
+            return success;
         }
 
         /// <summary>

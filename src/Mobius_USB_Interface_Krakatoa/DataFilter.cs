@@ -930,6 +930,13 @@ namespace Mobius_USB_Interface_Krakatoa
                                 this.writeQDataRaw("Normal", this.q_S21_Raw, 1u);
                             }
                         }
+
+                        // In single-sweep mode the sweep is stopped once all points are done.
+                        if ((this.IsSingleSweep) || (this.doSingleSweep == true))
+                        {
+                            this.StopSweep();
+                            this.doSingleSweep = false; // set to false so just skip to end.
+                        }
                     }
                 }
                 catch (Exception)

@@ -110,6 +110,10 @@ namespace DriverWrapper_Krakatoa
             {
                 return WD_Driver_RetType.WD_DRIVER_INVALID_DEVICE;
             }
+            if (device.Refused == (Mobius_USB_Interface.MessageType)msgId)
+            {
+                return WD_Driver_RetType.WD_DRIVER_TIMEOUT;
+            }
             byte[] block = new byte[numBytes];
             Array.Copy(data, offset, block, 0, (int)numBytes);
             device.Message(command, msgId, block);

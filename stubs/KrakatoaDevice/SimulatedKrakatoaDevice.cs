@@ -95,6 +95,8 @@ namespace DriverWrapper_Krakatoa
         public bool TimeDomainEnabled { get; private set; }
         public byte[] LastTimeDomainKey { get; private set; }
         public int SweepsStarted { get; private set; }
+        /// <summary>A message whose transfer fails, as a write the device does not take, or null.</summary>
+        public MessageType? Refused { get; set; }
         public List<MessageType> Messages { get; } = new List<MessageType>();
         public bool Released { get; private set; }
         internal KrakatoaDriverWrapper.HandleDataCallback Callback { get; set; }

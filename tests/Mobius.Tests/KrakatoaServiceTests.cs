@@ -165,6 +165,22 @@ namespace Mobius.Tests
             Assert.Null(device.Received(MessageType.ISR_UPDATE_FPGA));
         }
 
+        [Theory]
+        [InlineData(MessageType.ISR_UPDATE_NIOS_FIRMWARE)]
+        [InlineData(MessageType.ISR_UPDATE_FPGA)]
+        [InlineData(MessageType.ISR_UPDATE_FPGA_OPTIONS)]
+        public void ImageTheDeviceRefusesFailsTheUpdate(MessageType refused)
+        {
+            string[] paths = { Path.GetTempFileName(), Path.GetTempFileName(), Path.GetTempFileName() };
+            File.WriteAllBytes(paths[0], new byte[10]);
+            File.WriteAllBytes(paths[1], new byte[10]);
+            File.WriteAllBytes(paths[2], new byte[128]);
+            device.Refused = refused;
+
+            Assert.False(filter.UpdateFirmware(paths.ToList(), 1));
+            Assert.Equal(MTEnum.UpdateFirmwareStatus.INSTALL_FAILED, filter.FirmwareUpgradeStatus);
+        }
+
         [Fact]
         public void TimeDomainKeyIsSentAndRefused()
         {
@@ -248,14 +264,34 @@ namespace Mobius.Tests
         }
 
         [Fact]
+        public void TimeBaseConfigTheDeviceRefusesIsNeitherSavedNorRead()
+        {
+            DspConst.HWC_100MHZ_CAL_COEFF coeff = new DspConst.HWC_100MHZ_CAL_COEFF { dac = 2222 };
+            MTEnum.CalStatus reported = MTEnum.CalStatus.Ready;
+            filter.HardwareCalEvent += (s, e) => reported = e.Param3;
+            device.Refused = MessageType.ISR_NIOS_GET_TIME_BASE_CAL_CONFIG;
+
+            Assert.False(filter.LoadTimeBaseCalConfig(coeff));
+            Assert.Equal(MTEnum.CalStatus.NOT_SAVED, reported);
+            Assert.False(filter.LoadTimeBaseCalConfig(new DspConst.HWC_10MHZ_CAL_COEFF()));
+
+            // The reply to an earlier query is not taken for the answer to one the device refused.
+            Assert.True(filter.WriteMsgOnly(CommandType.QUERY, MessageType.ISR_NIOS_RETURN_TIME_BASE_CAL_CONFIG));
+            device.Refused = MessageType.ISR_NIOS_RETURN_TIME_BASE_CAL_CONFIG;
+            Assert.False(filter.GetTimeBaseCalConfig(ref coeff));
+        }
+
+        [Fact]
         public void QDataFileIsReadBackIntoTheSameTable()
         {
             string path = Path.GetTempFileName();
             File.WriteAllLines(path, new[] { "2", "0.5 0.25 1 -1", "2 0 3 4" });
 
-            filter.DeserializeQData(path);
-            filter.SerializeQData(path + ".copy");
-            filter.DeserializeQData(path + ".copy");
+            Assert.False(filter.SerializeQData(path + ".copy"));
+            Assert.False(filter.DeserializeQData(path + ".missing"));
+            Assert.True(filter.DeserializeQData(path));
+            Assert.True(filter.SerializeQData(path + ".copy"));
+            Assert.True(filter.DeserializeQData(path + ".copy"));
 
             Complex[] s21 = new Complex[2], s12 = new Complex[2];
             filter.GetCopyQdataClass().GetQData(ref s21, ref s12);

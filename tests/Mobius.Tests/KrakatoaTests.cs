@@ -134,6 +134,22 @@ namespace Mobius.Tests
             Assert.Equal(1u, Packets.Head(packets[0]).Synchronize_Display);
             Assert.Equal(10, Packets.Points(packets[3]).Count);
             packets.ForEach(AssertSamples);
+            // A single sweep is stopped once its last block is read.
+            Assert.Equal(MessageType.ISR_STOP_SWEEP, device.Messages.Last());
+        }
+
+        [Fact]
+        public void SingleMeasurementsReadTheRecordsInTurn()
+        {
+            Configure(new double[] { 1e9, 2e9 }, 0, 1000);
+            KrakatoaMeasurementData first = new KrakatoaMeasurementData(), second = new KrakatoaMeasurementData();
+
+            Assert.True(filter.StartSweep(false));
+            Assert.True(filter.GetSingleMeasurement(ref first));
+            Assert.True(filter.GetSingleMeasurement(ref second));
+
+            Assert.Equal(new uint[] { 0, 1 }, new[] { first.PointNumber, second.PointNumber });
+            Assert.Equal(3, second.Direction);
         }
 
         [Fact]
