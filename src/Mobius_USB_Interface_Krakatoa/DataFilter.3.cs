@@ -347,6 +347,7 @@ namespace Mobius_USB_Interface_Krakatoa
         public bool InputPowerIndexList(DspConst.POWER_INDEX powerIndex, DspConst.PORT_NUM_TYPE port)
         {
             MeasurementDirection direction = MeasurementDirection.Unassigned;
+            bool success;
 
             lock (AccessLock)
             {
@@ -368,10 +369,10 @@ namespace Mobius_USB_Interface_Krakatoa
                     direction = MeasurementDirection.Reverse;
                 }
 
-                SendPowerIndices(ref powerIndexList, direction);
+                success = SendPowerIndices(ref powerIndexList, direction);
             }
 
-            return true;
+            return success;
         }
 
 
@@ -1194,7 +1195,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     // For example, IfBw 1000 and Num_Avg 1 give 10 * 1 * (1000000 / 1000) = 10000.
                     // The division is integer, so an IfBw above 1000000 yields 0 and is then
                     // raised to the minimum of 2.
-                    tempNumPeriod = (uint)(10 * Num_Avg * (1000000 / IfBw));
+                    tempNumPeriod = (uint)Math.Min(10UL * Num_Avg * (1000000 / IfBw), 0xffffff);
                 }
 
                 // The period count sent to the IF chip is held between 2 and 0xffffff so that it

@@ -63,8 +63,8 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             byte[] Data = new byte[1];
 
-            // Any non-zero byte counts as done. A failed read is reported the same way as not
-            // done.
+            // Returns true while the byte is non-zero; callers poll until it reads 0. A failed
+            // read returns false.
             if (USBRead(HDevice, RegRamType.WAIT_REG_RAM_QUERY_MSG, ref Data, 1))
             {
                 if (Data[0] != 0x00)

@@ -1197,8 +1197,8 @@ namespace Mobius_USB_Interface_Krakatoa
                                 xmlnode = xmlr.Name;
                                 if (xmlnode.Contains("Index"))
                                 {
-                                    //Get Full string
-                                    arrayindex = xmlr.ReadElementContentAsString();
+                                    //Get Full string, leaving the reader on the end element so the next entry is read
+                                    arrayindex = xmlr.ReadString();
                                     arrayindexparts = arrayindex.Split(',');
 
                                     //Get Attributes
