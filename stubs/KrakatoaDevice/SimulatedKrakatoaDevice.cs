@@ -3,7 +3,8 @@
 // for what the DataFilter then reads or waits on (busy and wait registers cleared, replies queued
 // on the data stream), keeps every table the host sends and serves it back on the matching
 // request, and on a sweep start queues one 160-byte measurement record per configured point on
-// the measurement stream and raises the data callback. It refuses every time-domain option key.
+// the measurement stream and raises the data callback. It refuses every time-domain option key,
+// and the transfer of the one message a test names in Refused.
 using System;
 using System.Collections.Generic;
 using System.IO;
