@@ -316,17 +316,15 @@ namespace Mobius_USB_Interface
                                 {
                                     lowerLimitExtrapolationHandled = true;
                                     // The hardware is driven at the sensor's lowest frequency,
-                                    // which is the nearest point the sensor can measure. The
-                                    // frequency assigned to fbc just after this is that clamped
-                                    // value, not the requested one.
+                                    // which is the nearest point the sensor can measure. fbc keeps
+                                    // the requested frequency.
                                     dFrequency = PowerMeter.MinFrequency * 1e6;
                                 }
                                 else if (bUpperLimitExceededFlag)
                                 {
                                     fbc.frequency = dFrequency;
-                                    // The requested frequency is put into fbc first, but
-                                    // fbc.frequency is set again after the measurement. The stored
-                                    // frequency therefore ends up as the clamped maximum.
+                                    // The point is measured at the sensor's maximum frequency and
+                                    // stored at the requested one.
                                     dFrequency = PowerMeter.MaxFrequency * 1e6;
                                 }
 
@@ -372,7 +370,7 @@ namespace Mobius_USB_Interface
                             }
 
                             fbc.port = port_num;
-                            fbc.frequency = dFrequency;
+                            fbc.frequency = m_FrequencyList[i];
                         }
 
                         // The struct is added by value, so later changes to fbc do not alter
@@ -429,12 +427,10 @@ namespace Mobius_USB_Interface
                     this.MakeSurePathExists(DependenciesFolderPath);
                     this.MakeSurePathExists(strSerializeFilePath);
 
-                    saveCalDataFile(calFileName);
-
                     for (int i = 0; i < m_FrequencyPowerOffsetList.Count; i++)
                     {
                         // An offset of exactly -100 is treated as a failed point. Any such entry
-                        // fails the whole calibration after the file has been saved.
+                        // fails the whole calibration, and the saved file is left as it was.
                         if (m_FrequencyPowerOffsetList[i].powerOffset == -100)
                         {
                             if (PowerCalStatusEvent != null)
@@ -445,6 +441,8 @@ namespace Mobius_USB_Interface
                             return nRetVal;
                         }
                     }
+
+                    saveCalDataFile(calFileName);
                     if (PowerCalStatusEvent != null)
                     {
                         PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.CalSuccessful));
@@ -512,6 +510,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception)
             {
+                nRetVal = (int)ReturnVal.FAILED;
                 if (PowerCalStatusEvent != null)
                 {
                     PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.CalError));
@@ -787,7 +786,7 @@ namespace Mobius_USB_Interface
                                 }
                             }
                             fbc.port = port_num;
-                            fbc.frequency = dFrequency;
+                            fbc.frequency = m_SegmentedFrequencyPowerList[i].m_dFrequency;
                         }
 
                         m_FrequencyPowerOffsetList.Add(fbc);
@@ -830,8 +829,6 @@ namespace Mobius_USB_Interface
                     this.MakeSurePathExists(DependenciesFolderPath);
                     this.MakeSurePathExists(strSerializeFilePath);
 
-                    saveCalDataFile(calFileName);
-
                     for (int i = 0; i < m_FrequencyPowerOffsetList.Count; i++)
                     {
                         if (m_FrequencyPowerOffsetList[i].powerOffset == -100)
@@ -844,6 +841,8 @@ namespace Mobius_USB_Interface
                             return nRetVal;
                         }
                     }
+
+                    saveCalDataFile(calFileName);
 
                     if (PowerCalStatusEvent != null)
                     {
@@ -882,9 +881,9 @@ namespace Mobius_USB_Interface
         }
 
         /// <summary>
-        /// Steps the power meter over FrequencyList and fills DacTable and PowerOffsetTable for
-        /// this port. It then saves to a separate PowerCalFrequencySweep_&lt;port&gt;.xml file and
-        /// always reports success.
+        /// Steps the power meter over FrequencyList and fills DacTable, PowerOffsetTable and the
+        /// offset list for this port. It then saves the list to a separate
+        /// PowerCalFrequencySweep_&lt;port&gt;.xml file and always reports success.
         /// </summary>
         public void Perform_Actual()
         {
@@ -898,6 +897,7 @@ namespace Mobius_USB_Interface
             bool isvalueset = false;
             // The tables here are indexed 0 for port 1 and 1 for port 2.
             short port = PortNumber == MTEnum.PortNumberEnum.PORT_1 ? (short)0 : (short)1;
+            m_FrequencyPowerOffsetList.Clear();
 
             for (int index = 0; index < NumberOfPoints; index++)
             {
@@ -907,16 +907,17 @@ namespace Mobius_USB_Interface
                 // Waits half a second after each frequency change before reading the meter.
                 Thread.Sleep(500);
 
-                // Reads are retried for as long as the meter returns "ERR", with no limit on
-                // retries.
+                // Reads are retried while the meter returns "ERR", up to 10 times. An error
+                // reply left after that fails the parse below.
+                int readCount = 0;
                 do
                 {
                     result = PowerMeter.GetPower();
-                } while (result == "ERR");
+                } while (result == "ERR" && ++readCount < 10);
 
-                // Single.Parse follows the current culture and throws on any other non-numeric
-                // reply.
-                pReadPwr = Single.Parse(result);
+                // The meter replies with a dot decimal separator, whatever the current culture.
+                // Any other non-numeric reply throws.
+                pReadPwr = Single.Parse(result, System.Globalization.CultureInfo.InvariantCulture);
                 // This is an exact float comparison, so the branch runs only when the reading
                 // equals the target exactly.
                 if (TargetPower == pReadPwr)
@@ -952,10 +953,15 @@ namespace Mobius_USB_Interface
                         PowerOffsetTable[index] = tempPreadPwr;
                     }
                 }
+                FREQ_POWER_POWEROFFSET fpp = new FREQ_POWER_POWEROFFSET();
+                fpp.frequency = dFrequency;
+                fpp.powerOffset = PowerOffsetTable[index];
+                fpp.port = port;
+                m_FrequencyPowerOffsetList.Add(fpp);
                 if (CalPercentageChangeEvent != null)
                 {
-                    // With NumberOfPoints equal to 1, this divides 0 by 0 and reports NaN.
-                    CalPercentageChangeEvent(this, new OneParamEventArg<float>(index / (float)(NumberOfPoints - 1) * 100));
+                    // A single point reports 100% instead of dividing 0 by 0.
+                    CalPercentageChangeEvent(this, new OneParamEventArg<float>(NumberOfPoints == 1 ? 100 : index / (float)(NumberOfPoints - 1) * 100));
                 }
                 // The flag is cleared so the next frequency starts unresolved.
                 isvalueset = false;
@@ -1083,13 +1089,12 @@ namespace Mobius_USB_Interface
                             break;
                     }
                 }
-                // The reader is closed only on success. After an exception the file handle stays
-                // open until the reader is finalized.
                 xmlReader.Close();
                 #endregion
             }
             catch (Exception ex)
             {
+                xmlReader.Close();
                 throw new Exception("Failed to read: " + ex.Message);
             }
         }
@@ -1169,6 +1174,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception ex)
             {
+                xmlReader.Close();
                 throw new Exception("Fail to read: " + ex.Message);
             }
         }

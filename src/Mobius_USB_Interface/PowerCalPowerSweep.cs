@@ -275,8 +275,8 @@ namespace Mobius_USB_Interface
                         }
                         // The CW frequency is clamped to the power sensor's range. MinFrequency
                         // and MaxFrequency are scaled by 1e6 to compare in Hz, so a sensor minimum
-                        // of 10 turns a 1e6 Hz request into 10e6 Hz. The clamped value, not
-                        // CWFrequency, is what gets stored in each table row.
+                        // of 10 turns a 1e6 Hz request into 10e6 Hz. Each table row stores
+                        // CWFrequency itself.
                         if (frequency < PowerMeter.MinFrequency * 1e6)
                             frequency = PowerMeter.MinFrequency * 1e6;
                         else if (frequency > PowerMeter.MaxFrequency * 1e6)
@@ -315,12 +315,12 @@ namespace Mobius_USB_Interface
                         previousOffset = foundpoweroffset;
 
                         freqPower.port = portindex;
-                        freqPower.frequency = frequency;
+                        freqPower.frequency = CWFrequency;
                         freqPower.power = SrcPowerList[i];
                         freqPower.targetpower = TargetPowerList[i];
                         m_CWFrequencyPowerOffsetList.Add(freqPower);
                         if (CalPercentageChangeEvent != null)
-                            CalPercentageChangeEvent(this, new OneParamEventArg<float>((float)i / (float)(NumberOfPowerPoints - 1) * 100.0f));
+                            CalPercentageChangeEvent(this, new OneParamEventArg<float>(NumberOfPowerPoints == 1 ? 100.0f : (float)i / (float)(NumberOfPowerPoints - 1) * 100.0f));
                     }
 
 
@@ -331,14 +331,11 @@ namespace Mobius_USB_Interface
 
                     MakeSurePathExists(DependenciesFolderPath);
                     MakeSurePathExists(strBinFilePath);
-                    // The file is written before the offsets are checked, so a table holding a
-                    // -100 entry is still saved even though the run returns 1.
-                    saveCalDataFile(strFilePath);
                     //Put in a check of the power offset table to see if there are any -100 table entries
                     for (int i = 0; i < m_CWFrequencyPowerOffsetList.Count; i++)
                     {
-                        // An offset of exactly -100 is treated as a point that did not calibrate,
-                        // and the whole run reports Error.
+                        // An offset of exactly -100 is treated as a point that did not calibrate:
+                        // the whole run reports Error and the saved file is left as it was.
                         if (m_CWFrequencyPowerOffsetList[i].powerOffset == -100)
                         {
                             if (this.PowerCalStatusEvent != null)
@@ -347,6 +344,7 @@ namespace Mobius_USB_Interface
                         }
 
                     }
+                    saveCalDataFile(strFilePath);
 
                     if (this.PowerCalStatusEvent != null)
                         this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Ready));
@@ -383,8 +381,7 @@ namespace Mobius_USB_Interface
         }
 
         /// <summary>
-        /// Exceptions from Perform_PowerSearch are reported as Error. The return value then stays
-        /// 0, because retcode is assigned only when the search returns normally.
+        /// Exceptions from Perform_PowerSearch are reported as Error and return 1.
         /// </summary>
         public override int Perform()
         {
@@ -395,6 +392,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception)
             {
+                retcode = 1;
                 if (this.PowerCalStatusEvent != null)
                 {
                     this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Error));
@@ -430,10 +428,8 @@ namespace Mobius_USB_Interface
                 xmlWriter.WriteComment("CW Frequency(Hz), PowerOffset(dB), Source Power (dBm), Target Power (dBm)");
                 xmlWriter.WriteStartElement("PowerSweepFrequencyAndPowerOffsetTable");
 
-                // The table row count comes from NumberOfPoints, so the offset list must hold at
-                // least that many entries. Otherwise indexing throws and the write fails with the
-                // wrapped message.
-                for (uint i = 0; i < NumberOfPoints; i++)
+                // One row per entry of the offset list, that is per power point.
+                for (uint i = 0; i < m_CWFrequencyPowerOffsetList.Count; i++)
                 {
                     string strIndex = "Index" + i.ToString();
                     XMLHelper.WriteXMLElementString(strIndex, CWFrequencyPowerOffsetList[((int)i)].frequency.ToString() +
@@ -520,6 +516,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception e)
             {
+                reader.Close();
                 throw new Exception("Failed to read: " + e.Message);
             }
         }
@@ -596,6 +593,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception e)
             {
+                reader.Close();
                 throw new Exception("Fail to read: " + e.Message);
             }
         }

@@ -25,8 +25,15 @@ namespace PowerMeterStandIn
         {
         }
 
+        /// <summary>A meter with no sensor connected answers every reading with "ERR".</summary>
+        public bool SensorConnected { get; set; } = true;
+
         public string GetPower()
         {
+            if (!SensorConnected)
+            {
+                return "ERR";
+            }
             return SimulatedKrakatoaDevice.Current.OutputPower().ToString("F3", CultureInfo.InvariantCulture);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using AC_MiddleTierPublic;
 using DriverWrapper_Krakatoa;
 using Mobius_USB_Interface;
@@ -87,7 +88,8 @@ namespace Mobius.Tests
             cal.ALCBandList = Bands();
             cal.CWFrequency = 2e9;
             cal.NumberOfPowerPoints = powers.Length;
-            cal.NumberOfPoints = (uint)powers.Length;
+            // One CW frequency: the table still holds a row per power.
+            cal.NumberOfPoints = 1;
             cal.SrcPowerList = powers.ToList();
             cal.TargetPowerList = powers.ToList();
             cal.PowerCalStatusEvent += (s, e) => statuses.Add(e.Param);
@@ -187,15 +189,54 @@ namespace Mobius.Tests
         }
 
         [Fact]
-        public void PointThatCannotLevelFailsTheCalAfterTheFileIsSaved()
+        public void PointThatCannotLevelFailsTheCalAndKeepsTheSavedCalibration()
         {
+            Flatness(-10, 1e9).Perform();
+            Linear(-20, -10).Perform();
+            statuses.Clear();
             PowerCalFrequencySweep cal = Flatness(45, 1e9);
 
             Assert.Equal(1, cal.Perform());
+            Assert.Equal(1, Linear(-20, 45).Perform());
 
-            Assert.Equal(MTEnum.CalStatus.CalError, Assert.Single(statuses));
+            Assert.Equal(new[] { MTEnum.CalStatus.CalError, MTEnum.CalStatus.Error }, statuses.ToArray());
             Assert.Equal(-100f, cal.FrequencyPowerOffsetList[0].powerOffset);
-            Assert.True(File.Exists(FlatnessFile));
+            PowerCalFrequencySweep flatness = new PowerCalFrequencySweep();
+            flatness.LoadPowerCalFrequencyOffsetData(FlatnessFile);
+            Assert.Equal(-10f, flatness.TargetPower);
+            PowerCalPowerSweep linear = new PowerCalPowerSweep();
+            linear.LoadPowerCalFrequencyOffsetData(LinearFile);
+            Assert.Equal(new[] { -20f, -10f }, linear.CWFrequencyPowerOffsetList.Select(r => r.targetpower));
+        }
+
+        [Theory]
+        [InlineData(SweepType.Continuous, 9e9)]
+        [InlineData(SweepType.Segmented, 9e9)]
+        [InlineData(SweepType.Continuous, 5e6)]
+        public void LastPointOutsideTheSensorRangeKeepsItsFrequency(SweepType sweepType, double last)
+        {
+            PowerCalFrequencySweep cal = Flatness(-10, 2e6, last);
+            cal.SweepType = sweepType;
+            cal.SegmentedFrequencyPowerList = new List<SegmentConfigInfo>
+            {
+                new SegmentConfigInfo { m_dFrequency = 2e6, m_fPort1SrcPower = -10 },
+                new SegmentConfigInfo { m_dFrequency = last, m_fPort1SrcPower = -10 },
+            };
+
+            Assert.Equal(0, cal.Perform());
+
+            Assert.Equal(last, cal.FrequencyPowerOffsetList[1].frequency);
+        }
+
+        [Fact]
+        public void SensorErrorRepliesEndTheReadsInsteadOfHanging()
+        {
+            meter.SensorConnected = false;
+            PowerCalFrequencySweep cal = Flatness(-10, 1e9);
+            Task run = Task.Run(() => cal.Perform_Actual());
+
+            Assert.True(run.ContinueWith(t => { }).Wait(TimeSpan.FromSeconds(30)));
+            Assert.True(run.IsFaulted);
         }
 
         [Fact]
