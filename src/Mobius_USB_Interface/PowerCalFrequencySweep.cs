@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Xml;
@@ -917,7 +918,7 @@ namespace Mobius_USB_Interface
 
                 // The meter replies with a dot decimal separator, whatever the current culture.
                 // Any other non-numeric reply throws.
-                pReadPwr = Single.Parse(result, System.Globalization.CultureInfo.InvariantCulture);
+                pReadPwr = Single.Parse(result, CultureInfo.InvariantCulture);
                 // This is an exact float comparison, so the branch runs only when the reading
                 // equals the target exactly.
                 if (TargetPower == pReadPwr)
@@ -1005,9 +1006,9 @@ namespace Mobius_USB_Interface
                 for (int index = 0; index < NumberOfPoints; index++)
                 {
                     // Write the frequency with index as the element name
-                    XMLHelper.WriteXMLElementString("Index" + index, m_FrequencyPowerOffsetList[index].frequency +
-                                                                           ", " + m_FrequencyPowerOffsetList[index].powerOffset +
-                                                                           ", " + TargetPower, xmlPowerFlat);
+                    XMLHelper.WriteXMLElementString("Index" + index, m_FrequencyPowerOffsetList[index].frequency.ToString(CultureInfo.InvariantCulture) +
+                                                                           ", " + m_FrequencyPowerOffsetList[index].powerOffset.ToString(CultureInfo.InvariantCulture) +
+                                                                           ", " + TargetPower.ToString(CultureInfo.InvariantCulture), xmlPowerFlat);
                 }
                 xmlPowerFlat.WriteEndElement();
 

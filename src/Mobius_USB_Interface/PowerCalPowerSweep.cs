@@ -2,6 +2,7 @@ namespace Mobius_USB_Interface
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using AC_MiddleTierPublic;
     using System.Xml;
     using System.IO;
@@ -432,10 +433,10 @@ namespace Mobius_USB_Interface
                 for (uint i = 0; i < m_CWFrequencyPowerOffsetList.Count; i++)
                 {
                     string strIndex = "Index" + i.ToString();
-                    XMLHelper.WriteXMLElementString(strIndex, CWFrequencyPowerOffsetList[((int)i)].frequency.ToString() +
-                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].powerOffset.ToString() +
-                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].power.ToString() +
-                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].targetpower.ToString()
+                    XMLHelper.WriteXMLElementString(strIndex, CWFrequencyPowerOffsetList[((int)i)].frequency.ToString(CultureInfo.InvariantCulture) +
+                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].powerOffset.ToString(CultureInfo.InvariantCulture) +
+                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].power.ToString(CultureInfo.InvariantCulture) +
+                        ", " + m_CWFrequencyPowerOffsetList[((int)i)].targetpower.ToString(CultureInfo.InvariantCulture)
                         , xmlWriter);
                 }
                 xmlWriter.WriteEndElement();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -163,11 +164,22 @@ namespace Mobius.Tests
             Assert.True(File.Exists(LinearFile));
         }
 
-        [Fact]
-        public void DspConfigLoadsTheSavedUserCalibrations()
+        [Theory]
+        [InlineData("")]
+        [InlineData("de-DE")]
+        public void DspConfigLoadsTheSavedUserCalibrations(string culture)
         {
-            Flatness(-10, 1e9, 2e9).Perform();
-            Linear(-20, -10, 0).Perform();
+            CultureInfo hostCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                Flatness(-10, 1e9, 2e9).Perform();
+                Linear(-20.5f, -10, 0).Perform();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = hostCulture;
+            }
 
             DspConfig dsp = new DspConfig(filter);
 
@@ -175,6 +187,8 @@ namespace Mobius.Tests
             Assert.Equal(2, dsp.FrequencySweepPowerCalCoeffients[0].FrequencyPowerOffsetList.Count);
             Assert.Equal(3, dsp.PowerSweepPowerCalCoeffients[0].CWFrequencyPowerOffsetList.Count);
             Assert.Equal(-10f, dsp.PowerSweepPowerCalCoeffients[0].CWFrequencyPowerOffsetList[1].targetpower);
+            Assert.Equal(0.5, dsp.FrequencySweepPowerCalCoeffients[0].FrequencyPowerOffsetList[0].powerOffset, 1);
+            Assert.Equal(-20.5f, dsp.PowerSweepPowerCalCoeffients[0].CWFrequencyPowerOffsetList[0].power);
         }
 
         [Fact]
