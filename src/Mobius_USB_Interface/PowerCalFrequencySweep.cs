@@ -444,6 +444,7 @@ namespace Mobius_USB_Interface
                     }
 
                     saveCalDataFile(calFileName);
+
                     if (PowerCalStatusEvent != null)
                     {
                         PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.CalSuccessful));
