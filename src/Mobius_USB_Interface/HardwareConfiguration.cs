@@ -429,6 +429,8 @@ namespace Mobius_USB_Interface
       float[][] SrcPower = new float[2][]; // 2D array for power version 1
       float[][] NewSrcPower = new float[2][]; // 2D array for power versin 2
 
+      isSegmentedSweep = (config.SweepType == 2); //used during segmented sweep
+
       DspConst.FREQ_LIST dataFreq = new DspConst.FREQ_LIST();
       dataFreq.Freq = new double[a_uiNumberOfPoints];
       DecodeFreqListAccordingToMultipleSrcEquation(dataFreq, a_uiNumberOfPoints, internalSrcStatus, multipleSrcEquationData, true, a_dCWFreq);
@@ -597,9 +599,8 @@ namespace Mobius_USB_Interface
     /// <summary>
     /// Fills dataFreqSrc1, dataFreqSrc2 and dataFreqLO, each as multiplier / divisor × f + offset.
     /// For example, 2/1 × 1 GHz + 0 gives 2 GHz. In a power sweep, every point uses the CW
-    /// frequency. Without a source assignment in a frequency sweep, all three fields are made to
-    /// refer to the caller's list object itself, so later writes through any of them reach the
-    /// caller's data.
+    /// frequency. Without a source assignment in a frequency sweep, all three take the caller's
+    /// frequencies as they are.
     /// </summary>
     private void DecodeFreqListAccordingToMultipleSrcEquation(DspConst.FREQ_LIST dataFreq, uint a_uiNumberOfPoints, InternalSourceStatus internalSrcStatus, MultipleSourceEquationData multipleSrcEquationData, bool isPowerSweepMode, double CWFreq)
     {
@@ -607,9 +608,9 @@ namespace Mobius_USB_Interface
       {
         if (internalSrcStatus == InternalSourceStatus.Unassigned)
         {
-          dataFreqSrc1 = dataFreq;
-          dataFreqSrc2 = dataFreq;
-          dataFreqLO = dataFreq;
+          Array.Copy(dataFreq.Freq, dataFreqSrc1.Freq, a_uiNumberOfPoints);
+          Array.Copy(dataFreq.Freq, dataFreqSrc2.Freq, a_uiNumberOfPoints);
+          Array.Copy(dataFreq.Freq, dataFreqLO.Freq, a_uiNumberOfPoints);
           return;
         }
 
@@ -648,8 +649,7 @@ namespace Mobius_USB_Interface
 
     /// <summary>
     /// First fills AlcDACValues from calibration, then builds the byte list. SweepType 2 marks a
-    /// segmented sweep. The flag is never cleared afterwards, so later sweeps on this instance are
-    /// also treated as segmented.
+    /// segmented sweep.
     /// </summary>
     public void ComputeFrequencyList
     (
@@ -672,10 +672,7 @@ namespace Mobius_USB_Interface
       float[][] SrcPower1_ALCPower = new float[2][]; // 2D array for power version 1
       float[][] NewSrcPower_ALCPower = new float[2][]; // 2D array for power versin 2
 
-      if (config.SweepType == 2)
-      {
-        isSegmentedSweep = true; //used during segmented sweep
-      }
+      isSegmentedSweep = (config.SweepType == 2); //used during segmented sweep
 
       SrcPower1_ALCPower[0] = new float[a_uiNumberOfPoints];
       SrcPower1_ALCPower[1] = new float[a_uiNumberOfPoints];
@@ -737,7 +734,7 @@ namespace Mobius_USB_Interface
     /// Produces per-point power with the port's calibration offset added. In a segmented sweep, the
     /// base power comes from each segment. Otherwise it is a_SrcPower[0] for frequency sweeps and
     /// a_SrcPower[i] for power sweeps. With ApplyPowerCal off, the result is the segment powers, or
-    /// zeros when the sweep is not segmented.
+    /// a_SrcPower[0] when the sweep is not segmented.
     /// </summary>
     internal void FindOffsetFromPowerCalTable(int a_bPortNum,
                                               DspConst.FREQ_LIST dataFreq, 
@@ -820,7 +817,10 @@ namespace Mobius_USB_Interface
       {
         for (int i = 0; i < a_NumOfPoints; i++)
         {
-          a_NewSrcPower[i] = temp[i];
+          if (isSegmentationSweep == true)
+            a_NewSrcPower[i] = temp[i];
+          else
+            a_NewSrcPower[i] = a_SrcPower[0];
         }
       }
     }
@@ -1633,9 +1633,10 @@ namespace Mobius_USB_Interface
 
 
       // Point index 0 is passed, so the clamped DAC is also stored in AlcDACValues[port][0]. The
-      // unclamped return value is what gets sent.
-      AlcDac[0] = FindDACValuePerPower(0, SrcPower[0], NewALCCalPowerDACList, 0, a_CalMode);
-      AlcDac[1] = FindDACValuePerPower(1, SrcPower[1], NewALCCalPowerDACList, 0, a_CalMode);
+      // unclamped return value is what gets sent, held within the 16 bits it is sent in, so that a
+      // DAC the source cannot level at stays out of range instead of wrapping.
+      AlcDac[0] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(0, SrcPower[0], NewALCCalPowerDACList, 0, a_CalMode)));
+      AlcDac[1] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(1, SrcPower[1], NewALCCalPowerDACList, 0, a_CalMode)));
 
       ChangePowerBasedOnDAC(AlcDac, dSrc1Freq, dSrc2Freq, dLOFreq, false, internalSrcStatus);
 
@@ -1733,6 +1734,9 @@ namespace Mobius_USB_Interface
               FrequencyList[0].Synth_LO.AlcDac = (ushort)FindDACValuePerFreq(FrequencyList[0].Synth_LO.freq);
             else
               FrequencyList[0].Synth_LO.AlcDac = 0xD000;
+
+            SetSrcOutSignals(ref FrequencyList[0].Synth_LO, true, SrcActiveInactive.Active, ifFreq);
+            SRC_DDSCalcFTW(ref FrequencyList[0].Synth_LO, SrcActiveInactive.Active, 0, IntSourceIdx.LO, ifFreq);
 
             switch (internalSrcStatus)
             {
