@@ -205,6 +205,7 @@ namespace Mobius_USB_Interface
                     PowerMeter.PowerMeterCloseSession();
                     PowerCalStatusEvent(this,
                                         new AC_MiddleTierPublic.OneParamEventArg<AC_MiddleTierPublic.MTEnum.CalStatus>(AC_MiddleTierPublic.MTEnum.CalStatus.POWER_METER_INIT_ERROR));
+                    return;
                 }
 
 
@@ -213,7 +214,7 @@ namespace Mobius_USB_Interface
                 float power = float.Parse(val);
                 for (Int16 i = 0; i <= 10; i++)
                 {
-                    if (CheckAbortCal()) { return; }
+                    if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return; }
                     System.Threading.Thread.Sleep(2000);
                     if (CalPercentageChangeEvent != null)
                     {
@@ -221,6 +222,7 @@ namespace Mobius_USB_Interface
                                                  new AC_MiddleTierPublic.OneParamEventArg<float>((float)(i * 10)));
                     }
                 }
+                PowerMeter.PowerMeterCloseSession();
 
             }
             catch (Exception e)
@@ -330,13 +332,12 @@ namespace Mobius_USB_Interface
             }
             else
             {
-                // After a Remove, i still advances, so an element that follows a removed element
-                // is not checked.
                 for (Int32 i = 0; i < ALCBand.Frequency.Count; i++)
                 {
                     if (ALCBand.Frequency[i] > ALCBand.BandEnd)
                     {
                         ALCBand.Frequency.Remove(ALCBand.Frequency[i]);
+                        i--;
                     }
                 }
                 ALCBand.Frequency.Sort();
@@ -443,6 +444,7 @@ namespace Mobius_USB_Interface
                     if (ALCBand.Frequency[i] > ALCBand.BandEnd)
                     {
                         ALCBand.Frequency.Remove(ALCBand.Frequency[i]);
+                        i--;
                     }
                 }
                 ALCBand.Frequency.Sort();
@@ -527,6 +529,7 @@ namespace Mobius_USB_Interface
                     if (ALCBand.Frequency[i] > ALCBand.BandEnd)
                     {
                         ALCBand.Frequency.Remove(ALCBand.Frequency[i]);
+                        i--;
                     }
                 }
                 ALCBand.Frequency.Sort();
@@ -1079,6 +1082,7 @@ namespace Mobius_USB_Interface
             try
             {
                 m_AbortCalFlag = false;
+                m_CalFailed = false;
 				ProgressBarCounter = 0;
                 MEAS_CONFIGURATION ms_cfg = new MEAS_CONFIGURATION();
                 ms_cfg.Application = 0;
@@ -1091,13 +1095,13 @@ namespace Mobius_USB_Interface
                 ms_cfg.Delay_Per_Point_En = 0;
                 ms_cfg.Delay_Per_Point_usec = 0;
                 ms_cfg.IFBW = 6;
-                
-                //Reset the Frequency and offset table
-                FreqAndOffsetTable.Clear();
-                PowerAndDACTable.Clear();
               
                 do
                 {
+                    //Reset the Frequency and offset table
+                    FreqAndOffsetTable.Clear();
+                    PowerAndDACTable.Clear();
+
                     if (port == HardwareConfiguration.PortNumber.Port1) /* we need to set it always */
                     {
 	                    ms_cfg.Measuremt_Direction = 1;
@@ -1140,7 +1144,7 @@ namespace Mobius_USB_Interface
 		    //Then use SetDACValue method and PowerMeteeGetPower method.
                     for (counter = 0; counter < AlcBandSettingList.Count; counter++)
                     {
-                        if (CheckAbortCal()) { return (Int32)STATUS.Fail; }
+                        if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return (Int32)STATUS.Fail; }
 
 			                     // A band that fails the range check only sets m_CalFailed. The
 			                     // loop still goes on to the remaining bands and the flatness
@@ -1165,6 +1169,7 @@ namespace Mobius_USB_Interface
                 {
                     FrequencyResponseCharacterizationAndOffsets(StartCounter, port);
                 }
+                if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return (Int32)STATUS.Fail; }
 
 
                 #region Write the value to the xml file
@@ -1186,12 +1191,9 @@ namespace Mobius_USB_Interface
 
                 if (null != PowerCalStatusEvent)
                 {
-					// Both branches set ret to Successful, so the int result reports success even
-					// when the FAIL status event is raised. Callers must rely on the event to
-					// learn the outcome.
 					if (m_CalFailed == true)
                     {
-                        ret = STATUS.Successful;
+                        ret = STATUS.Fail;
 						PowerCalStatusEvent(this,
                                             new AC_MiddleTierPublic.OneParamEventArg<AC_MiddleTierPublic.MTEnum.CalStatus>(AC_MiddleTierPublic.MTEnum.CalStatus.FAIL));
                     }
@@ -1205,6 +1207,7 @@ namespace Mobius_USB_Interface
             }
             catch (Exception e)
             {
+                ret = STATUS.Fail;
                 PowerMeter.PowerMeterCloseSession();
 				if (null != PowerCalStatusEvent)
                 {
@@ -1232,9 +1235,8 @@ namespace Mobius_USB_Interface
             Int32 counter = 0;
 
             // PowerAndDACTable is indexed by band number. This assumes LinearityCharacterization
-            // added exactly one entry per band in band order and that this is the first port pass.
-            // On the second port pass the tables still hold port 1's entries at indices 0..N-1,
-            // because they are cleared only once before the do-while loop.
+            // added exactly one entry per band in band order; the tables are cleared at the start
+            // of each port pass.
             List<HardwareConfiguration.POWER_DAC> PAndDList
                 = new List<HardwareConfiguration.POWER_DAC>(PowerAndDACTable[a_iBandNum].Values);
 
@@ -1299,9 +1301,8 @@ namespace Mobius_USB_Interface
 
                 m_FrequencyPowerOffsetList.Add(PFP);
 
-                // CalPercentageChangeEvent is invoked with no null check here, so a run without a
-                // subscriber throws at the first point.
-                CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
+                if (CalPercentageChangeEvent != null)
+                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
             }
 
             FreqAndOffsetTable.Add(Freq_AND_Pow);
@@ -1436,7 +1437,8 @@ namespace Mobius_USB_Interface
                                
 
 
-                CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
+                if (CalPercentageChangeEvent != null)
+                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
 
             } while (NeedToStop(DacValue, DacStop, fixedGain) == true);
 

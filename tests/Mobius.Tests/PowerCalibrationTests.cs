@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using AC_MiddleTierPublic;
@@ -115,6 +116,68 @@ namespace Mobius.Tests
             Assert.Equal(0.5, offsets.Single(r => r.frequency == 2e9).powerOffset, 2);
             POWER_DAC step = powers.First(r => r.band == 2 && r.dac == 0xD000);
             Assert.Equal((0xD000 - 36000) / 600.0 - 0.5, step.power, 2);
+        }
+
+        // The host's band file, where ALCCalibration looks for it first: one closed-loop band
+        // levelled at 1 GHz, stepped down from DACStart to 0x3800 by 0x4C00.
+        private const string BandsFile = "c:\\Documents and Settings\\All Users\\Application Data\\Documents\\National Instruments\\NI-VNA\\Data\\Bands.config";
+
+        private static void WriteBands(string dacStart)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(BandsFile.Replace('\\', '/')));
+            File.WriteAllText(BandsFile, "<HardwareCal CalType=\"ALC\">\n<Limits>\n<DACMax>F000</DACMax>\n<DACMin>3800</DACMin>\n<DACStart>" + dacStart
+                + "</DACStart>\n<DACStep>4C00</DACStep>\n<DACStop>3800</DACStop>\n<P_Default>0</P_Default>\n</Limits>\n<Bands>\n<NumOfBands>1</NumOfBands>\n<Band0>\n"
+                + "<BandType>Discrete</BandType>\n<Freq_1>1000</Freq_1>\n<Freq_2>2000</Freq_2>\n<CenterFreq>1000</CenterFreq>\n<ALCMode>ClosedLoop</ALCMode>\n<BandEnd>8600</BandEnd>\n</Band0>\n</Bands>\n</HardwareCal>\n");
+        }
+
+        // Two sensors, channel B on port 2, whose source puts out 1 dB less than port 1's.
+        private class TwoPortMeter : IPowerMeterControl
+        {
+            private readonly SimulatedPowerMeter meter = new SimulatedPowerMeter();
+            private double loss;
+            public bool PowerMeterInitSession(int address, MTEnum.PowerMeterChannel channel) { loss = (channel == MTEnum.PowerMeterChannel.B) ? 1 : 0; return false; }
+            public void PowerMeterCloseSession() { }
+            public void SetFrequency(double frequencyHz) { }
+            public string GetPower() { return (double.Parse(meter.GetPower(), CultureInfo.InvariantCulture) - loss).ToString(CultureInfo.InvariantCulture); }
+            public double MinFrequency { get { return meter.MinFrequency; } }
+            public double MaxFrequency { get { return meter.MaxFrequency; } }
+        }
+
+        [Fact]
+        public void AlcCalibrationRunAgainKeepsEachPortsOwnReadings()
+        {
+            Directory.CreateDirectory(Folder.Replace('\\', '/'));
+            ALCCalibration cal = new ALCCalibration(new TwoPortMeter(), new TimeStampForTest(), MTEnum.PortNumberEnum.port1, -30, 10);
+            cal.MobiusLayer = filter;
+            cal.PowerCalStatusEvent += (s, e) => statuses.Add(e.Param);
+            cal.CalPercentageChangeEvent += (s, e) => { };
+            try
+            {
+                // From 0x9000 the band cannot reach +10 dBm.
+                WriteBands("9000");
+                Assert.Equal(1, cal.Perform());
+                WriteBands("D000");
+                cal.PortNumber = MTEnum.PortNumberEnum.bothports;
+                Assert.Equal(0, cal.Perform());
+                Assert.Equal(new[] { MTEnum.CalStatus.FAIL, MTEnum.CalStatus.SUCCESS }, statuses.ToArray());
+
+                // Aborted at the first flatness point, a port 1 run leaves the saved table alone.
+                int steps = 0;
+                cal.PortNumber = MTEnum.PortNumberEnum.port1;
+                cal.CalPercentageChangeEvent += (s, e) => { if (++steps == 4) cal.AbortCal(); };
+                Assert.Equal(1, cal.Perform());
+            }
+            finally
+            {
+                File.Delete(BandsFile);
+            }
+
+            List<POWER_DAC> port1 = new List<POWER_DAC>();
+            List<POWER_DAC> port2 = new List<POWER_DAC>();
+            cal.LoadALCCalPowerDacData(Folder + "\\ALCCalibration_1.alc", ref port1);
+            cal.LoadALCCalPowerDacData(Folder + "\\ALCCalibration_2.alc", ref port2);
+            Assert.Equal((0xD000 - 36000) / 600.0 - 0.5, port1.Single(r => r.dac == 0xD000).power, 2);
+            Assert.Equal((0xD000 - 36000) / 600.0 - 0.5 - 1, port2.Single(r => r.dac == 0xD000).power, 2);
         }
 
         [Fact]
