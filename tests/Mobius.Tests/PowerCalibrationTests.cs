@@ -169,7 +169,7 @@ namespace Mobius.Tests
             }
             finally
             {
-                File.Delete(BandsFile);
+                File.Delete(BandsFile.Replace('\\', '/'));
             }
 
             List<POWER_DAC> port1 = new List<POWER_DAC>();
