@@ -211,7 +211,7 @@ namespace Mobius_USB_Interface
 
                 PowerMeter.SetFrequency(2.5E9);
                 string val = PowerMeter.GetPower();
-                float power = float.Parse(val);
+                float power = float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
                 for (Int16 i = 0; i <= 10; i++)
                 {
                     if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return; }
@@ -1061,6 +1061,8 @@ namespace Mobius_USB_Interface
             {
               m_PowerDacList = new List<HardwareConfiguration.POWER_DAC>();
             }
+            m_FrequencyPowerOffsetList.Clear();
+            m_PowerDacList.Clear();
 			
             if (PortNumber == AC_MiddleTierPublic.MTEnum.PortNumberEnum.bothports)
             {
@@ -1365,9 +1367,8 @@ namespace Mobius_USB_Interface
                 System.Threading.Thread.Sleep(500);
 
                 string val = PowerMeter.GetPower();
-                // float.Parse uses the current culture, so the meter string must match the decimal
-                // separator of that culture.
-                Power = float.Parse(val);
+                // The meter answers with a dot decimal separator, whatever the current culture.
+                Power = float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {
@@ -1575,9 +1576,9 @@ namespace Mobius_USB_Interface
                     for (int ctr = 0; ctr < FreqAndOffsetTable[i].Count; ctr++)
                     {
                         XMLHelper.WriteXMLElementString("Index" + Index++, 
-                                                         Freqs[ctr] + 
+                                                         Freqs[ctr].ToString(System.Globalization.CultureInfo.InvariantCulture) + 
                                                          ", " + 
-                                                         PowOffset[ctr] + 
+                                                         PowOffset[ctr].ToString(System.Globalization.CultureInfo.InvariantCulture) + 
                                                          ", " + 
                                                          i + 
                                                          ", " + 
@@ -1605,7 +1606,7 @@ namespace Mobius_USB_Interface
                     for (int ctr = 0; ctr < PowerAndDACTable[i].Count; ctr++)
                     {
                         XMLHelper.WriteXMLElementString("Index" + Index++, 
-                                                         PowOffset[ctr] + 
+                                                         PowOffset[ctr].ToString(System.Globalization.CultureInfo.InvariantCulture) + 
                                                          ", " +
                                                          Dacs[ctr].ToString("X") + 
                                                          ", " + 

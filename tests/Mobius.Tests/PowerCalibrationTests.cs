@@ -120,9 +120,12 @@ namespace Mobius.Tests
             Assert.Equal((0xD000 - 36000) / 600.0 - 0.5, step.power, 2);
         }
 
-        // The host's band file, where ALCCalibration looks for it first: one closed-loop band
-        // levelled at 1 GHz, stepped down from DACStart to 0x3800 by 0x4C00.
-        private const string BandsFile = "c:\\Documents and Settings\\All Users\\Application Data\\Documents\\National Instruments\\NI-VNA\\Data\\Bands.config";
+        // The host's band file, where ALCCalibration looks for it first, under the same company
+        // and product folders as the dependencies folder: one closed-loop band levelled at 1 GHz,
+        // stepped down from DACStart to 0x3800 by 0x4C00.
+        private static readonly string BandsFile = "c:\\Documents and Settings\\All Users\\Application Data\\Documents"
+            + Folder.Substring(0, Folder.LastIndexOf('\\')).Substring(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData).Length)
+            + "\\Data\\Bands.config";
 
         private static void WriteBands(string dacStart)
         {
@@ -145,9 +148,12 @@ namespace Mobius.Tests
             public double MaxFrequency { get { return meter.MaxFrequency; } }
         }
 
-        [Fact]
-        public void AlcCalibrationRunAgainKeepsEachPortsOwnReadings()
+        [Theory]
+        [InlineData("")]
+        [InlineData("de-DE")]
+        public void AlcCalibrationRunAgainKeepsEachPortsOwnReadings(string culture)
         {
+            CultureInfo hostCulture = CultureInfo.CurrentCulture;
             Directory.CreateDirectory(Folder.Replace('\\', '/'));
             ALCCalibration cal = new ALCCalibration(new TwoPortMeter(), new TimeStampForTest(), MTEnum.PortNumberEnum.port1, -30, 10);
             cal.MobiusLayer = filter;
@@ -155,6 +161,7 @@ namespace Mobius.Tests
             cal.CalPercentageChangeEvent += (s, e) => { };
             try
             {
+                CultureInfo.CurrentCulture = new CultureInfo(culture);
                 // From 0x9000 the band cannot reach +10 dBm.
                 WriteBands("9000");
                 Assert.Equal(1, cal.Perform());
@@ -171,6 +178,7 @@ namespace Mobius.Tests
             }
             finally
             {
+                CultureInfo.CurrentCulture = hostCulture;
                 File.Delete(BandsFile.Replace('\\', '/'));
             }
 
