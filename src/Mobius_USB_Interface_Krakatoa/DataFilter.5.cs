@@ -661,7 +661,16 @@ namespace Mobius_USB_Interface_Krakatoa
       // Read the fpga image and pass it to the driver.  The install program takes care
       // of making the correct target directory.
       FileStream fpgaStream = new FileStream(fpgaPath, FileMode.Open, FileAccess.Read);
-      FileStream optionStream = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+      FileStream optionStream;
+      try
+      {
+        optionStream = new FileStream(optionPath, FileMode.Open, FileAccess.Read);
+      }
+      catch (Exception)
+      {
+        fpgaStream.Close();
+        throw;
+      }
 
       int buf_size = 4;
       Byte[] image = new Byte[fpgaStream.Length];
