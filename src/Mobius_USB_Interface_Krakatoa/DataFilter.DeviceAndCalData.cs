@@ -37,7 +37,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 // The reply length comes from the caller's structure, so the caller's layout must
                 // match the device's reply.
                 bytereceived = Marshal.SizeOf(ifFilterCalInformation);
-                Byte[] readbyte = new Byte[bytereceived];
+                Byte[] replyBytes = new Byte[bytereceived];
                 IF_FILTER_CAL_CONFIG ifFltrCalInfo = new IF_FILTER_CAL_CONFIG();
 
                 if (result == true)
@@ -45,7 +45,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     try
                     {
                         if (KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx,
-                                                                     readbyte,
+                                                                     replyBytes,
                                                                      0,
                                                                      ref bytereceived,
                                                                      0) != WD_Driver_RetType.WD_DRIVER_OK)
@@ -66,8 +66,8 @@ namespace Mobius_USB_Interface_Krakatoa
                     {
                         // The array is pinned so that PtrToStructure reads from a fixed address;
                         // the handle is freed after the copy.
-                        GCHandle socketAddress = GCHandle.Alloc(readbyte, GCHandleType.Pinned);
-                        IntPtr buff = socketAddress.AddrOfPinnedObject();
+                        GCHandle handle = GCHandle.Alloc(replyBytes, GCHandleType.Pinned);
+                        IntPtr buff = handle.AddrOfPinnedObject();
                         ifFltrCalInfo = (IF_FILTER_CAL_CONFIG)Marshal.PtrToStructure(buff, typeof(IF_FILTER_CAL_CONFIG));
 
                         ifFilterCalInformation.time_stamp.Date = ifFltrCalInfo.time_stamp.Date;
@@ -88,7 +88,7 @@ namespace Mobius_USB_Interface_Krakatoa
                         ifFilterCalInformation.Reserved1 = ifFltrCalInfo.Reserved1;
                         ifFilterCalInformation.Checksum = ifFltrCalInfo.Checksum;
 
-                        socketAddress.Free();
+                        handle.Free();
                     }
                 }
                 return result;
@@ -165,44 +165,44 @@ namespace Mobius_USB_Interface_Krakatoa
             bool Success = false;
             int bytereceived = 0;
 
-            int data = 0;
+            int portCode = 0;
 
-            Byte[] readByte = null;
-            int byteInformation = 0;
+            Byte[] intBytes = null;
+            int replyOffset = 0;
 
-            List<byte> lists = null;
+            List<byte> requestList = null;
             try
             {
-                lists = new List<byte>();
+                requestList = new List<byte>();
                 // The request payload is two little-endian 32-bit integers: the code converted
                 // from alcOrUser, then the expected reply length. Example: a code of 1 and a size
                 // of 800 give 8 bytes, 01 00 00 00 20 03 00 00.
-                Success = ConvertFromTo(alcOrUser, out data);
+                Success = ConvertFromTo(alcOrUser, out portCode);
 
                 if (Success==true)
                 {
                     
-                    readByte = BitConverter.GetBytes(data);
+                    intBytes = BitConverter.GetBytes(portCode);
 
-                    foreach (byte element in readByte)
+                    foreach (byte element in intBytes)
                     {
-                        lists.Add(element);
+                        requestList.Add(element);
                     }
-                    readByte = null;
+                    intBytes = null;
 
-                    readByte = BitConverter.GetBytes(Marshal.SizeOf(alcCalPortInformation));
-                    foreach (byte element in readByte)
+                    intBytes = BitConverter.GetBytes(Marshal.SizeOf(alcCalPortInformation));
+                    foreach (byte element in intBytes)
                     {
-                        lists.Add(element);
+                        requestList.Add(element);
                     }
-                    Byte[] ByteWriteInfo = lists.ToArray();
+                    Byte[] requestBytes = requestList.ToArray();
 
-                    bytereceived = ByteWriteInfo.Length;
+                    bytereceived = requestBytes.Length;
                     // The scratch configuration has to be written before the ALC query below,
                     // because the query is only sent when this write succeeds.
                     Success = WriteMsgData(CommandType.CONFIG,
                                            MessageType.ISR_SCRATCH_8_INT_CONFIG,
-                                           ref ByteWriteInfo,
+                                           ref requestBytes,
                                            ref bytereceived);
                 }
                 
@@ -219,15 +219,15 @@ namespace Mobius_USB_Interface_Krakatoa
                 // the same length sent to the device in the request above. The field copies below
                 // read exactly that many bytes in the order listed.
                 bytereceived = Marshal.SizeOf(alcCalPortInformation);
-                Byte[] readbyte = new Byte[bytereceived];
+                Byte[] replyBytes = new Byte[bytereceived];
                 if (Success == true)
                 {
                     try
                     {
-                        readByte = new Byte[4];
+                        intBytes = new Byte[4];
 
                         if (KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx,
-                                                                     readbyte,
+                                                                     replyBytes,
                                                                      0,
                                                                      ref bytereceived,
                                                                      0) != WD_Driver_RetType.WD_DRIVER_OK)
@@ -246,7 +246,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     }
                     if (Success)
                     {
-                        byteInformation = 0;
+                        replyOffset = 0;
                         unsafe
                         {
                             fixed (long* pAlcCalPortInformations_Frequency = &alcCalPortInformation.Frequency[0])
@@ -255,72 +255,72 @@ namespace Mobius_USB_Interface_Krakatoa
                                 // Each Frequency element is 8 bytes, so the loop copies Length * 8
                                 // raw bytes in host byte order straight into the array and
                                 // advances the shared offset by the same amount.
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.Frequency.Length * 8); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.Frequency.Length * 8); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformationPowerOffset = &alcCalPortInformation.PowerOffset[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformationPowerOffset;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.PowerOffset.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.PowerOffset.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_FrequencyBand = &alcCalPortInformation.FrequencyBand[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_FrequencyBand;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.FrequencyBand.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.FrequencyBand.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_Power = &alcCalPortInformation.Power[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_Power;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.Power.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.Power.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_DAC = &alcCalPortInformation.DAC[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_DAC;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.DAC.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.DAC.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_PowerDacBand = &alcCalPortInformation.PowerDACBand[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_PowerDacBand;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.PowerDACBand.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.PowerDACBand.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int64* pAlcCalPortInformation_BandConfigurationFrequency = &alcCalPortInformation.BandConfigurationFrequency[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_BandConfigurationFrequency;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.BandConfigurationFrequency.Length * 8); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.BandConfigurationFrequency.Length * 8); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_BandConfigurationMode = &alcCalPortInformation.BandConfigurationALCMode[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_BandConfigurationMode;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.BandConfigurationALCMode.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.BandConfigurationALCMode.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
@@ -331,9 +331,9 @@ namespace Mobius_USB_Interface_Krakatoa
                                 fixed (TIME_STAMP_STRUCT* pAlcCalPortInformation_TimeStamp = &alcCalPortInformation.BandConfigurationTimeStamp)
                                 {
                                     byte* b = (byte*)pAlcCalPortInformation_TimeStamp;
-                                    for (int packageIndex = 0; packageIndex < bytereceived; packageIndex++)
+                                    for (int byteIndex = 0; byteIndex < bytereceived; byteIndex++)
                                     {
-                                        *b = readbyte[byteInformation++];
+                                        *b = replyBytes[replyOffset++];
                                         b++;
                                     }
                                 }
@@ -342,44 +342,44 @@ namespace Mobius_USB_Interface_Krakatoa
                         // Reads little-endian from the byte just after the timestamp; the offset
                         // keeps running from the field copies above, so this must follow them in
                         // the same order as the device layout.
-                        alcCalPortInformation.DACLimitMax = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMax = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
                         // The next four bytes are added onto the value already built rather than
                         // assigned, so both 4-byte groups end up combined in DACLimitMax. Example:
                         // bytes 01 00 00 00 then 02 00 00 00 give 3.
-                        alcCalPortInformation.DACLimitMax += (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMax += (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
                         // The DAC minimum starts with plain assignment so that any earlier content
                         // of DACLimitMin is dropped; the second group below is added onto it in
                         // the same way as for the maximum.
-                        alcCalPortInformation.DACLimitMin = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMin = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.DACLimitMin += (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMin += (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.CalTemperature = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.CalTemperature = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.isALCCalAvailable = (byte)(readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.reserved1 = (byte)(readbyte[byteInformation++] & 0xFF);
+                        alcCalPortInformation.isALCCalAvailable = (byte)(replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.reserved1 = (byte)(replyBytes[replyOffset++] & 0xFF);
 
                         // The port number is two bytes, low byte first. The final index is not
                         // advanced because this is the last field read from the buffer.
-                        alcCalPortInformation.portNumber = (Int16)((readbyte[byteInformation++] & 0xFF));
-                        alcCalPortInformation.portNumber += (Int16)((readbyte[byteInformation] << 8));
+                        alcCalPortInformation.portNumber = (Int16)((replyBytes[replyOffset++] & 0xFF));
+                        alcCalPortInformation.portNumber += (Int16)((replyBytes[replyOffset] << 8));
                     }
                 }
 
@@ -399,38 +399,38 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             bool Success = false;
             int bytereceived = 0;
-            int data = 0;
+            int portCode = 0;
 
-            Byte[] readByte = null;
-            int byteInformation = 0;
+            Byte[] intBytes = null;
+            int replyOffset = 0;
 
-            List<byte> lists = null;
+            List<byte> requestList = null;
             try
             {
-                lists = new List<byte>();
-                Success = ConvertFromTo(alcOrUser, out data);
+                requestList = new List<byte>();
+                Success = ConvertFromTo(alcOrUser, out portCode);
                 
                 if(Success==true)
                 {
-                    readByte = BitConverter.GetBytes(data);
+                    intBytes = BitConverter.GetBytes(portCode);
 
-                    foreach (byte element in readByte)
+                    foreach (byte element in intBytes)
                     {
-                        lists.Add(element);
+                        requestList.Add(element);
                     }
-                    readByte = null;
+                    intBytes = null;
 
-                    readByte = BitConverter.GetBytes(Marshal.SizeOf(alcCalPortInformation));
-                    foreach (byte element in readByte)
+                    intBytes = BitConverter.GetBytes(Marshal.SizeOf(alcCalPortInformation));
+                    foreach (byte element in intBytes)
                     {
-                        lists.Add(element);
+                        requestList.Add(element);
                     }
-                    Byte[] ByteWriteInfo = lists.ToArray();
+                    Byte[] requestBytes = requestList.ToArray();
 
-                    bytereceived = ByteWriteInfo.Length;
+                    bytereceived = requestBytes.Length;
                     Success = WriteMsgData(CommandType.CONFIG,
                                            MessageType.ISR_SCRATCH_8_INT_CONFIG,
-                                           ref ByteWriteInfo,
+                                           ref requestBytes,
                                            ref bytereceived);
                 }
 
@@ -442,15 +442,15 @@ namespace Mobius_USB_Interface_Krakatoa
 
 
                 bytereceived = Marshal.SizeOf(alcCalPortInformation);
-                Byte[] readbyte = new Byte[bytereceived];
+                Byte[] replyBytes = new Byte[bytereceived];
                 if (Success == true)
                 {
                     try
                     {
-                        readByte = new Byte[4];
+                        intBytes = new Byte[4];
 
                         if (KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx,
-                                                                     readbyte,
+                                                                     replyBytes,
                                                                      0,
                                                                      ref bytereceived,
                                                                      0)!=WD_Driver_RetType.WD_DRIVER_OK)
@@ -469,78 +469,78 @@ namespace Mobius_USB_Interface_Krakatoa
                     }
                     if (Success)
                     {
-                        byteInformation = 0;
+                        replyOffset = 0;
                         unsafe
                         {
                             fixed (long* pAlcCalPortInformations_Frequency = &alcCalPortInformation.Frequency[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformations_Frequency;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.Frequency.Length * 8); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.Frequency.Length * 8); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_PowerOffset = &alcCalPortInformation.PowerOffset[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_PowerOffset;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.PowerOffset.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.PowerOffset.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_FrequencyBand = &alcCalPortInformation.FrequencyBand[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_FrequencyBand;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.FrequencyBand.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.FrequencyBand.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_Power = &alcCalPortInformation.Power[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_Power;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.Power.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.Power.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_DAC = &alcCalPortInformation.DAC[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_DAC;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.DAC.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.DAC.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_PowerDacBand = &alcCalPortInformation.PowerDACBand[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_PowerDacBand;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.PowerDACBand.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.PowerDACBand.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int64* pAlcCalPortInformation_BandConfigurationFrequency = &alcCalPortInformation.BandConfigurationFrequency[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_BandConfigurationFrequency;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.BandConfigurationFrequency.Length * 8); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.BandConfigurationFrequency.Length * 8); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
                             fixed (Int32* pAlcCalPortInformation_BandConfigurationMode = &alcCalPortInformation.BandConfigurationALCMode[0])
                             {
                                 byte* b = (byte*)pAlcCalPortInformation_BandConfigurationMode;
-                                for (int packageIndex = 0; packageIndex < (alcCalPortInformation.BandConfigurationALCMode.Length * 4); packageIndex++)
+                                for (int byteIndex = 0; byteIndex < (alcCalPortInformation.BandConfigurationALCMode.Length * 4); byteIndex++)
                                 {
-                                    *(b++) = readbyte[byteInformation++];
+                                    *(b++) = replyBytes[replyOffset++];
                                 }
                             }
 
@@ -549,9 +549,9 @@ namespace Mobius_USB_Interface_Krakatoa
                                 fixed (TIME_STAMP_STRUCT* pAlcCalPortInformation_TimeStamp = &alcCalPortInformation.BandConfigurationTimeStamp)
                                 {
                                     byte* b = (byte*)pAlcCalPortInformation_TimeStamp;
-                                    for (int packageIndex = 0; packageIndex < bytereceived; packageIndex++)
+                                    for (int byteIndex = 0; byteIndex < bytereceived; byteIndex++)
                                     {
-                                        *b = readbyte[byteInformation++];
+                                        *b = replyBytes[replyOffset++];
                                         b++;
                                     }
                                 }
@@ -559,36 +559,36 @@ namespace Mobius_USB_Interface_Krakatoa
                         }
                         // As in the other overload, the second 4-byte group is summed into the
                         // same field rather than stored separately.
-                        alcCalPortInformation.DACLimitMax = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMax = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.DACLimitMax += (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMax += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMax += (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMax += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.DACLimitMin = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMin = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.DACLimitMin += (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.DACLimitMin += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.DACLimitMin += (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.DACLimitMin += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.CalTemperature = (readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << 8);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << 16);
-                        alcCalPortInformation.CalTemperature += ((readbyte[byteInformation++] & 0xFF) << NUM_PERIOD_BIT24);
+                        alcCalPortInformation.CalTemperature = (replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << 8);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << 16);
+                        alcCalPortInformation.CalTemperature += ((replyBytes[replyOffset++] & 0xFF) << NUM_PERIOD_BIT24);
 
-                        alcCalPortInformation.isALCCalAvailable = (byte)(readbyte[byteInformation++] & 0xFF);
-                        alcCalPortInformation.reserved1 = (byte)(readbyte[byteInformation++] & 0xFF);
+                        alcCalPortInformation.isALCCalAvailable = (byte)(replyBytes[replyOffset++] & 0xFF);
+                        alcCalPortInformation.reserved1 = (byte)(replyBytes[replyOffset++] & 0xFF);
 
-                        alcCalPortInformation.portNumber = (Int16)((readbyte[byteInformation++] & 0xFF));
-                        alcCalPortInformation.portNumber += (Int16)((readbyte[byteInformation] << 8));
+                        alcCalPortInformation.portNumber = (Int16)((replyBytes[replyOffset++] & 0xFF));
+                        alcCalPortInformation.portNumber += (Int16)((replyBytes[replyOffset] << 8));
 
                     }
                 }
@@ -660,15 +660,15 @@ namespace Mobius_USB_Interface_Krakatoa
             bool Success = false;
             string MinimumVersion = "1.0.f0";
 
-            WD_Driver_Device_Info FWRev        = new WD_Driver_Device_Info();
+            WD_Driver_Device_Info deviceInfo   = new WD_Driver_Device_Info();
             WD_Driver_RetType     driverResult = KrakatoaDriverWrapper.WD_Driver_GetDeviceInfo(devIdx,
-                                                                                              out FWRev);
+                                                                                              out deviceInfo);
 
             if (driverResult == WD_Driver_RetType.WD_DRIVER_OK)
             {
                 string niosVerString = string.Empty;
 
-                ConvertVesuviusVersion(ref niosVerString, FWRev.dwFirmwareRev, true);
+                ConvertVesuviusVersion(ref niosVerString, deviceInfo.dwFirmwareRev, true);
 
                 if (niosVerString.CompareTo(MinimumVersion) != 0)
                 {
@@ -894,19 +894,19 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                int bytesInFrom = sizeof(SYSTEM_CONFIGURATION_OLD);
+                int numBytes = sizeof(SYSTEM_CONFIGURATION_OLD);
 
-                Byte[] byteArray = new Byte[bytesInFrom];
+                Byte[] byteArray = new Byte[numBytes];
 
-                GCHandle socketAddress = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
-                IntPtr buff = socketAddress.AddrOfPinnedObject();
+                GCHandle handle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
+                IntPtr buff = handle.AddrOfPinnedObject();
                 Marshal.StructureToPtr(systemConfiguration, buff, false);
-                socketAddress.Free();
+                handle.Free();
 
                 result = WriteMsgData(CommandType.CONFIG,
                                       MessageType.ISR_SYSTEM_CONFIG,
                                       ref byteArray,
-                                      ref bytesInFrom);
+                                      ref numBytes);
             }
             catch (Exception)
             {
@@ -926,19 +926,19 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                int bytesInFrom = Marshal.SizeOf(systemConfiguration);
+                int numBytes = Marshal.SizeOf(systemConfiguration);
 
-                Byte[] byteArray = new Byte[bytesInFrom];
+                Byte[] byteArray = new Byte[numBytes];
 
-                GCHandle socketAddress = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
-                IntPtr buff = socketAddress.AddrOfPinnedObject();
+                GCHandle handle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
+                IntPtr buff = handle.AddrOfPinnedObject();
                 Marshal.StructureToPtr(systemConfiguration, buff, false);
-                socketAddress.Free();
+                handle.Free();
 
                 result = WriteMsgData(CommandType.CONFIG,
                                       MessageType.ISR_SYSTEM_CONFIG,
                                       ref byteArray,
-                                      ref bytesInFrom);
+                                      ref numBytes);
             }
             catch (Exception)
             {
@@ -968,20 +968,20 @@ namespace Mobius_USB_Interface_Krakatoa
                     TotalNumberOfPoints = dataPointAttributeInformation.PwrSweepPoints;
                 }
 
-                int bytesInFrom = Marshal.SizeOf(dataPointAttributeInformation);
+                int numBytes = Marshal.SizeOf(dataPointAttributeInformation);
 
-                Byte[] byteArray = new Byte[bytesInFrom];
+                Byte[] byteArray = new Byte[numBytes];
 
-                GCHandle socketAddress = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
+                GCHandle handle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
 
-                IntPtr buff = socketAddress.AddrOfPinnedObject();
+                IntPtr buff = handle.AddrOfPinnedObject();
                 Marshal.StructureToPtr(dataPointAttributeInformation, buff, false);
-                socketAddress.Free();
+                handle.Free();
 
                 result = WriteMsgData(CommandType.CONFIG,
                                       MessageType.ISR_DATA_POINT_ATTR,
                                       ref byteArray,
-                                      ref bytesInFrom);
+                                      ref numBytes);
             }
             catch (Exception)
             {
@@ -997,10 +997,10 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public static void ConvertStucturetoByteArray(object structure, Type objectType, ref Byte[] byteArray)
         {
-            GCHandle socketAddress = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
-            IntPtr buff = socketAddress.AddrOfPinnedObject();
+            GCHandle handle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
+            IntPtr buff = handle.AddrOfPinnedObject();
             Marshal.StructureToPtr(structure, buff, false);
-            socketAddress.Free();
+            handle.Free();
         }
 
         /// <summary>
@@ -1008,10 +1008,10 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public static void ConvertByteArrayToStruct(Byte[] byteArray, Type objectType, ref object structure)
         {
-            GCHandle socketAddress = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
-            IntPtr buff = socketAddress.AddrOfPinnedObject();
+            GCHandle handle = GCHandle.Alloc(byteArray, GCHandleType.Pinned);
+            IntPtr buff = handle.AddrOfPinnedObject();
             structure = Marshal.PtrToStructure(buff, objectType);
-            socketAddress.Free();
+            handle.Free();
         }
 
     }

@@ -456,8 +456,8 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Boolean isSuccessful = false;
             Int32 numBytes = 0;
-            Int32 convertedFrom = 0;
-            Byte[] residue = null;
+            Int32 readOffset = 0;
+            Byte[] sizeBytes = null;
             Int32 residueBytes = 0;
             List<byte> lst;
             Boolean isConverted;
@@ -470,15 +470,15 @@ namespace Mobius_USB_Interface_Krakatoa
                 lst = new List<byte>();
                 // If the trigger action cannot be converted, nothing is sent, isSuccessful stays
                 // false and the method returns false without reading.
-                isConverted = this.ConvertFromTo(alcOrUser, out convertedFrom);
+                isConverted = this.ConvertFromTo(alcOrUser, out _);
                 if (isConverted)
                 {
-                    residue = null;
+                    sizeBytes = null;
                     // The structure size is sent as a 4-byte Int32 in the platform byte order so
                     // the instrument knows which table format to return.
-                    residue = BitConverter.GetBytes(Marshal.SizeOf(loCalInformation));
+                    sizeBytes = BitConverter.GetBytes(Marshal.SizeOf(loCalInformation));
 
-                    foreach (byte element in residue)
+                    foreach (byte element in sizeBytes)
                     {
                         lst.Add(element);
                     }
@@ -502,7 +502,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     try
                     {
-                        residue = new byte[4];
+                        sizeBytes = new byte[4];
                         if (KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, readBuffer, 0, ref numBytes, 0) !=
                             DriverConstants.WD_Driver_RetType.WD_Driver_NOERROR)
                         {
@@ -522,7 +522,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     if (isSuccessful)
                     {
                         // Now fill in the results:
-                        convertedFrom = 0;
+                        readOffset = 0;
 
                         // Fields are copied in the wire order: Frequency (8 bytes each), Power
                         // (4), DAC (4), time stamp, temperature (4), then one availability byte.
@@ -531,7 +531,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.Frequency.Length * 8; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -540,7 +540,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.Power.Length * 4; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -549,7 +549,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.DAC.Length * 4; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -561,21 +561,21 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < numBytes; i++)
                             {
-                                *byteDataBuffer = readBuffer[convertedFrom++];
+                                *byteDataBuffer = readBuffer[readOffset++];
                                 byteDataBuffer++;
                             }
                         }
 
                         // The temperature is assembled little-endian from four bytes, lowest byte
                         // first.
-                        loCalInformation.CalTemperature = readBuffer[convertedFrom++] & 0xFF;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 8;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 16;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 24;
+                        loCalInformation.CalTemperature = readBuffer[readOffset++] & 0xFF;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 8;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 16;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 24;
 
                         // The last byte is read without a post-increment because nothing follows
                         // it.
-                        loCalInformation.isLOCalAvailable = (Byte)(readBuffer[convertedFrom] & 0xFF);
+                        loCalInformation.isLOCalAvailable = (Byte)(readBuffer[readOffset] & 0xFF);
                     }
                 }
             }
@@ -593,8 +593,8 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Boolean isSuccessful = false;
             Int32 numBytes = 0;
-            Int32 convertedFrom = 0;
-            Byte[] residue = null;
+            Int32 readOffset = 0;
+            Byte[] sizeBytes = null;
             Int32 residueBytes = 0;
             List<byte> lst;
             Boolean isConverted;
@@ -605,13 +605,13 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 //Send the size of the LO cal structure to the Mobius.
                 lst = new List<byte>();
-                isConverted = this.ConvertFromTo(alcOrUser, out convertedFrom);
+                isConverted = this.ConvertFromTo(alcOrUser, out _);
                 if (isConverted)
                 {
-                    residue = null;
-                    residue = BitConverter.GetBytes(Marshal.SizeOf(loCalInformation));
+                    sizeBytes = null;
+                    sizeBytes = BitConverter.GetBytes(Marshal.SizeOf(loCalInformation));
 
-                    foreach (byte element in residue)
+                    foreach (byte element in sizeBytes)
                     {
                         lst.Add(element);
                     }
@@ -635,7 +635,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     try
                     {
-                        residue = new byte[4];
+                        sizeBytes = new byte[4];
                         if (KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, readBuffer, 0, ref numBytes, 0) !=
                             DriverConstants.WD_Driver_RetType.WD_Driver_NOERROR)
                         {
@@ -655,7 +655,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     if (isSuccessful)
                     {
                         // Now fill in the results:
-                        convertedFrom = 0;
+                        readOffset = 0;
 
                         // Frequency table first, 8 bytes per entry.
                         fixed (Int64* ptrDataStruct = &loCalInformation.Frequency[0])
@@ -663,7 +663,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.Frequency.Length * 8; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -673,7 +673,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.Power.Length * 4; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -683,7 +683,7 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < loCalInformation.DAC.Length * 4; i++)
                             {
-                                *byteDataBuffer++ = readBuffer[convertedFrom++];
+                                *byteDataBuffer++ = readBuffer[readOffset++];
                             }
                         }
 
@@ -694,18 +694,18 @@ namespace Mobius_USB_Interface_Krakatoa
                             Byte* byteDataBuffer = (Byte*)ptrDataStruct;
                             for (int i = 0; i < numBytes; i++)
                             {
-                                *byteDataBuffer = readBuffer[convertedFrom++];
+                                *byteDataBuffer = readBuffer[readOffset++];
                                 byteDataBuffer++;
                             }
                         }
 
                         // Temperature assembled little-endian from four bytes, lowest byte first.
-                        loCalInformation.CalTemperature = readBuffer[convertedFrom++] & 0xFF;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 8;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 16;
-                        loCalInformation.CalTemperature += (readBuffer[convertedFrom++] & 0xFF) << 24;
+                        loCalInformation.CalTemperature = readBuffer[readOffset++] & 0xFF;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 8;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 16;
+                        loCalInformation.CalTemperature += (readBuffer[readOffset++] & 0xFF) << 24;
 
-                        loCalInformation.isLOCalAvailable = (Byte)(readBuffer[convertedFrom] & 0xFF);
+                        loCalInformation.isLOCalAvailable = (Byte)(readBuffer[readOffset] & 0xFF);
                     }
                 }
             }
