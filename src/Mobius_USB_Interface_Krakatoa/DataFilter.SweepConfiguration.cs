@@ -24,8 +24,8 @@ namespace Mobius_USB_Interface_Krakatoa
             try
             {
                 int numBytes = 0;
-                int bufferSize = 0;
-                byte[] temp = null;
+                int portCode = 0;
+                byte[] intBytes = null;
 
                 // PC_TRIG_ACTION_1 = 1
                 // PC_TRIG_ACTION_2 = 2
@@ -39,18 +39,18 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 List<byte> list = new List<byte>();
 
-                bool retVal = ConvertFromTo(act, out bufferSize);
+                bool retVal = ConvertFromTo(act, out portCode);
                 if (retVal == true)
                 {
-                    temp = BitConverter.GetBytes(bufferSize);
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes(portCode);
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
-                    temp = null;
+                    intBytes = null;
 
-                    temp = BitConverter.GetBytes((Marshal.SizeOf(alcCalInformation)));
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes((Marshal.SizeOf(alcCalInformation)));
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
@@ -126,8 +126,8 @@ namespace Mobius_USB_Interface_Krakatoa
             try
             {
                 int numBytes = 0;
-                int bufferSize = 0;
-                byte[] temp = null;
+                int portCode = 0;
+                byte[] intBytes = null;
 
                 // PC_TRIG_ACTION_1 = 1
                 // PC_TRIG_ACTION_2 = 2
@@ -139,14 +139,14 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 List<byte> list = new List<byte>();
 
-                bool retVal = ConvertFromTo(act, out bufferSize);
+                bool retVal = ConvertFromTo(act, out portCode);
                 if (retVal == true)
                 {
-                    temp = null;
+                    intBytes = null;
 
 
-                    temp = BitConverter.GetBytes((Marshal.SizeOf(loCalInformation)));
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes((Marshal.SizeOf(loCalInformation)));
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
@@ -276,12 +276,12 @@ namespace Mobius_USB_Interface_Krakatoa
             try
             {
                 List<byte> list = new List<byte>();
-                byte[] temp;
+                byte[] intBytes;
 
                 foreach (var item in freqIndices)
                 {
-                    temp = BitConverter.GetBytes(item);
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes(item);
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
@@ -306,12 +306,12 @@ namespace Mobius_USB_Interface_Krakatoa
             try
             {
                 List<byte> list = new List<byte>();
-                byte[] temp;
+                byte[] intBytes;
 
                 foreach (var item in numPeriodList)
                 {
-                    temp = BitConverter.GetBytes(item);
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes(item);
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
@@ -384,8 +384,8 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             bool success = false;
 
-            byte[] temp = null;
-            int bytesVar = 0;
+            byte[] intBytes = null;
+            int directionCode = 0;
             byte[] buffer = null;
             int numBytes = 0;
 
@@ -393,12 +393,12 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 List<byte> list = new List<byte>();
 
-                bool retval = ConvertFromTo(md, out bytesVar);
+                bool retval = ConvertFromTo(md, out directionCode);
 
                 if (retval == true)
                 {
-                    temp = BitConverter.GetBytes(bytesVar);
-                    foreach (byte b in temp)
+                    intBytes = BitConverter.GetBytes(directionCode);
+                    foreach (byte b in intBytes)
                     {
                         list.Add(b);
                     }
@@ -416,8 +416,8 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     foreach (var item in powerIndices)
                     {
-                        temp = BitConverter.GetBytes(item);
-                        foreach (byte b in temp)
+                        intBytes = BitConverter.GetBytes(item);
+                        foreach (byte b in intBytes)
                         {
                             list.Add(b);
                         }
@@ -687,15 +687,15 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             SetNetIFGain(powerLevel);
 
-            int imbPower = 0;
+            int powerInHundredths = 0;
             int numBytes = 2 * sizeof(byte);
             byte[] buffer = new byte[numBytes];
             // The power is packed in hundredths of a dB as a little-endian 16-bit value, truncated
             // toward zero; for example, -12.34 becomes -1234, which is 0xFB2E and packs as 0x2E,
             // 0xFB.
-            imbPower = (int)(powerLevel * 100.0);
-            buffer[0] = (byte)(imbPower & 0xff);
-            buffer[1] = (byte)((imbPower >> 8) & 0xff);
+            powerInHundredths = (int)(powerLevel * 100.0);
+            buffer[0] = (byte)(powerInHundredths & 0xff);
+            buffer[1] = (byte)((powerInHundredths >> 8) & 0xff);
             
             bool success = false;
 
@@ -1000,7 +1000,7 @@ namespace Mobius_USB_Interface_Krakatoa
             //log2(ceiling(num_period / (float)(1<<24)))
             byte res = 0;
 
-            int kk = key;
+            int shiftedKey = key;
 
             if (key <= 2)                               // minimum value of 2
             {
@@ -1012,7 +1012,7 @@ namespace Mobius_USB_Interface_Krakatoa
             }
             else
             {
-                kk = key << (int)8;
+                shiftedKey = key << (int)8;
 
                 for (byte i = NUM_PERIOD_BIT23; i > 1; i--)
                 {
@@ -1020,12 +1020,12 @@ namespace Mobius_USB_Interface_Krakatoa
                     // 31; each later left shift moves the next lower bit into bit 31 while i
                     // counts down from NUM_PERIOD_BIT23, so i tracks the position of the highest
                     // set bit.
-                    if ((kk & (1 << 31)) == (1 << 31))  // key is not zero
+                    if ((shiftedKey & (1 << 31)) == (1 << 31))  // key is not zero
                     {
                         // When the bit just below the top set bit is clear, the value is nearer
                         // the lower power of two and i is kept; when it is set, the result is
                         // rounded up one position.
-                        if ((kk & (1 << 30)) == 0)      // second bit is 0
+                        if ((shiftedKey & (1 << 30)) == 0)      // second bit is 0
                         {
                             res = i;
                             break;
@@ -1038,7 +1038,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     }
                     else
                     {
-                        kk = kk << 1;
+                        shiftedKey = shiftedKey << 1;
                     }
                 }
             }
@@ -1063,10 +1063,10 @@ namespace Mobius_USB_Interface_Krakatoa
             UInt32 Num_Avg;
             UInt32 IfBw;
             
-            UInt32 ifband;
+            UInt32 ifBwPerAvg;
             UInt32 tempNumPeriod;
 
-            uint[] points;
+            uint[] numAvgs;
             uint[] IFBWs;
 
             List<int> numPeriodList = null;
@@ -1074,7 +1074,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
             int TotalPoints = freqIndexList.Count;
 
-            points = new uint[TotalPoints];
+            numAvgs = new uint[TotalPoints];
             IFBWs = new uint[TotalPoints];
 
             if (CurSweepType == SweepType.Segmented)
@@ -1086,24 +1086,24 @@ namespace Mobius_USB_Interface_Krakatoa
                 short[] whichSegment = new short[50];
                 int[] numSegmentPoints = new int[50];
 
-                UInt16 a = 0;
+                UInt16 segIdx = 0;
                 // A Pts entry of -1 marks an unused segment slot; used segments get consecutive
                 // index ranges. For example, Pts {3, -1, 5} gives slot 0 indices 0..2 and slot 2
                 // indices 3..7.
-                for (; a < 50; a++)
+                for (; segIdx < 50; segIdx++)
                 {
-                    if (CurSegSweepConfig.Pts[a] != -1)
+                    if (CurSegSweepConfig.Pts[segIdx] != -1)
                     {
-                        whichSegment[numSegments] = (byte)(a);
+                        whichSegment[numSegments] = (byte)(segIdx);
                         if (numSegments == 0)
                         {
                             startPoints[numSegments] = 0;
-                            stopPoins[numSegments] = (int)(CurSegSweepConfig.Pts[a] - 1);
+                            stopPoins[numSegments] = (int)(CurSegSweepConfig.Pts[segIdx] - 1);
                         }
                         else
                         {
                             startPoints[numSegments] = (int)stopPoins[numSegments - 1] + 1;
-                            stopPoins[numSegments] = (int)(stopPoins[numSegments - 1] + (int)CurSegSweepConfig.Pts[a]);
+                            stopPoins[numSegments] = (int)(stopPoins[numSegments - 1] + (int)CurSegSweepConfig.Pts[segIdx]);
                         }
 
                         numSegmentPoints[numSegments] = 0;
@@ -1124,16 +1124,16 @@ namespace Mobius_USB_Interface_Krakatoa
                 }
 
                 UInt32 cnt = 0;
-                a = 0;
+                segIdx = 0;
                 // Per-point averages and bandwidths are filled in segment order, so they match
                 // freqIndexList position by position only when its indices are grouped by segment
                 // in ascending order.
-                for (; a < numSegments; a++)
+                for (; segIdx < numSegments; segIdx++)
                 {
-                    for (int x = 0; x < numSegmentPoints[a]; x++)
+                    for (int x = 0; x < numSegmentPoints[segIdx]; x++)
                     {
-                        points[cnt] = (uint)CurSegSweepConfig.Number_Avg[whichSegment[a]];
-                        IFBWs[cnt] = (uint)CurSegSweepConfig.IFBW[whichSegment[a]];
+                        numAvgs[cnt] = (uint)CurSegSweepConfig.Number_Avg[whichSegment[segIdx]];
+                        IFBWs[cnt] = (uint)CurSegSweepConfig.IFBW[whichSegment[segIdx]];
                         cnt++;
                     }
                 }
@@ -1154,7 +1154,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     if (CurSweepType == SweepType.Segmented)
                     {
                         IfBw = IFBWs[i];
-                        Num_Avg = points[i];
+                        Num_Avg = numAvgs[i];
                     }
                     else
                     {
@@ -1179,16 +1179,16 @@ namespace Mobius_USB_Interface_Krakatoa
                 }
 
                 //ok lets determine the correct numPeriod for the IF chip
-                ifband = IfBw / Num_Avg;
+                ifBwPerAvg = IfBw / Num_Avg;
 
                 // Below 10 MHz the bandwidth per average is capped at one hundredth of the
                 // receiver frequency. For example, freq 100000 with IfBw 10000 and Num_Avg 1 caps
-                // ifband at 1000, giving (1000000 / 1000) * 10 = 10000 periods. Num_Avg does not
+                // ifBwPerAvg at 1000, giving (1000000 / 1000) * 10 = 10000 periods. Num_Avg does not
                 // enter this branch.
-                if (freq < 10000000 && ifband > (freq / 100))
+                if (freq < 10000000 && ifBwPerAvg > (freq / 100))
                 {
-                    ifband = (uint)(freq / 100);
-                    tempNumPeriod = (uint)((1000000 / ifband) * 10);
+                    ifBwPerAvg = (uint)(freq / 100);
+                    tempNumPeriod = (uint)((1000000 / ifBwPerAvg) * 10);
                 }
                 else
                 {
@@ -1227,13 +1227,13 @@ namespace Mobius_USB_Interface_Krakatoa
             // the scale factors are copied forward to match.
             if (CurSweepType == SweepType.Power)
             {
-                int x = numPeriodList[0];
+                int firstNumPeriod = numPeriodList[0];
                 numPeriodShiftBits = numPeriodShiftBitsList[0];
 
                 for (int i = 0; i < (TotalNumberOfPoints - 1); i++)
                 {
                     numPeriodShiftBitsList.Add(numPeriodShiftBits);
-                    numPeriodList.Add(x);
+                    numPeriodList.Add(firstNumPeriod);
                     CurNumPeriodScaleLow[i + 1] = CurNumPeriodScaleLow[TotalPoints - 1];
                     CurNumPeriodScaleHigh[i + 1] = CurNumPeriodScaleHigh[TotalPoints - 1];
                 }
