@@ -1012,7 +1012,7 @@ namespace Mobius_USB_Interface_Krakatoa
             }
             else
             {
-                shiftedKey = key << (int)8;
+                shiftedKey = key << 8;
 
                 for (byte i = NUM_PERIOD_BIT23; i > 1; i--)
                 {
@@ -1032,7 +1032,7 @@ namespace Mobius_USB_Interface_Krakatoa
                         }
                         else                            // second bit is 1
                         {
-                            res = (byte)(++i);
+                            res = ++i;
                             break;
                         }
                     }
@@ -1098,12 +1098,12 @@ namespace Mobius_USB_Interface_Krakatoa
                         if (numSegments == 0)
                         {
                             startPoints[numSegments] = 0;
-                            stopPoins[numSegments] = (int)(CurSegSweepConfig.Pts[segIdx] - 1);
+                            stopPoins[numSegments] = CurSegSweepConfig.Pts[segIdx] - 1;
                         }
                         else
                         {
-                            startPoints[numSegments] = (int)stopPoins[numSegments - 1] + 1;
-                            stopPoins[numSegments] = (int)(stopPoins[numSegments - 1] + (int)CurSegSweepConfig.Pts[segIdx]);
+                            startPoints[numSegments] = stopPoins[numSegments - 1] + 1;
+                            stopPoins[numSegments] = stopPoins[numSegments - 1] + CurSegSweepConfig.Pts[segIdx];
                         }
 
                         numSegmentPoints[numSegments] = 0;
@@ -1132,8 +1132,8 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     for (int x = 0; x < numSegmentPoints[segIdx]; x++)
                     {
-                        numAvgs[cnt] = (uint)CurSegSweepConfig.Number_Avg[whichSegment[segIdx]];
-                        IFBWs[cnt] = (uint)CurSegSweepConfig.IFBW[whichSegment[segIdx]];
+                        numAvgs[cnt] = CurSegSweepConfig.Number_Avg[whichSegment[segIdx]];
+                        IFBWs[cnt] = CurSegSweepConfig.IFBW[whichSegment[segIdx]];
                         cnt++;
                     }
                 }
@@ -1188,7 +1188,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 if (freq < 10000000 && ifBwPerAvg > (freq / 100))
                 {
                     ifBwPerAvg = (uint)(freq / 100);
-                    tempNumPeriod = (uint)((1000000 / ifBwPerAvg) * 10);
+                    tempNumPeriod = (1000000 / ifBwPerAvg) * 10;
                 }
                 else
                 {
@@ -1217,7 +1217,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 // Low scale grows with the period count and high scale shrinks with it; with 10000
                 // periods the low scale is 10000 * IF_DATA_SCALING_LOW and the high scale is
                 // IF_DATA_SCALING_HIGH / 10000.
-                CurNumPeriodScaleLow[i] = tempNumPeriod * (double)IF_DATA_SCALING_LOW;
+                CurNumPeriodScaleLow[i] = tempNumPeriod * IF_DATA_SCALING_LOW;
                 CurNumPeriodScaleHigh[i] = IF_DATA_SCALING_HIGH / tempNumPeriod;
 
             }
