@@ -697,9 +697,7 @@ namespace Mobius_USB_Interface_Krakatoa
             buffer[0] = (byte)(powerInHundredths & 0xff);
             buffer[1] = (byte)((powerInHundredths >> 8) & 0xff);
             
-            bool success = false;
-
-            return success;
+            return false;
         }
 
         public bool WriteSingleSweep(byte flag)
@@ -882,9 +880,7 @@ namespace Mobius_USB_Interface_Krakatoa
             buffer[5] = (byte)((LfLvlDac >> 8) & 0xff);
 
 
-            bool success = false;
-
-            return success;
+            return false;
         }
 
         public bool WriteOutputLevel(uint Level)
@@ -894,15 +890,12 @@ namespace Mobius_USB_Interface_Krakatoa
             buffer[0] = (byte)(Level & 0xff);
 
 
-            bool success = false;
-
-            return success;
+            return false;
         }
 
         public short GetVCOCalResults(int CalIndex)
         {
-            short CalResult = 0;
-            return CalResult;
+            return 0;
         }
 
         /// <summary>

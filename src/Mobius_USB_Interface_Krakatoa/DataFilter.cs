@@ -431,8 +431,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public Boolean StartReferenceChannelIFGainCal()
         {
-            Boolean success = false;
-            return success;
+            return false;
         }
 
         #endregion
