@@ -35,7 +35,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 byte[] buffer = null;
 
-                act = (PC_TRIG_ACTION)(portNumber == 0 ? 1 : 2);
+                act = (portNumber == 0) ? PC_TRIG_ACTION.PC_TRIG_ALC_CAL1 : PC_TRIG_ACTION.PC_TRIG_ALC_CAL2;
 
                 List<byte> list = new List<byte>();
 
@@ -995,30 +995,30 @@ namespace Mobius_USB_Interface_Krakatoa
 
             int shiftedKey = key;
 
-            if (key <= 2)                               // minimum value of 2
+            if (key <= MIN_NUM_PERIOD)                  // minimum value of 2
             {
-                res = 1;
+                res = NUM_PERIOD_BIT1;
             }
-            else if (key >= (1 << 24))                  // maximum value 0x01 0000 00
+            else if (key >= (1 << NUM_PERIOD_BIT24))    // maximum value 0x01 0000 00
             {
                 res = (byte)NUM_PERIOD_BIT24;
             }
             else
             {
-                shiftedKey = key << 8;
+                shiftedKey = key << NUM_PERIOD_BIT8;
 
-                for (byte i = NUM_PERIOD_BIT23; i > 1; i--)
+                for (byte i = NUM_PERIOD_BIT23; i > NUM_PERIOD_BIT1; i--)
                 {
                     // The key is shifted left by 8 so that bit 23 of a 24-bit period sits in bit
                     // 31; each later left shift moves the next lower bit into bit 31 while i
                     // counts down from NUM_PERIOD_BIT23, so i tracks the position of the highest
                     // set bit.
-                    if ((shiftedKey & (1 << 31)) == (1 << 31))  // key is not zero
+                    if ((shiftedKey & (1 << NUM_PERIOD_BIT31)) == (1 << NUM_PERIOD_BIT31))  // key is not zero
                     {
                         // When the bit just below the top set bit is clear, the value is nearer
                         // the lower power of two and i is kept; when it is set, the result is
                         // rounded up one position.
-                        if ((shiftedKey & (1 << 30)) == 0)      // second bit is 0
+                        if ((shiftedKey & (1 << NUM_PERIOD_BIT30)) == 0)      // second bit is 0
                         {
                             res = i;
                             break;
@@ -1073,17 +1073,17 @@ namespace Mobius_USB_Interface_Krakatoa
             if (CurSweepType == SweepType.Segmented)
             {
                 UInt16 numSegments = 0;
-                int[] startPoints = new int[50];
-                int[] stopPoins = new int[50];
+                int[] startPoints = new int[SEGMENTEDSWEEP.MAX_SEGMENTS];
+                int[] stopPoins = new int[SEGMENTEDSWEEP.MAX_SEGMENTS];
 
-                short[] whichSegment = new short[50];
-                int[] numSegmentPoints = new int[50];
+                short[] whichSegment = new short[SEGMENTEDSWEEP.MAX_SEGMENTS];
+                int[] numSegmentPoints = new int[SEGMENTEDSWEEP.MAX_SEGMENTS];
 
                 UInt16 segIdx = 0;
                 // A Pts entry of -1 marks an unused segment slot; used segments get consecutive
                 // index ranges. For example, Pts {3, -1, 5} gives slot 0 indices 0..2 and slot 2
                 // indices 3..7.
-                for (; segIdx < 50; segIdx++)
+                for (; segIdx < SEGMENTEDSWEEP.MAX_SEGMENTS; segIdx++)
                 {
                     if (CurSegSweepConfig.Pts[segIdx] != -1)
                     {
@@ -1178,28 +1178,28 @@ namespace Mobius_USB_Interface_Krakatoa
                 // receiver frequency. For example, freq 100000 with IfBw 10000 and Num_Avg 1 caps
                 // ifBwPerAvg at 1000, giving (1000000 / 1000) * 10 = 10000 periods. Num_Avg does not
                 // enter this branch.
-                if (freq < 10000000 && ifBwPerAvg > (freq / 100))
+                if (freq < F_10MHZ && ifBwPerAvg > (freq / 100))
                 {
                     ifBwPerAvg = (uint)(freq / 100);
-                    tempNumPeriod = (1000000 / ifBwPerAvg) * 10;
+                    tempNumPeriod = (F_1MHZ / ifBwPerAvg) * 10;
                 }
                 else
                 {
                     // For example, IfBw 1000 and Num_Avg 1 give 10 * 1 * (1000000 / 1000) = 10000.
                     // The division is integer, so an IfBw above 1000000 yields 0 and is then
                     // raised to the minimum of 2.
-                    tempNumPeriod = (uint)Math.Min(10UL * Num_Avg * (1000000 / IfBw), 0xffffff);
+                    tempNumPeriod = (uint)Math.Min(10UL * Num_Avg * (F_1MHZ / IfBw), MAX_NUM_PERIOD);
                 }
 
                 // The period count sent to the IF chip is held between 2 and 0xffffff so that it
                 // fits in 24 bits.
-                if (tempNumPeriod < 2)
+                if (tempNumPeriod < MIN_NUM_PERIOD)
                 {
-                    tempNumPeriod = 2; // two is the minimum number of periods per average that the 
+                    tempNumPeriod = MIN_NUM_PERIOD; // two is the minimum number of periods per average that the 
                 }
-                else if (tempNumPeriod > 0xffffff)
+                else if (tempNumPeriod > MAX_NUM_PERIOD)
                 {
-                    tempNumPeriod = 0xffffff; // make sure that we hav most 24-bits
+                    tempNumPeriod = MAX_NUM_PERIOD; // make sure that we hav most 24-bits
                 }
 
                 numPeriodShiftBits = findClosestNumPeriodShiftBits((int)tempNumPeriod);

@@ -262,16 +262,16 @@ namespace Mobius_USB_Interface_Krakatoa
 
             // Per-point tables sized for up to 20001 sweep points, allocated once so they are
             // never resized during a sweep.
-            CurRecvFreq = new UInt64[20001];
-            CurIFBand = new byte[20001];
-            CurNumPeriodScaleLow = new double[20001];
-            CurNumPeriodScaleHigh = new double[20001];
+            CurRecvFreq = new UInt64[MAX_POINTS_CONST.MAX_NUMPOINTS];
+            CurIFBand = new byte[MAX_POINTS_CONST.MAX_NUMPOINTS];
+            CurNumPeriodScaleLow = new double[MAX_POINTS_CONST.MAX_NUMPOINTS];
+            CurNumPeriodScaleHigh = new double[MAX_POINTS_CONST.MAX_NUMPOINTS];
             // Four-element residue buffers for the nominal and alternate IF data.
-            CurIF_r_nom = new float[4];
-            CurIF_i_nom = new float[4];
+            CurIF_r_nom = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
+            CurIF_i_nom = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
 
-            CurIF_r_alt = new float[4];
-            CurIF_i_alt = new float[4];
+            CurIF_r_alt = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
+            CurIF_i_alt = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
         }
         #endregion
 
