@@ -75,23 +75,23 @@ namespace Mobius_USB_Interface_Krakatoa
         numberOfPoints = measQueue.Count;
 
         DspConst.MEASUREMENT_DIRECTION measDir = DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_BOTH;
-        Boolean bFirstBlockDone = true;
-        PackRawData[] data2 = new PackRawData[4];
+        Boolean isFirstPoint = true;
+        PackRawData[] rawData = new PackRawData[4];
         float[] curIF_r = new float[4];
         float[] curIF_i = new float[4];
         int idx;
-        KrakatoaMeasurementData rdata;
+        KrakatoaMeasurementData measurement;
         while (measQueue.Count > 0)
         {
-          rdata = measQueue.Dequeue();
-          ArrangeRawDataStruct(rdata, ref data2);
+          measurement = measQueue.Dequeue();
+          ArrangeRawDataStruct(measurement, ref rawData);
 
           // A power sweep keeps the IF band of its single frequency for every point. Otherwise the
           // band is looked up per point, so freqIndexList must cover every PointNumber.
           if (CurSweepType == SweepType.Power)
             idx = freqIndexList[0];
           else
-            idx = freqIndexList[(Int32)rdata.PointNumber];
+            idx = freqIndexList[(Int32)measurement.PointNumber];
 
           if (CurIFBand[idx] == 0)
           {
@@ -105,10 +105,10 @@ namespace Mobius_USB_Interface_Krakatoa
           }
           // Only the first point of the block sets up the header, so the trace indexes begin at
           // that point's number.
-          if (bFirstBlockDone == true)
+          if (isFirstPoint == true)
           {
-            bFirstBlockDone = false;
-            traceHeader.TraceStartIndex = rdata.PointNumber;
+            isFirstPoint = false;
+            traceHeader.TraceStartIndex = measurement.PointNumber;
             traceHeader.TraceStopIndex = (UInt32)(traceHeader.TraceStartIndex + numberOfPoints - 1);
             // The stop index is clamped to the last point of the sweep. For example, start 95 with
             // 10 points gives 104, which is clamped to 99 when there are 100 points.
@@ -129,7 +129,7 @@ namespace Mobius_USB_Interface_Krakatoa
           DspConst.TRACE_PER_POINT pointA = new DspConst.TRACE_PER_POINT();
           // Only the low two bits carry the direction. Anything outside DIR_01 through DIR_BOTH
           // drops the whole block.
-          measDir = (DspConst.MEASUREMENT_DIRECTION)(rdata.Direction & 0x3);
+          measDir = (DspConst.MEASUREMENT_DIRECTION)(measurement.Direction & 0x3);
           if (measDir < DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_01 ||
             measDir > DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_BOTH)
           {
@@ -139,63 +139,63 @@ namespace Mobius_USB_Interface_Krakatoa
             return 0;
           }
 
-          DspConst.CMPLX cmplx = new DspConst.CMPLX();
-          cmplx.imag = cmplx.real = 0;
+          DspConst.CMPLX zeroCmplx = new DspConst.CMPLX();
+          zeroCmplx.imag = zeroCmplx.real = 0;
           if(measDir == DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_01 || measDir == DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_BOTH)
           {
-            ConvertRawMeasData(rdata.PointNumber, data2[0], rdata.a1GainNeeded, ref pointA.a1.real, ref pointA.a1.imag, curIF_r[0], curIF_i[0]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[0], measurement.a1GainNeeded, ref pointA.a1.real, ref pointA.a1.imag, curIF_r[0], curIF_i[0]);
             // Each converted value is conjugated by flipping the sign of its imaginary part before
             // it is stored.
             pointA.a1.imag = -pointA.a1.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[1], rdata.b1GainNeeded, ref pointA.b1.real, ref pointA.b1.imag, curIF_r[1], curIF_i[1]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[1], measurement.b1GainNeeded, ref pointA.b1.real, ref pointA.b1.imag, curIF_r[1], curIF_i[1]);
             pointA.b1.imag = -pointA.b1.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[2], rdata.b2GainNeeded, ref pointA.b2.real, ref pointA.b2.imag, curIF_r[2], curIF_i[2]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[2], measurement.b2GainNeeded, ref pointA.b2.real, ref pointA.b2.imag, curIF_r[2], curIF_i[2]);
             pointA.b2.imag = -pointA.b2.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[3], rdata.a2GainNeeded, ref pointA.a2.real, ref pointA.a2.imag, curIF_r[3], curIF_i[3]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[3], measurement.a2GainNeeded, ref pointA.a2.real, ref pointA.a2.imag, curIF_r[3], curIF_i[3]);
             pointA.a2.imag = -pointA.a2.imag;
             // A b1 or b2 that comes out exactly 0+0j is replaced by a tiny real value, so later
             // stages never get an exact zero for these receivers.
-            if (pointA.b1.Equals(cmplx))
+            if (pointA.b1.Equals(zeroCmplx))
             {
               pointA.b1.real = 1.0e-20f;
             }
-            if (pointA.b2.Equals(cmplx))
+            if (pointA.b2.Equals(zeroCmplx))
             {
               pointA.b2.real = 1.0e-20f;
             }
             // The direction is copied in full, not masked, so any bits above the two direction
             // bits pass through to the trace point.
             pointA.dc1 = pointA.dc2 = 0;
-            pointA.measurementDirection = rdata.Direction;
-            Byte[] bptr = RawSerializeEx(pointA);
-            traceStreamA.Write(bptr, 0, sizeof(DspConst.TRACE_PER_POINT));
+            pointA.measurementDirection = measurement.Direction;
+            Byte[] pointBytes = RawSerializeEx(pointA);
+            traceStreamA.Write(pointBytes, 0, sizeof(DspConst.TRACE_PER_POINT));
           }
           DspConst.TRACE_PER_POINT pointB = new DspConst.TRACE_PER_POINT();
           if (measDir == DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_10 || measDir == DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_BOTH)
           {
-            ConvertRawMeasData(rdata.PointNumber, data2[0], rdata.a1GainNeeded, ref pointB.a1.real, ref pointB.a1.imag, curIF_r[0], curIF_i[0]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[0], measurement.a1GainNeeded, ref pointB.a1.real, ref pointB.a1.imag, curIF_r[0], curIF_i[0]);
             pointB.a1.imag = -pointB.a1.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[1], rdata.b1GainNeeded, ref pointB.b1.real, ref pointB.b1.imag, curIF_r[1], curIF_i[1]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[1], measurement.b1GainNeeded, ref pointB.b1.real, ref pointB.b1.imag, curIF_r[1], curIF_i[1]);
             pointB.b1.imag = -pointB.b1.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[2], rdata.b2GainNeeded, ref pointB.b2.real, ref pointB.b2.imag, curIF_r[2], curIF_i[2]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[2], measurement.b2GainNeeded, ref pointB.b2.real, ref pointB.b2.imag, curIF_r[2], curIF_i[2]);
             pointB.b2.imag = -pointB.b2.imag;
-            ConvertRawMeasData(rdata.PointNumber, data2[3], rdata.a2GainNeeded, ref pointB.a2.real, ref pointB.a2.imag, curIF_r[3], curIF_i[3]);
+            ConvertRawMeasData(measurement.PointNumber, rawData[3], measurement.a2GainNeeded, ref pointB.a2.real, ref pointB.a2.imag, curIF_r[3], curIF_i[3]);
             pointB.a2.imag = -pointB.a2.imag;
-            if (pointB.b1.Equals(cmplx))
+            if (pointB.b1.Equals(zeroCmplx))
             {
               pointB.b1.real = 1.0e-20f;
             }
-            if (pointB.b2.Equals(cmplx))
+            if (pointB.b2.Equals(zeroCmplx))
             {
               pointB.b2.real = 1.0e-20f;
             }
             pointB.dc1 = pointB.dc2 = 0;
-            pointB.measurementDirection = rdata.Direction;
-            Byte[] bptr = RawSerializeEx(pointB);
-            traceStreamB.Write(bptr, 0, sizeof(DspConst.TRACE_PER_POINT));
+            pointB.measurementDirection = measurement.Direction;
+            Byte[] pointBytes = RawSerializeEx(pointB);
+            traceStreamB.Write(pointBytes, 0, sizeof(DspConst.TRACE_PER_POINT));
           }
           // The block stops at the sweep's last point, even if more points are still queued.
-          if(rdata.PointNumber == TotalNumberOfPoints - 1)
+          if(measurement.PointNumber == TotalNumberOfPoints - 1)
             break;
         }
 
