@@ -407,8 +407,8 @@ namespace Mobius_USB_Interface_Krakatoa
                 // a change and raises the event.
                 this.timeBaseCalStatus = NIOSQueryStatus.START_STATE;
 
-                int one_value_32bit_only = 2;
-                Byte[] ucValue = new byte[(int)one_value_32bit_only];
+                int numBytes = 2;
+                Byte[] ucValue = new byte[(int)numBytes];
 
                 // The DAC value goes out little-endian in two bytes, low byte first. For example,
                 // 0x1234 is written as 0x34, 0x12.
@@ -417,7 +417,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 // The value is placed in the register RAM before the EXEC message, so the device
                 // finds it already there when it acts on the message.
-                bool bRet = this.USBWrite(this.hDevice, 254, RegRamType.CURRENT_TIME_BASE_DAC_0, ref ucValue, ref one_value_32bit_only);
+                bool bRet = this.USBWrite(this.hDevice, 254, RegRamType.CURRENT_TIME_BASE_DAC_0, ref ucValue, ref numBytes);
 
                 if (bRet == true)
                 {
@@ -578,7 +578,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 TIME_BASE_CAL_CONFIG tbcConfig = new TIME_BASE_CAL_CONFIG();
                 tbcConfig.time_stamp = new TIME_STAMP_STRUCT();
 
-                int one_value_32bit_only = 1;
+                int numBytes = 1;
 
                 try
                 {
@@ -591,11 +591,11 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 // The read length is the size of the unmanaged struct, so the device reply must
                 // match that layout byte for byte.
-                one_value_32bit_only = sizeof(TIME_BASE_CAL_CONFIG);
+                numBytes = sizeof(TIME_BASE_CAL_CONFIG);
 
-                byte[] bytes = new byte[one_value_32bit_only];
+                byte[] bytes = new byte[numBytes];
 
-                if (!retV || (Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref one_value_32bit_only, 0) != Driver_RetType.WD_STATUS_SUCCESS)
+                if (!retV || (Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref numBytes, 0) != Driver_RetType.WD_STATUS_SUCCESS)
                 {
                     retV = false;
                 }
@@ -791,17 +791,17 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public unsafe bool GetVCOCalData(ref VCOCalStruct CalData)
         {
-            int IntSize = 1;
+            int numBytes = 1;
             int pos;
             bool bRet = false;
 
             // The reply length is taken as the struct's marshalled size, so the device must send
             // exactly that many bytes.
-            IntSize = Marshal.SizeOf(CalData);
+            numBytes = Marshal.SizeOf(CalData);
 
-            byte[] bytes = new byte[IntSize];
+            byte[] bytes = new byte[numBytes];
 
-            if ((Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref IntSize, 0) != Driver_RetType.WD_STATUS_SUCCESS)
+            if ((Driver_RetType)DriverWrapper_Krakatoa.KrakatoaDriverWrapper.WD_Driver_Get_Data(DeviceIdx, bytes, 0, ref numBytes, 0) != Driver_RetType.WD_STATUS_SUCCESS)
             {
                 bRet = false;
             }
@@ -869,8 +869,8 @@ namespace Mobius_USB_Interface_Krakatoa
         public unsafe bool LoadVCOCalData(ref VCOCalStruct CalData)
         {
             int pos;
-            int IntSize = Marshal.SizeOf(CalData);
-            byte[] bytes = new byte[IntSize];
+            int numBytes = Marshal.SizeOf(CalData);
+            byte[] bytes = new byte[numBytes];
 
             // This scales the caller's struct in place, to hundredths of a degree. The change is
             // visible through the ref parameter after the call.
@@ -918,7 +918,7 @@ namespace Mobius_USB_Interface_Krakatoa
             bytes[pos++] = (byte)(CalData.TemperatureSensor & 0xff);
             bytes[pos] += (byte)((CalData.TemperatureSensor >> 8) & 0xff);
 
-            IntSize = Marshal.SizeOf(CalData);
+            numBytes = Marshal.SizeOf(CalData);
 
             return true;
         }

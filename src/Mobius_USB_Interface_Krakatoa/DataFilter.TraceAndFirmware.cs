@@ -789,16 +789,16 @@ namespace Mobius_USB_Interface_Krakatoa
       firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.NO_UPDATE_REQUEST;
 
       // Get the file size first and pass it into buf size.
-      FileStream sr = new FileStream(pathName, FileMode.Open, FileAccess.Read);
+      FileStream imageStream = new FileStream(pathName, FileMode.Open, FileAccess.Read);
       int buf_size = 4;
 
       // init with a buffer to pass to the driver
-      Byte[] image = new Byte[sr.Length];
+      Byte[] image = new Byte[imageStream.Length];
       Byte[] checksum = new Byte[buf_size];
       UInt32 checksum_32;
 
       // Read in all of the firmware image 
-      int bytes2Read = (int)sr.Length;
+      int bytes2Read = (int)imageStream.Length;
 
       int num_bytes_read = 0;
 
@@ -806,7 +806,7 @@ namespace Mobius_USB_Interface_Krakatoa
       {
         while (bytes2Read > 0)
         {
-          Int32 bytes_read = sr.Read(image, num_bytes_read, (int)bytes2Read);
+          Int32 bytes_read = imageStream.Read(image, num_bytes_read, (int)bytes2Read);
           if (bytes_read < 0)
           {
             firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
@@ -820,13 +820,13 @@ namespace Mobius_USB_Interface_Krakatoa
       catch (Exception)
       {
         firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
-        sr.Close();
+        imageStream.Close();
         return false;
       }
 
       // Now send adler32 checksum first and then firmware image itself
 
-      bytes2Read = (int)sr.Length;
+      bytes2Read = (int)imageStream.Length;
       // The checksum covers exactly the bytes read into image, and is sent ahead of the image so
       // the device gets the two in that order.
       checksum_32 = adler32(ref image, bytes2Read);
@@ -841,7 +841,7 @@ namespace Mobius_USB_Interface_Krakatoa
       //
       returnStatus = returnStatus && WriteMsgData(CommandType.CONFIG, MessageType.ISR_UPDATE_NIOS_FIRMWARE, ref image, ref bytes2Read);
 
-      sr.Close();
+      imageStream.Close();
 
       // UpdateFPGA passes false here, so success is only reported after the FPGA image and option
       // word have also been sent.
@@ -996,7 +996,7 @@ namespace Mobius_USB_Interface_Krakatoa
     //////////////////////////////////////////////////////////////////////////////////
     // Freq Index
     //////////////////////////////////////////////////////////////////////////////////
-    private Boolean CallTrimExcess<t>(List<t> l)
+    private Boolean ShouldTrimExcess<t>(List<t> l)
     {
       Boolean ret = false;
       // Check how much space is taken by each list
@@ -1041,7 +1041,7 @@ namespace Mobius_USB_Interface_Krakatoa
           for (int i = 0; i < l.Count; i++)
             l[i] = 0;
         }
-        if (CallTrimExcess(l))
+        if (ShouldTrimExcess(l))
         {
           l.TrimExcess();
           l.Capacity = l.Count;
@@ -1084,7 +1084,7 @@ namespace Mobius_USB_Interface_Krakatoa
           for (int i = 0; i < l.Count; i++)
             l[i] = 0;
         }
-        if (CallTrimExcess(l))
+        if (ShouldTrimExcess(l))
         {
           l.TrimExcess();
           l.Capacity = l.Count;

@@ -262,14 +262,14 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 uint uNumPts = (uint)qDataCls.GetNumberOfPoints();
 
-                Complex[] qS21Real = new Complex[uNumPts];
-                Complex[] qS12Real = new Complex[uNumPts];
+                Complex[] qS21Copy = new Complex[uNumPts];
+                Complex[] qS12Copy = new Complex[uNumPts];
 
                 // Simple wrapper getters
-                qDataCls.GetQData(ref qS21Real, ref qS12Real);
+                qDataCls.GetQData(ref qS21Copy, ref qS12Copy);
 
                 // The copy gets its own arrays, so changing it does not touch qDataCls.
-                rCopyQ = new qData((int)uNumPts, qS21Real, qS12Real);
+                rCopyQ = new qData((int)uNumPts, qS21Copy, qS12Copy);
             }
             return rCopyQ;
         }
@@ -440,17 +440,17 @@ namespace Mobius_USB_Interface_Krakatoa
             return true;
         }
 
-        private byte[] RawSerializeEx(Object anything)
+        private byte[] RawSerializeEx(Object structure)
         {
             // The struct is marshalled into a pinned managed array. The handle is freed right
             // after the copy, so the returned array is an ordinary byte copy of the struct.
-            int rawsize = Marshal.SizeOf(anything);
-            byte[] rawdatas = new byte[rawsize];
-            GCHandle handle = GCHandle.Alloc(rawdatas, GCHandleType.Pinned);
+            int rawsize = Marshal.SizeOf(structure);
+            byte[] rawData = new byte[rawsize];
+            GCHandle handle = GCHandle.Alloc(rawData, GCHandleType.Pinned);
             IntPtr buffer = handle.AddrOfPinnedObject();
-            Marshal.StructureToPtr(anything, buffer, false);
+            Marshal.StructureToPtr(structure, buffer, false);
             handle.Free();
-            return rawdatas;
+            return rawData;
         }
         #endregion
 
