@@ -408,7 +408,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 this.timeBaseCalStatus = NIOSQueryStatus.START_STATE;
 
                 int numBytes = 2;
-                Byte[] ucValue = new byte[(int)numBytes];
+                Byte[] ucValue = new byte[numBytes];
 
                 // The DAC value goes out little-endian in two bytes, low byte first. For example,
                 // 0x1234 is written as 0x34, 0x12.

@@ -561,7 +561,7 @@ namespace Mobius_USB_Interface_Krakatoa
         Byte* pRefChannelGains = (Byte*)tempRefChannelGains;
         for (int i = 0; i < (buf_size); i++)
         {
-          gains[i] = (Byte)(*pRefChannelGains++);
+          gains[i] = *pRefChannelGains++;
         }
       }
       buf_size = sizeof(KFactorGainStruct);
@@ -686,7 +686,7 @@ namespace Mobius_USB_Interface_Krakatoa
       {
         while (bytes2Read > 0)
         {
-          bytes_read = fpgaStream.Read(image, num_bytes_read, (int)bytes2Read);
+          bytes_read = fpgaStream.Read(image, num_bytes_read, bytes2Read);
           if (bytes_read < 0)
           {
             firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
@@ -721,7 +721,7 @@ namespace Mobius_USB_Interface_Krakatoa
       {
         while (bytes2Read > 0)
         {
-          bytes_read = optionStream.Read(optionWord, num_bytes_read, (int)bytes2Read);
+          bytes_read = optionStream.Read(optionWord, num_bytes_read, bytes2Read);
           if (bytes_read < 0)
           {
             firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
@@ -806,7 +806,7 @@ namespace Mobius_USB_Interface_Krakatoa
       {
         while (bytes2Read > 0)
         {
-          Int32 bytes_read = imageStream.Read(image, num_bytes_read, (int)bytes2Read);
+          Int32 bytes_read = imageStream.Read(image, num_bytes_read, bytes2Read);
           if (bytes_read < 0)
           {
             firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.INSTALL_FAILED;
