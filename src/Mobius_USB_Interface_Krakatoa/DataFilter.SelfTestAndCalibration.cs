@@ -759,16 +759,12 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public bool GetALCCalData(ref ALCCalStruct CalData)
         {
-            bool bRet = false;
-
-            return bRet;
+            return false;
         }
 
         public bool LoadALCCalData(ref ALCCalStruct CalData)
         {
-            bool bRet = false;
-
-            return bRet;
+            return false;
         }
 
         #endregion
@@ -780,9 +776,7 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public bool LoadLOCalData(ref LOCalStruct_46Pts CalData)
         {
-            bool bRet = false;
-
-            return bRet;
+            return false;
         }
 
         #endregion

@@ -968,13 +968,11 @@ namespace Mobius_USB_Interface_Krakatoa
     /// <returns></returns>
     public bool WriteTriggerEdgeType(Byte edgeType)
     {
-      bool retVal = false;
-
       int buf_size = 1;
       Byte[] buf = new Byte[buf_size];
 
       buf[0] = edgeType;
-      return retVal;
+      return false;
     }
     /// <summary>
     /// This command will read the pxi trigger line trigger setting into the system.
@@ -983,14 +981,12 @@ namespace Mobius_USB_Interface_Krakatoa
     /// <returns></returns>
     public bool WritePxieTriggerLine(Byte trigLine)
     {
-      bool retVal = false;
-
       int buf_size = 1;
       Byte[] buf = new Byte[buf_size];
 
       // Only the low three bits of the line number are kept, so the value is always 0 to 7.
       buf[0] = (Byte)(trigLine & 0x07);
-      return retVal;
+      return false;
     }
     #endregion Triggerring Stuff
     //////////////////////////////////////////////////////////////////////////////////
@@ -1034,8 +1030,7 @@ namespace Mobius_USB_Interface_Krakatoa
       if (n < l.Count)
       {
         Int32 diff = (l.Count - n);
-        Int32 index = n;
-        l.RemoveRange(index, diff);
+        l.RemoveRange(n, diff);
         if (init)
         {
           for (int i = 0; i < l.Count; i++)
@@ -1076,8 +1071,7 @@ namespace Mobius_USB_Interface_Krakatoa
       if (n < l.Count)
       {
         Int32 diff = (l.Count - n);
-        Int32 index = n;
-        l.RemoveRange(index, diff);
+        l.RemoveRange(n, diff);
         // When the list shrinks, the remaining entries are only zeroed when init is set.
         if (init)
         {

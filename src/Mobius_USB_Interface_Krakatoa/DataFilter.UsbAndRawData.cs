@@ -30,8 +30,7 @@ namespace Mobius_USB_Interface_Krakatoa
             byte[] Data = new byte[numBytes];
 
             Data[0] = realtimeMode;
-            bool ret = false;
-            return ret;
+            return false;
         }
 
         public bool ResetUSBFifos()
