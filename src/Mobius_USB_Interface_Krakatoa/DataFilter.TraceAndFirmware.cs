@@ -76,9 +76,9 @@ namespace Mobius_USB_Interface_Krakatoa
 
         DspConst.MEASUREMENT_DIRECTION measDir = DspConst.MEASUREMENT_DIRECTION.MEASUREMENT_DIR_BOTH;
         Boolean isFirstPoint = true;
-        PackRawData[] rawData = new PackRawData[4];
-        float[] curIF_r = new float[4];
-        float[] curIF_i = new float[4];
+        PackRawData[] rawData = new PackRawData[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
+        float[] curIF_r = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
+        float[] curIF_i = new float[(int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
         int idx;
         KrakatoaMeasurementData measurement;
         while (measQueue.Count > 0)
