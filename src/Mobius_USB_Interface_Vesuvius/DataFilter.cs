@@ -2589,30 +2589,30 @@ namespace Mobius_USB_Interface_Vesuvius
             // one of 1. Always returns two packets: reference channel 0 from the B-side fields and
             // channel 1 from the A-side fields, averaged over SamplesPerPoint only. A failed read
             // returns 0 with the first entry null.
-            int numTPpkts;
+            int numPacketPoints;
             float samplesPerPointDivider = SamplesPerPoint;
             DspConst.TRACE_HEAD traceDescriptor = new DspConst.TRACE_HEAD();
             DspConst.PCMSG_HEADER pcMsgHeader = new DspConst.PCMSG_HEADER();
 
-            uint packetSize1 = packetSize;
+            uint pointsPerPacket = packetSize;
             uint numPointsToPacket = TotalNumberOfPoints - NumberOfPointsProcessed;
-            if (numPointsToPacket > packetSize1)
+            if (numPointsToPacket > pointsPerPacket)
             {
-                numPointsToPacket = packetSize1;
+                numPointsToPacket = pointsPerPacket;
             }
             // Counted as processed before the reads are attempted.
             NumberOfPointsProcessed += numPointsToPacket;
 
             // Packages up the data into two memory streams of complexes of the desired size
-            int numberOfFakeTracesPassBack = 2;
-            tracePointsInByteFake = new byte[numberOfFakeTracesPassBack][];
+            int traceIdx = 2;
+            tracePointsInByteFake = new byte[traceIdx][];
 
-            MemoryStream tracePoints = new MemoryStream((int)packetSize1);
-            MemoryStream tracePoints2 = new MemoryStream((int)packetSize1);
+            MemoryStream port1Stream = new MemoryStream((int)pointsPerPacket);
+            MemoryStream port2Stream = new MemoryStream((int)pointsPerPacket);
 
             // Fetch the intermediate per point data from the Yoda USB hardware
 
-            Queue<VNAMeasurementData> rawPointData = new Queue<VNAMeasurementData>((int)packetSize1 + 21);
+            Queue<VNAMeasurementData> rawPointData = new Queue<VNAMeasurementData>((int)pointsPerPacket + 21);
             VNAMeasurementData readData;
 
             do
@@ -2634,7 +2634,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
             // Assemble the trace header
             Thread.Sleep(2);
-            numTPpkts = rawPointData.Count;
+            numPacketPoints = rawPointData.Count;
 
 
             // Move per point data into arrays of floats to be shoved down the DPC tube
@@ -2644,10 +2644,10 @@ namespace Mobius_USB_Interface_Vesuvius
 
                 // The descriptor is filled only when a record's point number is a multiple of
                 // packetSize.
-                if ((tempPoint.PointNumber % packetSize1) == 0)
+                if ((tempPoint.PointNumber % pointsPerPacket) == 0)
                 {
                     traceDescriptor.TraceStartIndex = tempPoint.PointNumber;
-                    traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numTPpkts - 1);
+                    traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numPacketPoints - 1);
                     traceDescriptor.Refchannel = 0;
                     traceDescriptor.SweepCount = 0;
                     traceDescriptor.SweepTime = 0;
@@ -2666,7 +2666,7 @@ namespace Mobius_USB_Interface_Vesuvius
                 tracePointData.dc1 = tracePointData.dc2 = 0;
 
                 byte[] rawTPData = RawSerializeEx(tracePointData);
-                tracePoints.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                port1Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
 
                 tracePointData = new DspConst.TRACE_PER_POINT();
                 tracePointData.a2.real = tempPoint.A2RealA / samplesPerPointDivider;
@@ -2678,15 +2678,15 @@ namespace Mobius_USB_Interface_Vesuvius
                 tracePointData.dc1 = tracePointData.dc2 = 0;
 
                 rawTPData = RawSerializeEx(tracePointData);
-                tracePoints2.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                port2Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
             }
 
             // We do all the work of sorting out the per point data and putting it into the padded out traces
             // then put in the (Qt) messaging headers then pass all the assembled trace data down to the host app.
 
             uint pcMsgHeaderSize = 4 * 12;
-            uint scratchUint4 = (uint)sizeof(DspConst.TRACE_HEAD);
-            uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numTPpkts;
+            uint traceHeadSize = (uint)sizeof(DspConst.TRACE_HEAD);
+            uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numPacketPoints;
 
             pcMsgHeader.m_channel_Num = 0;
             pcMsgHeader.m_Id = 0;
@@ -2697,21 +2697,21 @@ namespace Mobius_USB_Interface_Vesuvius
             pcMsgHeader.m_Value = 12.34;
             pcMsgHeader.m_Value_Type = DspConst.DSP_DATA_TYPE.QT_NONE;
             pcMsgHeader.m_Remain_Segment_Words = 0;
-            uint scratchUint = scratchUint4 + numByteTracePoints;
-            pcMsgHeader.m_Segment_Words = scratchUint / 4;
+            uint payloadSize = traceHeadSize + numByteTracePoints;
+            pcMsgHeader.m_Segment_Words = payloadSize / 4;
 
-            numberOfFakeTracesPassBack = 0;
-            tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
+            traceIdx = 0;
+            tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
 
-            ConstructTraceData(traceDescriptor, pcMsgHeader, tracePoints, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
-            numberOfFakeTracesPassBack++;
+            ConstructTraceData(traceDescriptor, pcMsgHeader, port1Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
+            traceIdx++;
 
             traceDescriptor.Refchannel = (DspConst.PORT_NUM_TYPE)1;
-            tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
+            tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
 
-            ConstructTraceData(traceDescriptor, pcMsgHeader, tracePoints2, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
+            ConstructTraceData(traceDescriptor, pcMsgHeader, port2Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
 
-           return (scratchUint);
+           return (payloadSize);
         }
         /// <summary>
         /// Copies, in this order, the first 48 bytes of the serialized PC message header, the whole
@@ -2721,30 +2721,30 @@ namespace Mobius_USB_Interface_Vesuvius
         /// </summary>
         private unsafe void ConstructTraceData(DspConst.TRACE_HEAD traceDescriptor, DspConst.PCMSG_HEADER pcMsgHeader, MemoryStream traceMemoryStream, byte[] tracePointsInByte, uint numByteTracePoints)
         {
-            fixed (byte* hdrPtr = RawSerializeEx(pcMsgHeader), tdPtr = RawSerializeEx(traceDescriptor), tpPtr = traceMemoryStream.ToArray(), tdapPtr = tracePointsInByte)
+            fixed (byte* hdrPtr = RawSerializeEx(pcMsgHeader), tdPtr = RawSerializeEx(traceDescriptor), tpPtr = traceMemoryStream.ToArray(), pOutBytes = tracePointsInByte)
             {
-                byte* l = hdrPtr;
-                byte* t = tdPtr;
-                byte* d = tpPtr;
-                byte* a = tdapPtr;
+                byte* pHeader = hdrPtr;
+                byte* pDescriptor = tdPtr;
+                byte* pPoints = tpPtr;
+                byte* pDest = pOutBytes;
                 for (int i = 0; i < 4 * 12; i++)
                 {
-                    *a = *l;
-                    l++;
-                    a++;
+                    *pDest = *pHeader;
+                    pHeader++;
+                    pDest++;
                 }
                 for (int i = 0; i < sizeof(DspConst.TRACE_HEAD); i++)
                 {
-                    *a = *t;
-                    t++;
-                    a++;
+                    *pDest = *pDescriptor;
+                    pDescriptor++;
+                    pDest++;
                 }
 
                 for (int i = 0; i < numByteTracePoints; i++)
                 {
-                    *a = *d;
-                    d++;
-                    a++;
+                    *pDest = *pPoints;
+                    pPoints++;
+                    pDest++;
                 }
             }
         }
@@ -3001,17 +3001,17 @@ namespace Mobius_USB_Interface_Vesuvius
             // packets, channel 0 first. The return value counts the TRACE_HEAD and point bytes but
             // not the 48-byte header; 0 means no packet was built, and the array then holds a
             // single null entry.
-            int numTPpkts;
+            int numPacketPoints;
             float samplesPerPointDivider = SamplesPerPoint;
             int count = 0;
             uint returnByteCount = 0;
             DspConst.TRACE_HEAD traceDescriptor = new DspConst.TRACE_HEAD();
             DspConst.PCMSG_HEADER pcMsgHeader = new DspConst.PCMSG_HEADER();
-            uint pointsProcessed = 0;
-            uint packetsRemaining = 0;
+            uint recordsInBlock = 0;
+            uint numPointsToPacket = 0;
 
-            MemoryStream tracePointsOrg = new MemoryStream();
-            MemoryStream tracePoints2Org = new MemoryStream();
+            MemoryStream port1Stream = new MemoryStream();
+            MemoryStream port2Stream = new MemoryStream();
             Queue<YodaMeasurementData> rawPointData = null;
             // count stays 0 when GetRawData could not read a block, so packets are built only on
             // calls that bring in new data.
@@ -3019,19 +3019,19 @@ namespace Mobius_USB_Interface_Vesuvius
 
             if (count > 0)
             {
-                pointsProcessed = (uint)count;
+                recordsInBlock = (uint)count;
                 // Points taken from this block are capped at what is left of the sweep. For
                 // example, with 201 points, 195 already processed and 32 records in the block,
                 // only 6 are taken.
-                packetsRemaining = TotalNumberOfPoints - NumberOfPointsProcessed;
-                if (packetsRemaining > pointsProcessed)
+                numPointsToPacket = TotalNumberOfPoints - NumberOfPointsProcessed;
+                if (numPointsToPacket > recordsInBlock)
                 {
-                    packetsRemaining = pointsProcessed;
+                    numPointsToPacket = recordsInBlock;
                 }
                 // NumberOfPointsProcessed is advanced before the records are read. USBManager
                 // compares it with TotalNumberOfPoints to detect the end of the sweep.
-                NumberOfPointsProcessed += packetsRemaining;
-                rawPointData = new Queue<YodaMeasurementData>((int)pointsProcessed + 21);
+                NumberOfPointsProcessed += numPointsToPacket;
+                rawPointData = new Queue<YodaMeasurementData>((int)recordsInBlock + 21);
                 YodaMeasurementData readData;
 
                 // Read all the data at once.
@@ -3057,12 +3057,12 @@ namespace Mobius_USB_Interface_Vesuvius
                         throw e;
                     }
                 }
-                while (rawPointData.Count < packetsRemaining);
+                while (rawPointData.Count < numPointsToPacket);
 
                 // Pull the data from the rainbow and do the Q correction.
-                numTPpkts = rawPointData.Count;
+                numPacketPoints = rawPointData.Count;
                 DspConst.MEASUREMENT_DIRECTION measDir = DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B;
-                bool fisrtTime = true;
+                bool firstPoint = true;
 
                 // Move per point data into arrays of floats to be shoved down the DPC tube
                 while (rawPointData.Count > 0)
@@ -3072,11 +3072,11 @@ namespace Mobius_USB_Interface_Vesuvius
                     // Only the first record taken sets the packet's index range. The stop index is
                     // clipped to the last sweep point; for example 201 points, start 190 and 20
                     // records give 209, which is clipped to 200.
-                    if (fisrtTime)
+                    if (firstPoint)
                     {
-                        fisrtTime = false;
+                        firstPoint = false;
                         traceDescriptor.TraceStartIndex = tempData.PointNumber;
-                        traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numTPpkts - 1);
+                        traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numPacketPoints - 1);
                         if (traceDescriptor.TraceStopIndex > (TotalNumberOfPoints - 1))
                         {
                             traceDescriptor.TraceStopIndex = TotalNumberOfPoints - 1;
@@ -3169,12 +3169,11 @@ namespace Mobius_USB_Interface_Vesuvius
                         // the point uncorrected.
                         if ((tempData.GainSettingBitmap & 0x3) == 1 && bEnableQDataUse)
                         {
-                            int pointNumber = tempData.PointNumber;
-                            int reversedPointNumber = freqIndexList[pointNumber];
-                            if (reversedPointNumber < q_S21.Length)
+                            int qIndex = freqIndexList[tempData.PointNumber];
+                            if (qIndex < q_S21.Length)
                             {
                                 Complex temp = new Complex(tracePointData.b2.real, tracePointData.b2.imag);
-                                temp = temp * q_S21[reversedPointNumber];
+                                temp = temp * q_S21[qIndex];
                                 tracePointData.b2.real = (float)(temp.real);
                                 tracePointData.b2.imag = (float)(temp.imaginary);
                             }
@@ -3195,7 +3194,7 @@ namespace Mobius_USB_Interface_Vesuvius
                         tracePointData.gainSettingBitmap = tempData.GainSettingBitmap;
 
                         byte[] rawTPData = RawSerializeEx(tracePointData);
-                        tracePointsOrg.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                        port1Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
                     }
 
                     // The A2 side starts from a fresh struct. The same scaling and zero
@@ -3212,12 +3211,11 @@ namespace Mobius_USB_Interface_Vesuvius
                         
                         if ((tempData.GainSettingBitmap & 0x3)==1 && bEnableQDataUse)
                         {
-                            int pointNumber = tempData.PointNumber;
-                            int reversedPointNumber = freqIndexList[pointNumber];
-                            if (reversedPointNumber < q_S12.Length)
+                            int qIndex = freqIndexList[tempData.PointNumber];
+                            if (qIndex < q_S12.Length)
                             {
                                 Complex temp = new Complex(tracePointData.b1.real, tracePointData.b1.imag);
-                                temp = temp * q_S12[reversedPointNumber];
+                                temp = temp * q_S12[qIndex];
                                 tracePointData.b1.real = (float)(temp.real);
                                 tracePointData.b1.imag = (float)(temp.imaginary);
                             }
@@ -3235,7 +3233,7 @@ namespace Mobius_USB_Interface_Vesuvius
                         tracePointData.measurementDirection = tempData.MeasurementDirection;
                         tracePointData.gainSettingBitmap = tempData.GainSettingBitmap;
                         byte[] rawTPData = RawSerializeEx(tracePointData);
-                        tracePoints2Org.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                        port2Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
                     }
 
                     // Packing stops at the last sweep point; any records still in the local queue
@@ -3248,8 +3246,8 @@ namespace Mobius_USB_Interface_Vesuvius
                 // We do all the work of sorting out the per point data and putting it into the padded out traces
                 // then put in the (Qt) messaging headers then pass all the assembled trace data down to the host app.
                 uint pcMsgHeaderSize = 4 * 12;
-                uint scratchUint4 = (uint)sizeof(DspConst.TRACE_HEAD);
-                uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numTPpkts;
+                uint traceHeadSize = (uint)sizeof(DspConst.TRACE_HEAD);
+                uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numPacketPoints;
 
                 pcMsgHeader.m_channel_Num = 0;
                 pcMsgHeader.m_Id = 0;
@@ -3263,31 +3261,31 @@ namespace Mobius_USB_Interface_Vesuvius
                 // The byte count and m_Segment_Words cover the TRACE_HEAD and the point data only.
                 // For example, a 64-byte TRACE_HEAD and 6 points of 40 bytes give 304 bytes, or 76
                 // words.
-                returnByteCount = scratchUint4 + numByteTracePoints;
+                returnByteCount = traceHeadSize + numByteTracePoints;
                 pcMsgHeader.m_Segment_Words = returnByteCount / 4;
 
-                int numberOfFakeTracesPassBack = 1;
+                int traceIdx = 1;
                 // The number of packets follows the direction of the last record processed.
                 if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
                 {
-                    numberOfFakeTracesPassBack = 2;
+                    traceIdx = 2;
                 }
-                tracePointsInByteFake = new byte[numberOfFakeTracesPassBack][];
+                tracePointsInByteFake = new byte[traceIdx][];
                 
-                numberOfFakeTracesPassBack = 0;
+                traceIdx = 0;
                 if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
                 {
-                    tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
-                    ConstructTraceData(traceDescriptor, pcMsgHeader, tracePointsOrg, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
-                    numberOfFakeTracesPassBack++;
+                    tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
+                    ConstructTraceData(traceDescriptor, pcMsgHeader, port1Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
+                    traceIdx++;
                 }
                 
                 if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A2B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
                 {
                     // The second packet reuses the same descriptor with Refchannel switched to 1.
                     traceDescriptor.Refchannel = (DspConst.PORT_NUM_TYPE)1;
-                    tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
-                    ConstructTraceData(traceDescriptor, pcMsgHeader, tracePoints2Org, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
+                    tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
+                    ConstructTraceData(traceDescriptor, pcMsgHeader, port2Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
                 }
             }
             else
@@ -3305,26 +3303,26 @@ namespace Mobius_USB_Interface_Vesuvius
             // needed. They are packed with the same scaling, corrections and layout as
             // GetRawTraceDataBytesFromYodaBridge, except that tuning mode is not applied. The
             // descriptor is filled only at point numbers that are multiples of packetSize.
-            int numTPpkts;
+            int numPacketPoints;
             float samplesPerPointDivider = SamplesPerPoint;
             int count = 0;
             uint returnByteCount = 0;
             DspConst.TRACE_HEAD traceDescriptor = new DspConst.TRACE_HEAD();
             DspConst.PCMSG_HEADER pcMsgHeader = new DspConst.PCMSG_HEADER();
 
-            uint packetSize1 = packetSize;
+            uint pointsPerPacket = packetSize;
             uint numPointsToPacket = TotalNumberOfPoints - NumberOfPointsProcessed;
-            if (numPointsToPacket > packetSize1)
+            if (numPointsToPacket > pointsPerPacket)
             {
-                numPointsToPacket = packetSize1;
+                numPointsToPacket = pointsPerPacket;
             }
             NumberOfPointsProcessed += numPointsToPacket;
             // Packages up the data into two memory streams of complexes of the desired size
-            MemoryStream tracePoints = new MemoryStream();
-            MemoryStream tracePoints2 = new MemoryStream();
+            MemoryStream port1Stream = new MemoryStream();
+            MemoryStream port2Stream = new MemoryStream();
 
             // Fetch the intermediate per point data from the Yoda USB hardware
-            Queue<YodaMeasurementData> rawPointData = new Queue<YodaMeasurementData>((int)packetSize1 + 21);
+            Queue<YodaMeasurementData> rawPointData = new Queue<YodaMeasurementData>((int)pointsPerPacket + 21);
             YodaMeasurementData readData;
 
             do
@@ -3353,7 +3351,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
 
             // Pull the data from the rainbow and do the Q correction.
-            numTPpkts = rawPointData.Count;
+            numPacketPoints = rawPointData.Count;
             DspConst.MEASUREMENT_DIRECTION measDir = DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B;
 
             // Move per point data into arrays of floats to be shoved down the DPC tube
@@ -3361,10 +3359,10 @@ namespace Mobius_USB_Interface_Vesuvius
             {
                 YodaMeasurementData tempData = rawPointData.Dequeue();
 
-                if ((tempData.PointNumber % packetSize1) == 0)
+                if ((tempData.PointNumber % pointsPerPacket) == 0)
                 {
                     traceDescriptor.TraceStartIndex = tempData.PointNumber;
-                    traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numTPpkts - 1);
+                    traceDescriptor.TraceStopIndex = (uint)(traceDescriptor.TraceStartIndex + numPacketPoints - 1);
                     if (traceDescriptor.TraceStopIndex > (TotalNumberOfPoints - 1))
                     {
                         traceDescriptor.TraceStopIndex = TotalNumberOfPoints - 1;
@@ -3433,11 +3431,11 @@ namespace Mobius_USB_Interface_Vesuvius
                     if ((tempData.GainSettingBitmap & 0x3) == 1 && bEnableQDataUse)
                     {
                         int pointNumber = tempData.PointNumber;
-                        int reversedPointNumber = freqIndexList[pointNumber];
-                        if (reversedPointNumber < q_S21.Length)
+                        int qIndex = freqIndexList[pointNumber];
+                        if (qIndex < q_S21.Length)
                         {
                             Complex temp = new Complex(tracePointData.b2.real, tracePointData.b2.imag);
-                            temp = temp * q_S21[reversedPointNumber];
+                            temp = temp * q_S21[qIndex];
                             tracePointData.b2.real = (float)(temp.real);
                             tracePointData.b2.imag = (float)(temp.imaginary);
                         }
@@ -3456,7 +3454,7 @@ namespace Mobius_USB_Interface_Vesuvius
                     tracePointData.gainSettingBitmap = tempData.GainSettingBitmap;
 
                     byte[] rawTPData = RawSerializeEx(tracePointData);
-                    tracePoints.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                    port1Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
                 }
 
                 tracePointData = new DspConst.TRACE_PER_POINT();
@@ -3472,11 +3470,11 @@ namespace Mobius_USB_Interface_Vesuvius
                     if ((tempData.GainSettingBitmap & 0x3) == 1 && bEnableQDataUse)
                     {
                         int pointNumber = tempData.PointNumber;
-                        int reversedPointNumber = freqIndexList[pointNumber];
-                        if (reversedPointNumber < q_S12.Length)
+                        int qIndex = freqIndexList[pointNumber];
+                        if (qIndex < q_S12.Length)
                         {
                             Complex temp = new Complex(tracePointData.b1.real, tracePointData.b1.imag);
-                            temp = temp * q_S12[reversedPointNumber];
+                            temp = temp * q_S12[qIndex];
                             tracePointData.b1.real = (float)(temp.real);
                             tracePointData.b1.imag = (float)(temp.imaginary);
                         }
@@ -3494,7 +3492,7 @@ namespace Mobius_USB_Interface_Vesuvius
                     tracePointData.measurementDirection = tempData.MeasurementDirection;
                     tracePointData.gainSettingBitmap = tempData.GainSettingBitmap;
                     byte[] rawTPData = RawSerializeEx(tracePointData);
-                    tracePoints2.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
+                    port2Stream.Write(rawTPData, 0, sizeof(DspConst.TRACE_PER_POINT));
                 }
 
                 if (tempData.PointNumber == TotalNumberOfPoints - 1)
@@ -3506,8 +3504,8 @@ namespace Mobius_USB_Interface_Vesuvius
             // We do all the work of sorting out the per point data and putting it into the padded out traces
             // then put in the (Qt) messaging headers then pass all the assembled trace data down to the host app.
             uint pcMsgHeaderSize = 4 * 12;
-            uint scratchUint4 = (uint)sizeof(DspConst.TRACE_HEAD);
-            uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numTPpkts;
+            uint traceHeadSize = (uint)sizeof(DspConst.TRACE_HEAD);
+            uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numPacketPoints;
 
             pcMsgHeader.m_channel_Num = 0;
             pcMsgHeader.m_Id = 0;
@@ -3518,29 +3516,29 @@ namespace Mobius_USB_Interface_Vesuvius
             pcMsgHeader.m_Value = 12.34;
             pcMsgHeader.m_Value_Type = DspConst.DSP_DATA_TYPE.QT_NONE;
             pcMsgHeader.m_Remain_Segment_Words = 0;
-            returnByteCount = scratchUint4 + numByteTracePoints;
+            returnByteCount = traceHeadSize + numByteTracePoints;
             pcMsgHeader.m_Segment_Words = returnByteCount / 4;
 
-            int numberOfFakeTracesPassBack = 1;
+            int traceIdx = 1;
             if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
             {
-                numberOfFakeTracesPassBack = 2;
+                traceIdx = 2;
             }
-            tracePointsInByteFake = new byte[numberOfFakeTracesPassBack][];
+            tracePointsInByteFake = new byte[traceIdx][];
 
-            numberOfFakeTracesPassBack = 0;
+            traceIdx = 0;
             if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
             {
-                tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
-                ConstructTraceData(traceDescriptor, pcMsgHeader, tracePoints, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
-                numberOfFakeTracesPassBack++;
+                tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
+                ConstructTraceData(traceDescriptor, pcMsgHeader, port1Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
+                traceIdx++;
             }
 
             if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A2B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
             {
                 traceDescriptor.Refchannel = (DspConst.PORT_NUM_TYPE)1;
-                tracePointsInByteFake[numberOfFakeTracesPassBack] = new byte[pcMsgHeaderSize + scratchUint4 + numByteTracePoints];
-                ConstructTraceData(traceDescriptor, pcMsgHeader, tracePoints2, tracePointsInByteFake[numberOfFakeTracesPassBack], numByteTracePoints);
+                tracePointsInByteFake[traceIdx] = new byte[pcMsgHeaderSize + traceHeadSize + numByteTracePoints];
+                ConstructTraceData(traceDescriptor, pcMsgHeader, port2Stream, tracePointsInByteFake[traceIdx], numByteTracePoints);
             }
 
             return (returnByteCount);
@@ -3558,26 +3556,26 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             int count = 0;
             int samplesPerPointDivider = (int)SamplesPerPoint;
-            Complex temp;
+            Complex refReading;
             uint returnByteCount = 0;
             tracePointsInByteFake = new byte[1][];
             tracePointsInByteFake[0] = null;
-            uint pointsProcessed = 0;
-            uint packetsRemaining = 0;
+            uint recordsInBlock = 0;
+            uint numPointsToPacket = 0;
             Queue<YodaMeasurementData> rawPointData = null;
 
             GetRawData(ref count);
 
             if (count > 0)
             {
-                pointsProcessed = (uint)count;
-                packetsRemaining = TotalNumberOfPoints - NumberOfPointsProcessed;
-                if (packetsRemaining > pointsProcessed)
+                recordsInBlock = (uint)count;
+                numPointsToPacket = TotalNumberOfPoints - NumberOfPointsProcessed;
+                if (numPointsToPacket > recordsInBlock)
                 {
-                    packetsRemaining = pointsProcessed;
+                    numPointsToPacket = recordsInBlock;
                 }
-                NumberOfPointsProcessed += packetsRemaining;
-                rawPointData = new Queue<YodaMeasurementData>((int)pointsProcessed + 21);
+                NumberOfPointsProcessed += numPointsToPacket;
+                rawPointData = new Queue<YodaMeasurementData>((int)recordsInBlock + 21);
                 YodaMeasurementData readData;
 
                 // Read all the data at once.
@@ -3594,10 +3592,10 @@ namespace Mobius_USB_Interface_Vesuvius
                         return (0);
                     }
                 }
-                while (rawPointData.Count < packetsRemaining);
+                while (rawPointData.Count < numPointsToPacket);
 
                 // Pull the data from the rainbow and do the Q correction.
-                int numTPpkts = rawPointData.Count;
+                int numPacketPoints = rawPointData.Count;
                 DspConst.MEASUREMENT_DIRECTION measDir = DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B;
 
                 while (rawPointData.Count > 0)
@@ -3614,8 +3612,8 @@ namespace Mobius_USB_Interface_Vesuvius
 
                     if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
                     {
-                        temp.real = (tempData.A1RealB / (float)samplesPerPointDivider);
-                        temp.imaginary = (tempData.A1ImagB / (float)samplesPerPointDivider);
+                        refReading.real = (tempData.A1RealB / (float)samplesPerPointDivider);
+                        refReading.imaginary = (tempData.A1ImagB / (float)samplesPerPointDivider);
 
                         this.q_B2_Raw[iQDataGainSetting, pointNumber].real = tempData.A2B2RealB / (float)samplesPerPointDivider;
                         this.q_B2_Raw[iQDataGainSetting, pointNumber].imaginary = tempData.A2B2ImagB / (float)samplesPerPointDivider;
@@ -3626,7 +3624,7 @@ namespace Mobius_USB_Interface_Vesuvius
                             this.q_B2_Raw[iQDataGainSetting, pointNumber].real = 1e-20;
                         }
 
-                        this.q_S21_Raw[iQDataGainSetting, pointNumber] = this.q_B2_Raw[iQDataGainSetting, pointNumber] / temp;
+                        this.q_S21_Raw[iQDataGainSetting, pointNumber] = this.q_B2_Raw[iQDataGainSetting, pointNumber] / refReading;
                         if (iQDataGainSetting == 0)
                         {
                             this.q_S21[pointNumber] = this.q_S21_Raw[0, pointNumber] / this.q_S21_Raw[1, pointNumber];
@@ -3635,8 +3633,8 @@ namespace Mobius_USB_Interface_Vesuvius
 
                     if (measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A2B || measDir == DspConst.MEASUREMENT_DIRECTION.measdir_A1A2B)
                     {
-                        temp.real = (tempData.A2RealA / (float)samplesPerPointDivider);
-                        temp.imaginary = (tempData.A2ImagA / (float)samplesPerPointDivider);
+                        refReading.real = (tempData.A2RealA / (float)samplesPerPointDivider);
+                        refReading.imaginary = (tempData.A2ImagA / (float)samplesPerPointDivider);
 
                         this.q_B1_Raw[iQDataGainSetting, pointNumber].real = tempData.A1B1RealA / (float)samplesPerPointDivider;
                         this.q_B1_Raw[iQDataGainSetting, pointNumber].imaginary = tempData.A1B1ImagA / (float)samplesPerPointDivider;
@@ -3645,7 +3643,7 @@ namespace Mobius_USB_Interface_Vesuvius
                             this.q_B1_Raw[iQDataGainSetting, pointNumber].real = 1e-20;
                         }
 
-                        this.q_S12_Raw[iQDataGainSetting, pointNumber] = this.q_B1_Raw[iQDataGainSetting, pointNumber] / temp;
+                        this.q_S12_Raw[iQDataGainSetting, pointNumber] = this.q_B1_Raw[iQDataGainSetting, pointNumber] / refReading;
 
                         if (iQDataGainSetting == 0)
                         {
@@ -3665,9 +3663,9 @@ namespace Mobius_USB_Interface_Vesuvius
                         DisplayStatusEvent(this, new TwoParamEventArgs<string, MTEnum.DisplayInfoType>("High-Sensitivity cal completed.", MTEnum.DisplayInfoType.NotApplicable));
                     }
                 }
-                uint scratchUint4 = (uint)sizeof(DspConst.TRACE_HEAD);
-                uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numTPpkts;
-                returnByteCount = scratchUint4 + numByteTracePoints;
+                uint traceHeadSize = (uint)sizeof(DspConst.TRACE_HEAD);
+                uint numByteTracePoints = (uint)sizeof(DspConst.TRACE_PER_POINT) * (uint)numPacketPoints;
+                returnByteCount = traceHeadSize + numByteTracePoints;
 
             }
             return (returnByteCount);
