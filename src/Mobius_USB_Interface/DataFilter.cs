@@ -834,7 +834,7 @@ namespace Mobius_USB_Interface
 
         private bool CanQueryTDOptionStatus(uint devIdx)
         {
-            bool rval = false;
+            bool canQuery = false;
 
             //min firmware requirement
             //Mobius II Top Level Firmware 1.0.0f0
@@ -851,12 +851,12 @@ namespace Mobius_USB_Interface
                 // allows the query, and so does any other spelling of the same version.
                 if (topFw.CompareTo(minTopFw) != 0)
                 {
-                    rval = true;
+                    canQuery = true;
                 }
             }
 
  
-            return rval;
+            return canQuery;
         }
 
         /// <summary>

@@ -575,12 +575,12 @@ namespace Mobius_USB_Interface_Vesuvius
         /// </summary>
         private void ReadTemperatureSensorAtLckErr()
         {
-            byte[] cClipData = new byte[1];
-            VesuviusDriverWrapper.WD_Vesuvius_Read_Byte(DeviceIdx, (WD_Vesuvius_Request_Mode)REQUEST_SYNCHRONOUS, (uint)QUEUE_MSG_ADDRESS.ISR_TO_PC_LAST_READ_TEMPERATURE, ref cClipData[0]);
-            short value1 = cClipData[0];
-            VesuviusDriverWrapper.WD_Vesuvius_Read_Byte(DeviceIdx, (WD_Vesuvius_Request_Mode)REQUEST_SYNCHRONOUS, (uint)QUEUE_MSG_ADDRESS.ISR_TO_PC_LAST_READ_TEMPERATURE + 1, ref cClipData[0]);
-            value1 += (short)((short)cClipData[0] << 8);
-            LastReadTemperature = (float)(value1 / 100.0);
+            byte[] Data = new byte[1];
+            VesuviusDriverWrapper.WD_Vesuvius_Read_Byte(DeviceIdx, (WD_Vesuvius_Request_Mode)REQUEST_SYNCHRONOUS, (uint)QUEUE_MSG_ADDRESS.ISR_TO_PC_LAST_READ_TEMPERATURE, ref Data[0]);
+            short temperature = Data[0];
+            VesuviusDriverWrapper.WD_Vesuvius_Read_Byte(DeviceIdx, (WD_Vesuvius_Request_Mode)REQUEST_SYNCHRONOUS, (uint)QUEUE_MSG_ADDRESS.ISR_TO_PC_LAST_READ_TEMPERATURE + 1, ref Data[0]);
+            temperature += (short)((short)Data[0] << 8);
+            LastReadTemperature = (float)(temperature / 100.0);
         }
 
         /// <summary>
@@ -751,20 +751,20 @@ namespace Mobius_USB_Interface_Vesuvius
         /// </summary>
         private bool CanQueryTDOptionStatus(uint devIdx)
         {
-            bool val = false;
-            string nios_ver = "1.0.0f0";
+            bool canQuery = false;
+            string noQueryVersion = "1.0.0f0";
             VesuviusDriverWrapper.WD_Vesuvius_Device_Info Info = new VesuviusDriverWrapper.WD_Vesuvius_Device_Info();
             WD_Vesuvius_RetType retval = VesuviusDriverWrapper.WD_Vesuvius_GetDeviceInfo(devIdx, out Info);
             if (retval == WD_Vesuvius_RetType.WD_Vesus_NO_ERROR)
             {
                 string niosVer = String.Empty;
                 DataFilter.ConvertVesuviusVersion(ref niosVer, Info.dwFirmwareRev, true);
-                if (niosVer.CompareTo(nios_ver) != 0)
+                if (niosVer.CompareTo(noQueryVersion) != 0)
                 {
-                    val = true;
+                    canQuery = true;
                 }
             }
-            return (val);
+            return (canQuery);
         }
 
         /// <summary>
@@ -965,8 +965,8 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             byte[] Data = new byte[1]; ;
 
-            bool flag = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.ISR_TO_PC_WAIT_FLG, ref Data, 1);
-            if (flag)
+            bool readOk = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.ISR_TO_PC_WAIT_FLG, ref Data, 1);
+            if (readOk)
             {
                 if (Data[0] != 0)
                 {
@@ -996,8 +996,8 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             byte[] Data = new byte[1]; ;
 
-            bool flag = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.ISR_TO_PC_STOP_FLG, ref Data, 1);
-            if (flag)
+            bool readOk = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.ISR_TO_PC_STOP_FLG, ref Data, 1);
+            if (readOk)
             {
                 if (Data[0] != 0)
                 {
@@ -1794,8 +1794,8 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             byte[] Data = new byte[1];
 
-            bool flag = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.waitReg_RamQuery_msg, ref Data, 1);
-            if (flag)
+            bool readOk = USBRead(HDevice, (ushort)QUEUE_MSG_ADDRESS.waitReg_RamQuery_msg, ref Data, 1);
+            if (readOk)
             {
                 if (Data[0] != 0)
                 {
@@ -3754,11 +3754,11 @@ namespace Mobius_USB_Interface_Vesuvius
         public float GetTemperatureSensor()
         {
             this.SetWaitRegRamQueryMsg(true);
-            int numberOfBytesToRead = 1;
+            int numberOfBytesToWrite = 1;
             bool success;
-            byte[] Data = new byte[numberOfBytesToRead];
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)QUEUE_MSG_COMMAND_VAL__RegWaitDictMethod.BoolTemperatureSensorTrigger;
-            success = USBWrite(HDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            success = USBWrite(HDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
             if (!success)
             {
                 return (0);
@@ -3820,12 +3820,12 @@ namespace Mobius_USB_Interface_Vesuvius
         public uint GetSerialNumber()
         {
             this.SetWaitRegRamQueryMsg(true);
-            int numberOfBytesToRead = 1;
+            int numberOfBytesToWrite = 1;
             bool success;
             uint retVal;
-            byte[] Data = new byte[numberOfBytesToRead];
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)QUEUE_MSG_COMMAND_VAL__RegWaitDictMethod.BoolGetSerialNumberTrigger;
-            success = USBWrite(HDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            success = USBWrite(HDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
             if (!success)
             {
                 return (0);
@@ -4021,11 +4021,11 @@ namespace Mobius_USB_Interface_Vesuvius
 
         public bool PrepareForTimeStamp()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.ReqTimeStamp);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
             return (success);
         }
 
@@ -4080,44 +4080,44 @@ namespace Mobius_USB_Interface_Vesuvius
 
         public bool PrepareForFirmwareUpgrade()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.DoFirmwareUpdate);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
 
             return (success);
         }
 
         public bool PrepareForFPGAUpgrade()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.DoFPGAUpdate);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
 
             return (success);
         }
 
         public bool PrepareFirmwareSendData()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.OutXferToggle);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
 
             return (success);
         }
 
         public bool PrepareFirmwareStopData()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.EndOutTransfer);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
 
             return (success);
         }
@@ -5807,11 +5807,11 @@ namespace Mobius_USB_Interface_Vesuvius
 
         public bool PrepareForFirstUseTimeStamp()
         {
-            int numberOfBytesToRead = 1;
-            byte[] Data = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = 1;
+            byte[] Data = new byte[numberOfBytesToWrite];
             Data[0] = (byte)(QUEUE_MSG_COMMAND_VAL.ReqFirstTimeUseStamp);
 
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToRead);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToWrite);
             return (success);
         }
 
@@ -5844,11 +5844,11 @@ namespace Mobius_USB_Interface_Vesuvius
             timeStamp.Minute = dt.Minute;
             timeStamp.Hour = dt.Hour;
             timeStamp.Second = dt.Second;
-            int numberOfBytesToRead = sizeof(TIME_STAMP_STRUCT);
-            byte[] myData = new byte[numberOfBytesToRead];
+            int numberOfBytesToWrite = sizeof(TIME_STAMP_STRUCT);
+            byte[] myData = new byte[numberOfBytesToWrite];
             byte* ptrTime = (byte*)&timeStamp;
 
-            for (int i = 0; i < numberOfBytesToRead; i++)
+            for (int i = 0; i < numberOfBytesToWrite; i++)
             {
                 myData[i] = *ptrTime++;
             }
@@ -5869,7 +5869,7 @@ namespace Mobius_USB_Interface_Vesuvius
             {
             } while (Busy() == true);
 
-            WriteSettingData(ref myData, ref numberOfBytesToRead);
+            WriteSettingData(ref myData, ref numberOfBytesToWrite);
 
             do
             {
@@ -6117,13 +6117,13 @@ namespace Mobius_USB_Interface_Vesuvius
         }
         public bool DisableTimeDomainOptions()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = (byte)QUEUE_MSG_COMMAND_VAL.DisableTimeDomainOption;
             WriteBufferFull(0x00);
             WriteWaitFlag(0x01);
             Data[0] = (byte)QUEUE_MSG_COMMAND_VAL.RestartTimeDomainOption;
-            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref num);
+            bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numBytes);
             return (false);
         }
 
@@ -6180,18 +6180,18 @@ namespace Mobius_USB_Interface_Vesuvius
 
             byte[] obuff = new byte[8];
             int dataLength = 8;
-            byte[] myRead = new byte[numBytes];
+            byte[] commandBuff = new byte[numBytes];
             byte[] pbuff = new byte[1];
             TDSetKeyStatus = MTEnum.NIOSQueryStatus.NOTPERFORMED;
             pbuff[0] = 0x00;
-            myRead[0] = (byte)(QUEUE_MSG_COMMAND_VAL.ResetTimeDomainOptionKey);
+            commandBuff[0] = (byte)(QUEUE_MSG_COMMAND_VAL.ResetTimeDomainOptionKey);
 
             bool success;
             string keyFirst = "";
             string keyLast = "";
 
             StopSweep();
-            success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref myRead, ref numBytes);
+            success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref commandBuff, ref numBytes);
             keyFirst = key.Substring(0, 8);
             keyLast = key.Substring(8, 8);
 
@@ -6283,57 +6283,57 @@ namespace Mobius_USB_Interface_Vesuvius
 
         public bool StartTSDefault()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = ISR_TS_DEFAULT_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
             return (ok);
         }
 
         public bool StartTSSrcVCOTuning()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = ISR_TS_SOURCE_VCO_TUNING_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
             return (ok);
         }
         public bool StartTSLOVCOTuning()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = ISR_TS_LO_VCO_TUNING_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
             return (ok);
         }
         public bool StartTSRefVCOTuning()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = ISR_TS_REF_VCO_TUNING_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
             return (ok);
         }
         public bool StartTSProgFreq()
         {
-            int num = 1;
+            int numBytes = 1;
             byte[] Data = new byte[1];
             Data[0] = ISR_TS_HW_PROG_FREQ_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
             return (ok);
         }
@@ -6346,19 +6346,19 @@ namespace Mobius_USB_Interface_Vesuvius
         {
             SetWaitingForNonMeasData(1);
 
-            int num = 1;
-            byte[] Data = new byte[num];
+            int numBytes = 1;
+            byte[] Data = new byte[numBytes];
             Data[0] = ISR_TS_READ_PROG_FREQ_MODE;
             bool ok = USBWrite(HDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref Data,
-                                                ref num);
+                                                ref numBytes);
 
 
-            num = Marshal.SizeOf(FreqInfo);
-            byte[] myData = new byte[num];
+            numBytes = Marshal.SizeOf(FreqInfo);
+            byte[] myData = new byte[numBytes];
 
             if (VesuviusDriverWrapper.WD_Vesuvius_Get_Data(DeviceIdx,
-                            myData, 0, ref num, 0) != WD_Vesuvius_RetType.WD_Vesus_NO_ERROR)
+                            myData, 0, ref numBytes, 0) != WD_Vesuvius_RetType.WD_Vesus_NO_ERROR)
             {
                 ok = false;
             }
@@ -6396,7 +6396,7 @@ namespace Mobius_USB_Interface_Vesuvius
                 fixed (uint* ptrRFData = &FreqInfo.RFProgrammingData[0])
                 {
                     byte* ptrChar = (byte*)ptrRFData;
-                    for (int numByte1 = 0; numByte1 < (FreqInfo.RFProgrammingData.Length * 4); numByte1++)
+                    for (int i = 0; i < (FreqInfo.RFProgrammingData.Length * 4); i++)
                     {
                         *ptrChar++ = myData[numByte++];
                     }
@@ -6406,7 +6406,7 @@ namespace Mobius_USB_Interface_Vesuvius
                 fixed (uint* ptrLOData = &FreqInfo.LOProgrammingData[0])
                 {
                     byte* ptrChar = (byte*)ptrLOData;
-                    for (int numByte1 = 0; numByte1 < (FreqInfo.LOProgrammingData.Length * 4); numByte1++)
+                    for (int i = 0; i < (FreqInfo.LOProgrammingData.Length * 4); i++)
                     {
                         *ptrChar++ = myData[numByte++];
                     }
