@@ -2240,15 +2240,15 @@ namespace Mobius_USB_Interface
         /// Marshals a structure into a new byte array of its marshalled size. The array is pinned
         /// only for the copy.
         /// </summary>
-        private byte[] RawSerializeEx(Object anything)
+        private byte[] RawSerializeEx(Object structure)
         {
-            int rawsize = Marshal.SizeOf(anything);
-            Byte[] rawdatas = new Byte[rawsize];
-            GCHandle handle = GCHandle.Alloc(rawdatas, GCHandleType.Pinned);
+            int rawsize = Marshal.SizeOf(structure);
+            Byte[] rawData = new Byte[rawsize];
+            GCHandle handle = GCHandle.Alloc(rawData, GCHandleType.Pinned);
             IntPtr buffer = handle.AddrOfPinnedObject();
-            Marshal.StructureToPtr(anything, buffer, false);
+            Marshal.StructureToPtr(structure, buffer, false);
             handle.Free();
-            return rawdatas;
+            return rawData;
         }
 
         /// <summary>

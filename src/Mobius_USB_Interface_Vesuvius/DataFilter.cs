@@ -2481,15 +2481,15 @@ namespace Mobius_USB_Interface_Vesuvius
         /// only while StructureToPtr writes into it; the false argument skips freeing earlier
         /// contents, which a fresh array does not have.
         /// </summary>
-        private byte[] RawSerializeEx(Object anything)
+        private byte[] RawSerializeEx(Object structure)
         {
-            int rawsize = Marshal.SizeOf(anything);
-            byte[] rawdatas = new byte[rawsize];
-            GCHandle handle = GCHandle.Alloc(rawdatas, GCHandleType.Pinned);
+            int rawsize = Marshal.SizeOf(structure);
+            byte[] rawData = new byte[rawsize];
+            GCHandle handle = GCHandle.Alloc(rawData, GCHandleType.Pinned);
             IntPtr buffer = handle.AddrOfPinnedObject();
-            Marshal.StructureToPtr(anything, buffer, false);
+            Marshal.StructureToPtr(structure, buffer, false);
             handle.Free();
-            return rawdatas;
+            return rawData;
         }
 
         // The routine returns a bool when an error (in theory timeout) occurs.  It returns true if successful.
