@@ -4186,8 +4186,8 @@ namespace Mobius_USB_Interface_Vesuvius
             }
 
             int transfer_size = 512;
-            byte[] buff = new byte[fpgaFileStream.Length];
-            byte[] buff2 = new byte[optionFileStream.Length];
+            byte[] fpgaBuff = new byte[fpgaFileStream.Length];
+            byte[] optionBuff = new byte[optionFileStream.Length];
             byte[] XferBuf = new byte[8];   //Needed for the PrepareForSendData function.
             UInt32 checksum = 0;
             int NumberBytes = 8;
@@ -4198,7 +4198,7 @@ namespace Mobius_USB_Interface_Vesuvius
             {
                 while (fileLength > 0)
                 {
-                    int numRead = fpgaFileStream.Read(buff, startPointer, fileLength);
+                    int numRead = fpgaFileStream.Read(fpgaBuff, startPointer, fileLength);
                     if (numRead < 0)
                     {
                         firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.ERROR;
@@ -4234,7 +4234,7 @@ namespace Mobius_USB_Interface_Vesuvius
             {
                 while (optionLength > 0)
                 {
-                    int numRead = optionFileStream.Read(buff2, startPointer, optionLength);
+                    int numRead = optionFileStream.Read(optionBuff, startPointer, optionLength);
                     if (numRead < 0)
                     {
                         firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.ERROR;
@@ -4268,7 +4268,7 @@ namespace Mobius_USB_Interface_Vesuvius
             {
             } while (Busy() == false);
 
-            checksum = adler32(ref buff, fileLength);	//The data.
+            checksum = adler32(ref fpgaBuff, fileLength);	//The data.
 
             XferBuf[0] = (byte)(fileLength & 0xFF);
             XferBuf[1] = (byte)((fileLength >> 8) & 0xFF);
@@ -4294,7 +4294,7 @@ namespace Mobius_USB_Interface_Vesuvius
                     } while (Busy() == true);
 
                     PrepareFirmwareSendData();
-                    WriteFirmwareData(ref buff, startPointer, ref fileLength);
+                    WriteFirmwareData(ref fpgaBuff, startPointer, ref fileLength);
                     startPointer += fileLength;
                     fileLength = 0;
                 }
@@ -4308,7 +4308,7 @@ namespace Mobius_USB_Interface_Vesuvius
                     } while (Busy() == true);
 
                     PrepareFirmwareSendData();
-                    WriteFirmwareData(ref buff, startPointer, ref transfer_size);
+                    WriteFirmwareData(ref fpgaBuff, startPointer, ref transfer_size);
                     fileLength -= transfer_size;
                     startPointer += transfer_size;
                 }
@@ -4331,7 +4331,7 @@ namespace Mobius_USB_Interface_Vesuvius
             // The option block goes out once, after the end command, as a single 128-byte
             // transfer.
             transfer_size = 128;
-            WriteFirmwareData(ref buff2, 0, ref transfer_size);
+            WriteFirmwareData(ref optionBuff, 0, ref transfer_size);
             do
             {
             } while (BulkTransferInProgress() == true);
@@ -4401,7 +4401,7 @@ namespace Mobius_USB_Interface_Vesuvius
             PrepareForFirmwareUpgrade(); //Tells the micro what kind of thing is coming up.
 
             firmwareLength = (int)fileSt.Length;
-            int startPointer1 = 0;
+            int sendOffset = 0;
 
             do
             {
@@ -4437,8 +4437,8 @@ namespace Mobius_USB_Interface_Vesuvius
                     } while (Busy() == true);
 
                     PrepareFirmwareSendData();
-                    WriteFirmwareData(ref buff, startPointer1, ref firmwareLength);
-                    startPointer1 += firmwareLength;
+                    WriteFirmwareData(ref buff, sendOffset, ref firmwareLength);
+                    sendOffset += firmwareLength;
                     firmwareLength = 0;
                 }
                 else
@@ -4451,9 +4451,9 @@ namespace Mobius_USB_Interface_Vesuvius
                     } while (Busy() == true);
 
                     PrepareFirmwareSendData();
-                    WriteFirmwareData(ref buff, startPointer1, ref transfer_size);
+                    WriteFirmwareData(ref buff, sendOffset, ref transfer_size);
                     firmwareLength -= transfer_size;
-                    startPointer1 += transfer_size;
+                    sendOffset += transfer_size;
                 }
                 do
                 {
@@ -4462,7 +4462,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
             // Every byte must have been sent before the end command; otherwise the update is
             // reported as ERROR.
-            if (startPointer1 != fileSt.Length)
+            if (sendOffset != fileSt.Length)
             {
                 fileSt.Close();
                 firmwareUpdateStatus = MTEnum.UpdateFirmwareStatus.ERROR;
@@ -4734,8 +4734,8 @@ namespace Mobius_USB_Interface_Vesuvius
             }
 
             this.SetWaitingForNonMeasData(1);
-            SelfTestConfig myStructure = new SelfTestConfig();
-            myStructure.st = new SelfTestStruct[10 * 6];
+            SelfTestConfig selfTestData = new SelfTestConfig();
+            selfTestData.st = new SelfTestStruct[10 * 6];
             bool success;
 
             int numberOfBytesToSend = 1;
@@ -4753,11 +4753,11 @@ namespace Mobius_USB_Interface_Vesuvius
             success = USBWrite(hDevice, REQUEST_NIOS_COMMAND, (ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS, ref Data, ref numberOfBytesToSend);
 
 
-            int myNumBytes = sizeof(SelfTestStruct) * myStructure.st.Length;
-            int numberBtyesToGet = myNumBytes + 4;
-            byte[] myData = new byte[numberBtyesToGet];
+            int myNumBytes = sizeof(SelfTestStruct) * selfTestData.st.Length;
+            int numberBytesToGet = myNumBytes + 4;
+            byte[] myData = new byte[numberBytesToGet];
 
-            if (VesuviusDriverWrapper.WD_Vesuvius_Get_Data(DeviceIdx, myData, 0, ref numberBtyesToGet, 0) != WD_Vesuvius_RetType.WD_Vesus_NO_ERROR)
+            if (VesuviusDriverWrapper.WD_Vesuvius_Get_Data(DeviceIdx, myData, 0, ref numberBytesToGet, 0) != WD_Vesuvius_RetType.WD_Vesus_NO_ERROR)
             {
                 success = false;
             }
@@ -4768,7 +4768,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
             if (success)
             {
-                fixed (SelfTestStruct* ptrSelfTestData = myStructure.st)
+                fixed (SelfTestStruct* ptrSelfTestData = selfTestData.st)
                 {
                     byte* ptrChar = (byte*)ptrSelfTestData;
                     for (int i = 0; i < myNumBytes; i++)
@@ -4776,10 +4776,10 @@ namespace Mobius_USB_Interface_Vesuvius
                         *ptrChar++ = myData[i];
                     }
                 }
-                myStructure.OverAllPass = (ushort)((((int)myData[myNumBytes + 0]) & 0xFF));
-                myStructure.OverAllPass += (ushort)(((((int)myData[myNumBytes + 1]) & 0xFF) << 8));
-                myStructure.TotalCurrentTest = (ushort)((((int)myData[myNumBytes + 2]) & 0xFF));
-                myStructure.TotalCurrentTest += (ushort)(((((int)myData[myNumBytes + 3]) & 0xFF) << 8));
+                selfTestData.OverAllPass = (ushort)((((int)myData[myNumBytes + 0]) & 0xFF));
+                selfTestData.OverAllPass += (ushort)(((((int)myData[myNumBytes + 1]) & 0xFF) << 8));
+                selfTestData.TotalCurrentTest = (ushort)((((int)myData[myNumBytes + 2]) & 0xFF));
+                selfTestData.TotalCurrentTest += (ushort)(((((int)myData[myNumBytes + 3]) & 0xFF) << 8));
             }
             // If the read failed, both counts stay 0, so no tests are listed and the run is
             // reported as failed.
@@ -4791,22 +4791,22 @@ namespace Mobius_USB_Interface_Vesuvius
             MTEnum.CalStatus returnStatus = MTEnum.CalStatus.SUCCESSFUL;
             // The run passes only when OverAllPass is exactly 1; each entry likewise needs Pass ==
             // 1.
-            if (myStructure.OverAllPass != 1)
+            if (selfTestData.OverAllPass != 1)
             {
                 returnStatus = MTEnum.CalStatus.FAILED;
             }
 
             config.SelfTests.Clear();
-            for (int i = 0; i < myStructure.TotalCurrentTest; i++)
+            for (int i = 0; i < selfTestData.TotalCurrentTest; i++)
             {
-                SelfTestStruct self = myStructure.st[i];
+                SelfTestStruct self = selfTestData.st[i];
                 MTEnum.CalStatus stStatus = MTEnum.CalStatus.SUCCESSFUL;
                 if (self.Pass != 1)
                 {
                     stStatus = MTEnum.CalStatus.FAILED;
                 }
                 MTEnum.SelfTestNameEnum testName = (MTEnum.SelfTestNameEnum)self.SelfTestName;
-                double min, max, val_;
+                double min, max, val;
                 // The temperature sensor reports hundredths of a degree, so 2356 reads 23.56, and
                 // it also updates LastReadTemperature. Tests with a temperature-scale terminator
                 // report thousandths. All others are passed through unscaled.
@@ -4814,26 +4814,26 @@ namespace Mobius_USB_Interface_Vesuvius
                 {
                     min = ((float)self.MinVal) / 100.0;
                     max = ((float)self.MaxVal) / 100.0;
-                    val_ = ((float)self.RetVal) / 100.0;
-                    lastReadTemperature = (float)val_;
+                    val = ((float)self.RetVal) / 100.0;
+                    lastReadTemperature = (float)val;
                 }
                 else if (DiagnosticConstants.SelfTestTerminator[(int)testName] == Terminator.TerminatorType.TEMPERATURE_SCALE)
                 {
                     min = ((float)self.MinVal) / 1000.0;
                     max = ((float)self.MaxVal) / 1000.0;
-                    val_ = ((float)self.RetVal) / 1000.0;
+                    val = ((float)self.RetVal) / 1000.0;
                 }
                 else
                 {
                     min = self.MinVal;
                     max = self.MaxVal;
-                    val_ = self.RetVal;
+                    val = self.RetVal;
                 }
 
-                SelfTestEventArgs diag = new SelfTestEventArgs(testName, stStatus, val_, max, min);
+                SelfTestEventArgs diag = new SelfTestEventArgs(testName, stStatus, val, max, min);
                 config.SelfTests.Add(testName, diag);
             }
-            myStructure.st = null;
+            selfTestData.st = null;
 
             InformSelfTestPerformStatus(returnFunction, MTEnum.NIOSQueryStatus.COMPLETED, returnStatus);
 
