@@ -4414,7 +4414,7 @@ namespace Mobius_USB_Interface
         /// True when more than 3000 slots of spare capacity exist, which triggers trimming in
         /// ComputeNewFreqIndexListSize.
         /// </summary>
-        bool CallTrimExcess<t>(List<t> l)
+        bool ShouldTrimExcess<t>(List<t> l)
         {
             bool ret_val = false;
             long bytes_to_apply_new_capacity_policy = l.Capacity - l.Count;
@@ -4453,7 +4453,7 @@ namespace Mobius_USB_Interface
                 if (init)
                     for (int i = 0; i < freqIndexListLocal.Count; i++)
                         freqIndexListLocal[i] = 0;
-                if (CallTrimExcess<int>(freqIndexListLocal))
+                if (ShouldTrimExcess<int>(freqIndexListLocal))
                 {
                     freqIndexListLocal.TrimExcess();
                     freqIndexListLocal.Capacity = freqIndexListLocal.Count;

@@ -4614,11 +4614,11 @@ namespace Mobius_USB_Interface_Vesuvius
         /// True when capacity exceeds count by more than 3000; a capacity of 4096 with 1001 entries
         /// leaves 3095 and qualifies.
         /// </summary>
-        private bool CallTrimExcess<t>(List<t> l)
+        private bool ShouldTrimExcess<t>(List<t> l)
         {
             bool result = false;
-            long tDiffCount = l.Capacity - l.Count;
-            if (tDiffCount > 3000)
+            long unusedCapacity = l.Capacity - l.Count;
+            if (unusedCapacity > 3000)
             {
                 result = true;
             }
@@ -4638,14 +4638,14 @@ namespace Mobius_USB_Interface_Vesuvius
 
             if (num > localFreqIndexList.Count)
             {
-                int remainder1 = num - localFreqIndexList.Count;
+                int countToAdd = num - localFreqIndexList.Count;
                 for (int i = 0; i < localFreqIndexList.Count; i++)
                 {
                     localFreqIndexList[i] = 0;
                 }
                 if (init)
                 {
-                    for (int i = 0; i < remainder1; i++)
+                    for (int i = 0; i < countToAdd; i++)
                     {
                         localFreqIndexList.Add(0);
                     }
@@ -4654,10 +4654,10 @@ namespace Mobius_USB_Interface_Vesuvius
             }
             if (num < localFreqIndexList.Count)
             {
-                int remainder1 = localFreqIndexList.Count - num;
+                int countToRemove = localFreqIndexList.Count - num;
                 int rangeStart = num;
 
-                localFreqIndexList.RemoveRange(rangeStart, remainder1);
+                localFreqIndexList.RemoveRange(rangeStart, countToRemove);
                 if (init)
                 {
                     for (int i = 0; i < localFreqIndexList.Count; i++)
@@ -4665,7 +4665,7 @@ namespace Mobius_USB_Interface_Vesuvius
                         localFreqIndexList[i] = 0;
                     }
                 }
-                if (CallTrimExcess(localFreqIndexList))
+                if (ShouldTrimExcess(localFreqIndexList))
                 {
                     localFreqIndexList.TrimExcess();
                     localFreqIndexList.Capacity = localFreqIndexList.Count;
