@@ -5490,9 +5490,9 @@ namespace Mobius_USB_Interface_Vesuvius
                     }
 
                 }
-                fixed (byte* ptrStatus = &CalData.CalVal[0])
+                fixed (byte* ptrCalVal = &CalData.CalVal[0])
                 {
-                    byte* ptrChar = ptrStatus;
+                    byte* ptrChar = ptrCalVal;
                     for (int i = 0; i < CalData.CalVal.Length; i++)
                     {
                         *ptrChar++ = myData[index++];
@@ -5541,10 +5541,10 @@ namespace Mobius_USB_Interface_Vesuvius
                 }
             }
 
-            fixed (byte* ptrStatus = &CalData.CalVal[0])
+            fixed (byte* ptrCalVal = &CalData.CalVal[0])
             {
-                byte* ptrChar = ptrStatus;
-                for (int i1 = 0; i1 < CalData.CalVal.Length; i1++)
+                byte* ptrChar = ptrCalVal;
+                for (int numByte = 0; numByte < CalData.CalVal.Length; numByte++)
                 {
                     myData[i++] = *ptrChar++;
                 }
