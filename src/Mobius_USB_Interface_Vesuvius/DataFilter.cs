@@ -5734,10 +5734,10 @@ namespace Mobius_USB_Interface_Vesuvius
             }
             for (int k = 0; k < CalData.PwrCal.Length; k++)
             {
-                myData[i++] = (byte)(CalData.PwrCal[k].PwrPoints);
-                myData[i++] = (byte)(CalData.PwrCal[k].Padding1);
-                myData[i++] = (byte)(CalData.PwrCal[k].Padding2);
-                myData[i++] = (byte)(CalData.PwrCal[k].Padding3);
+                myData[i++] = CalData.PwrCal[k].PwrPoints;
+                myData[i++] = CalData.PwrCal[k].Padding1;
+                myData[i++] = CalData.PwrCal[k].Padding2;
+                myData[i++] = CalData.PwrCal[k].Padding3;
 
                 fixed (short* ptrTarget = &CalData.PwrCal[k].TargetPwr[0])
                 {
@@ -6509,7 +6509,7 @@ namespace Mobius_USB_Interface_Vesuvius
             int NumBytes = 1;
             byte[] obuff = new byte[NumBytes];
 
-            obuff[0] = (byte)(ISR_TS_WRITE_PROG_FREQ_MODE);
+            obuff[0] = ISR_TS_WRITE_PROG_FREQ_MODE;
             bool success = USBWrite(hDevice, REQUEST_NIOS_COMMAND,
                                ((ushort)QUEUE_MSG_ADDRESS.ISR_FROM_PC_TO_NIOS), ref obuff,
                                                 ref NumBytes);
