@@ -3680,8 +3680,7 @@ namespace Mobius_USB_Interface_Vesuvius
             // The stored state is always the value assigned, whatever the previous state.
             set
             {
-                HoldState event_value = value;
-                switch (event_value)
+                switch (value)
                 {
                     case HoldState.Hold:
                         if (sweepHoldState == HoldState.Hold)
@@ -4632,13 +4631,12 @@ namespace Mobius_USB_Interface_Vesuvius
         /// </summary>
         private void ComputeNewFreqIndexListSize(int size, bool init)
         {
-            int num = size;
             List<int> localFreqIndexList = freqIndexList;
 
 
-            if (num > localFreqIndexList.Count)
+            if (size > localFreqIndexList.Count)
             {
-                int countToAdd = num - localFreqIndexList.Count;
+                int countToAdd = size - localFreqIndexList.Count;
                 for (int i = 0; i < localFreqIndexList.Count; i++)
                 {
                     localFreqIndexList[i] = 0;
@@ -4652,12 +4650,11 @@ namespace Mobius_USB_Interface_Vesuvius
                 }
 
             }
-            if (num < localFreqIndexList.Count)
+            if (size < localFreqIndexList.Count)
             {
-                int countToRemove = localFreqIndexList.Count - num;
-                int rangeStart = num;
+                int countToRemove = localFreqIndexList.Count - size;
 
-                localFreqIndexList.RemoveRange(rangeStart, countToRemove);
+                localFreqIndexList.RemoveRange(size, countToRemove);
                 if (init)
                 {
                     for (int i = 0; i < localFreqIndexList.Count; i++)
