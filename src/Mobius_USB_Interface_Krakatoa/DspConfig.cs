@@ -34,7 +34,7 @@ namespace Mobius_USB_Interface_Krakatoa
         private DspConst.SEGMENT_SWEEP_CONFIG segmentedSweepConfig = new DspConst.SEGMENT_SWEEP_CONFIG();
         private bool inRFCalibration;
         private bool collectQData;
-        private Mobius_USB_Interface.IMobius mobius2;
+        private Mobius_USB_Interface.IMobius mobius;
         private bool m_alcAvailable;
         private bool m_LOAvailable;
         private bool m_Port1ALCAvailable;
@@ -71,7 +71,7 @@ namespace Mobius_USB_Interface_Krakatoa
             isIfNormalizationNeeded = false;
             autoIfNormation = false;
             this.collectQData = false;
-            mobius2 = filter;
+            mobius = filter;
             
             InitDefaultALCBandsSetup();
             this.ALCAvailable = true;
@@ -218,35 +218,35 @@ namespace Mobius_USB_Interface_Krakatoa
            // Number of samples per point scales inversely with the clamped IFBW and linearly with
            // averaging. Example: IFBW 1 kHz with Average 2 gives (195e3 / 1e3) * 2 = 390. The
            // narrowest clamp of 10 Hz with Average 4 gives 78000, which is then capped at 65535.
-           UInt32 numPoints = (UInt32)((IFBW_195KHz / IFBW) * (config.Average));
+           UInt32 numSamples = (UInt32)((IFBW_195KHz / IFBW) * (config.Average));
 
-           if (numPoints > MAXSamples)
+           if (numSamples > MAXSamples)
            {
-              numPoints = MAXSamples;
+              numSamples = MAXSamples;
            }
 
            inRFCalibration = config.InRFCalibration;
 
            // The USB FIFOs are flushed before the mode is changed. SetCalibrationMode at the end
            // flushes them again after the gain type and cal mode are written.
-           mobius2.ResetUSBFifos();
+           mobius.ResetUSBFifos();
 
            measureMode = config.Measure_Mode;
            measureDirection = config.Measure_Direction;
-           mobius2.WriteMobiusMode((byte)measureMode);
+           mobius.WriteMobiusMode((byte)measureMode);
 
            // The measurement direction is sent to the hardware only in single-channel mode.
            // measureDirection is still stored for the MeasureDirection property in every mode.
            if (config.Measure_Mode == DspConst.MEASUREMENT_MODE.SINGLE_CHANNEL)
            {
-              mobius2.WriteMeasurementType(measureDirection);
+              mobius.WriteMeasurementType(measureDirection);
            }
            
            // The frequency list is re-sent only when the sample count changes. samplesPerPoint
            // starts at 195, which is the value produced by IFBW 1 kHz with Average 1.
-           if (numPoints != samplesPerPoint)
+           if (numSamples != samplesPerPoint)
            {
-              samplesPerPoint = numPoints;
+              samplesPerPoint = numSamples;
               FrequencyList(this.freqList, false);
            }
 
@@ -256,7 +256,7 @@ namespace Mobius_USB_Interface_Krakatoa
            
            try
            {
-              mobius2.WriteSrcPowerLevel((float)PowerLevel);
+              mobius.WriteSrcPowerLevel((float)PowerLevel);
            }
            catch (Exception e)
            {
@@ -268,7 +268,7 @@ namespace Mobius_USB_Interface_Krakatoa
            byte powerControl = Convert.ToByte(1);
            try
            {
-               mobius2.WritePowerControl(powerControl);
+               mobius.WritePowerControl(powerControl);
            }
            catch (Exception e)
            {
@@ -285,16 +285,16 @@ namespace Mobius_USB_Interface_Krakatoa
         {             
             try
             {
-                mobius2.WriteGainType((byte)fixedGainNormal);
+                mobius.WriteGainType((byte)fixedGainNormal);
             }
             catch (Exception e)
             {
                 ManagedEventLog.GetInstance().WriteErrorFromSource(ManagedEventLog.LogSources.DspLoader, e.Message + ": DspConfig::SetCalibrationMode");
             }
 
-            mobius2.SetCalMode(0);
+            mobius.SetCalMode(0);
                         
-            mobius2.ResetUSBFifos();                        
+            mobius.ResetUSBFifos();                        
         
         }
 
@@ -304,8 +304,8 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                syscfg.UseFakeMeasData = (byte)(mobius2.UseFakeMeasData ? 1 : 0);
-                syscfg.BypassPhaseLckCheck = (byte)(mobius2.BypassPhaseLckCheck ? 1 : 0);
+                syscfg.UseFakeMeasData = (byte)(mobius.UseFakeMeasData ? 1 : 0);
+                syscfg.BypassPhaseLckCheck = (byte)(mobius.BypassPhaseLckCheck ? 1 : 0);
                 syscfg.Clock_Reference = (byte)(config.Clock_Reference);
 
                 switch (config.TriggerMode)
@@ -339,8 +339,8 @@ namespace Mobius_USB_Interface_Krakatoa
 
             try
             {
-                syscfg.UseFakeMeasData = (byte)(mobius2.UseFakeMeasData ? 1 : 0);
-                syscfg.BypassPhaseLckCheck = (byte)(mobius2.BypassPhaseLckCheck ? 1 : 0);
+                syscfg.UseFakeMeasData = (byte)(mobius.UseFakeMeasData ? 1 : 0);
+                syscfg.BypassPhaseLckCheck = (byte)(mobius.BypassPhaseLckCheck ? 1 : 0);
                 syscfg.Clock_Reference = (byte)(config.Clock_Reference);
 
                 switch (config.TriggerMode)
@@ -376,9 +376,9 @@ namespace Mobius_USB_Interface_Krakatoa
 
 
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
-                    mobius2.SendSystemConfigurationInformation(ref syscfg);
+                    mobius.SendSystemConfigurationInformation(ref syscfg);
                 }
             }
             catch (Exception)
@@ -396,11 +396,11 @@ namespace Mobius_USB_Interface_Krakatoa
         private void GiveMeFrequencyOffsetData(short portNumber, ref long[] Frequency, ref int[] offset, ref int[] band, ref bool isAlcAvailable, out int size)
         {
             int count = 0;
-            bool ALCAvailable = false;
+            bool portAlcAvailable = false;
             size = 0;
-            GetALCAvailable(portNumber, ref ALCAvailable);
-            isAlcAvailable = ALCAvailable;
-            if (ALCAvailable == true)
+            GetALCAvailable(portNumber, ref portAlcAvailable);
+            isAlcAvailable = portAlcAvailable;
+            if (portAlcAvailable == true)
             {
                 for (count = 0; count < ALCCalFrequencyPowerOffsetList.Count; count++)
                 {
@@ -477,10 +477,10 @@ namespace Mobius_USB_Interface_Krakatoa
         private void GiveMePowerDACData(short portNumber, ref int[] power, ref int[] DAC, ref int[] band, out int size)
         {
             int count = 0;
-            bool ALCAvailable = false;
+            bool portAlcAvailable = false;
             size = 0;
-            GetALCAvailable(portNumber, ref ALCAvailable);
-            if (ALCAvailable == true)
+            GetALCAvailable(portNumber, ref portAlcAvailable);
+            if (portAlcAvailable == true)
             {
                 for (count = 0; count < ALCCalPowerDacList.Count; count++)
                 {
@@ -569,9 +569,9 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Mobius_USB_Interface.HardwareConfiguration.FREQ_POWER_POWEROFFSET ALCFreqPowerOffsetInfo = new Mobius_USB_Interface.HardwareConfiguration.FREQ_POWER_POWEROFFSET();
             int count = 0;
-            bool IsAlcAvailable = false;
-            GetALCAvailable(portNumber, ref IsAlcAvailable);
-            if (IsAlcAvailable == true)
+            bool portAlcAvailable = false;
+            GetALCAvailable(portNumber, ref portAlcAvailable);
+            if (portAlcAvailable == true)
             {
                 for (count = 0; count < size; count++)
                 {
@@ -613,9 +613,9 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Mobius_USB_Interface.HardwareConfiguration.POWER_DAC powerDacInfo = new Mobius_USB_Interface.HardwareConfiguration.POWER_DAC();
             int count = 0;
-            bool IsAlcAvailable = false;
-            GetALCAvailable(portNumber, ref IsAlcAvailable);
-            if (IsAlcAvailable == true)
+            bool portAlcAvailable = false;
+            GetALCAvailable(portNumber, ref portAlcAvailable);
+            if (portAlcAvailable == true)
             {
                 for (count = 0; count < size; count++)
                 {
@@ -640,9 +640,9 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Mobius_USB_Interface.HardwareConfiguration.FREQ_BANDS alcBandConfiguration = new Mobius_USB_Interface.HardwareConfiguration.FREQ_BANDS();
 
-            bool IsAlcAvailable = false;
-            GetALCAvailable(portNum, ref IsAlcAvailable);
-            if (IsAlcAvailable == true)
+            bool portAlcAvailable = false;
+            GetALCAvailable(portNum, ref portAlcAvailable);
+            if (portAlcAvailable == true)
             {
                 AlcBandList.Clear();
                 for (int count = 0; count < numOfBands; count++)
@@ -745,7 +745,7 @@ namespace Mobius_USB_Interface_Krakatoa
         /// <param name="portNumber">Port number. Pass 0 for port 1 and 1 for port 2.</param>
         private void GiveMePerPortALCInformation(int portNumber, ref Mobius_USB_Interface.ALCCalStruct alcCalInfo)
         {
-            bool ALCAvailable = false;
+            bool isAlcCalAvailable = false;
 
             int size = 0;
 
@@ -765,19 +765,19 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 int[] bandDAC = new int[559];
 
-                long[] BRFrequency = new long[9];
+                long[] bandConfigFrequency = new long[9];
 
-                int[] BRalcMode = new int[9];
+                int[] bandConfigAlcMode = new int[9];
 
                 Mobius_USB_Interface.HardwareConfiguration.ALC_DAC_LIMIT dacLimits = new Mobius_USB_Interface.HardwareConfiguration.ALC_DAC_LIMIT();
 
                 int calTemp = 0;
 
-                GiveMeFrequencyOffsetData((short)portNumber, ref Frequency, ref offset, ref band, ref ALCAvailable, out size);
+                GiveMeFrequencyOffsetData((short)portNumber, ref Frequency, ref offset, ref band, ref isAlcCalAvailable, out size);
 
                 GiveMePowerDACData((short)portNumber, ref power, ref DAC,  ref bandDAC, out size);
 
-                GiveMeBandConfiguration((short)portNumber, ref BRFrequency, ref BRalcMode, ref alcTimeStamp, ref dacLimits, ref calTemp, out size);
+                GiveMeBandConfiguration((short)portNumber, ref bandConfigFrequency, ref bandConfigAlcMode, ref alcTimeStamp, ref dacLimits, ref calTemp, out size);
 
                 alcCalInfo.Frequency = Frequency;
                 alcCalInfo.PowerOffset = offset;
@@ -786,16 +786,16 @@ namespace Mobius_USB_Interface_Krakatoa
                 alcCalInfo.DAC = DAC;
                 alcCalInfo.PowerDACBand = bandDAC;
 
-                alcCalInfo.BandConfigurationFrequency = BRFrequency;
-                alcCalInfo.BandConfigurationALCMode = BRalcMode;
+                alcCalInfo.BandConfigurationFrequency = bandConfigFrequency;
+                alcCalInfo.BandConfigurationALCMode = bandConfigAlcMode;
                 alcCalInfo.BandConfigurationTimeStamp = alcTimeStamp;
                 alcCalInfo.DACLimitMax = dacLimits.Max;
                 alcCalInfo.DACLimitMin = dacLimits.Min;
                 alcCalInfo.CalTemperature = calTemp;
                 // Availability is read again here, so the flag sent reflects the stored per-port
                 // state.
-                GetALCAvailable((int)portNumber, ref ALCAvailable);
-                alcCalInfo.isALCCalAvailable = Convert.ToByte(ALCAvailable);
+                GetALCAvailable((int)portNumber, ref isAlcCalAvailable);
+                alcCalInfo.isALCCalAvailable = Convert.ToByte(isAlcCalAvailable);
                 alcCalInfo.portNumber = (short)portNumber;
 
             }
@@ -997,9 +997,9 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 GiveMeLOInformation(ref loCalInformation);
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
-                    mobius2.SendLOCalInformation(ref loCalInformation);
+                    mobius.SendLOCalInformation(ref loCalInformation);
                 }
             }
             catch (Exception)
@@ -1021,9 +1021,9 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 GiveMePerPortALCInformation(portNumber, ref alcCalInformation);
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
-                    mobius2.SendALCCalInformation(portNumber, ref alcCalInformation);
+                    mobius.SendALCCalInformation(portNumber, ref alcCalInformation);
                 }
             
             }
@@ -1046,7 +1046,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 bool isAlcCalDataAvailable = false;
 
                 UInt32 alcCalVer = 0;
-                mobius2.GetALCCalVersionInfo(ref alcCalVer);
+                mobius.GetALCCalVersionInfo(ref alcCalVer);
                 ALCCalVersion = alcCalVer;
                 
                 if (alcCalVer == 1000)
@@ -1062,15 +1062,15 @@ namespace Mobius_USB_Interface_Krakatoa
                     alcCalInformation.PowerOffset = new int[97];
                     alcCalInformation.Power = new int[559];
 
-                    if (mobius2 != null)
+                    if (mobius != null)
                     {
                         if (portNumber == 0)
                         {
-                            isAlcCalDataAvailable = mobius2.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL1, ref alcCalInformation);
+                            isAlcCalDataAvailable = mobius.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL1, ref alcCalInformation);
                         }
                         else if (1 == portNumber)
                         {
-                            isAlcCalDataAvailable = mobius2.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL2, ref alcCalInformation);
+                            isAlcCalDataAvailable = mobius.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL2, ref alcCalInformation);
                         }
 
                         if (isAlcCalDataAvailable == true)
@@ -1092,15 +1092,15 @@ namespace Mobius_USB_Interface_Krakatoa
                     alcCalInformation.PowerOffset = new int[87];
                     alcCalInformation.Power = new int[350];
 
-                    if (mobius2 != null)
+                    if (mobius != null)
                     {
                         if (portNumber == 0)
                         {
-                            isAlcCalDataAvailable = mobius2.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL1, ref alcCalInformation);
+                            isAlcCalDataAvailable = mobius.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL1, ref alcCalInformation);
                         }
                         else if (1 == portNumber)
                         {
-                            isAlcCalDataAvailable = mobius2.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL2, ref alcCalInformation);
+                            isAlcCalDataAvailable = mobius.ReceivePortALCCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_ALC_CAL2, ref alcCalInformation);
                         }
 
                         if (isAlcCalDataAvailable == true)
@@ -1162,9 +1162,9 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             bool done = false;
             bool isSuccess = true;
-            string xmlnode = string.Empty;
-            string arrayindex = string.Empty;
-            string[] arrayindexparts = null;
+            string elementName = string.Empty;
+            string entryText = string.Empty;
+            string[] entryParts = null;
             Mobius_USB_Interface.HardwareConfiguration.FREQ_DAC LODAC = new Mobius_USB_Interface.HardwareConfiguration.FREQ_DAC();
 
             try
@@ -1194,16 +1194,16 @@ namespace Mobius_USB_Interface_Krakatoa
                         switch (xmlr.NodeType)
                         {
                             case XmlNodeType.Element:
-                                xmlnode = xmlr.Name;
-                                if (xmlnode.Contains("Index"))
+                                elementName = xmlr.Name;
+                                if (elementName.Contains("Index"))
                                 {
                                     //Get Full string, leaving the reader on the end element so the next entry is read
-                                    arrayindex = xmlr.ReadString();
-                                    arrayindexparts = arrayindex.Split(',');
+                                    entryText = xmlr.ReadString();
+                                    entryParts = entryText.Split(',');
 
                                     //Get Attributes
-                                    LODAC.Frequency = (Convert.ToDouble(arrayindexparts[0].Trim())) * 1e6;
-                                    LODAC.Dac = (int.Parse(arrayindexparts[1].Trim(), System.Globalization.NumberStyles.AllowHexSpecifier));
+                                    LODAC.Frequency = (Convert.ToDouble(entryParts[0].Trim())) * 1e6;
+                                    LODAC.Dac = (int.Parse(entryParts[1].Trim(), System.Globalization.NumberStyles.AllowHexSpecifier));
                                     LOFreqAndDACTable.Add(LODAC);
                                 }
                                 break;
@@ -1324,7 +1324,7 @@ namespace Mobius_USB_Interface_Krakatoa
             // that takes no LO table.
             LOFreqAndDACTable.Clear();
             UInt32 loCalVer = 0;
-            mobius2.GetLOCalVersionInfo(ref loCalVer);
+            mobius.GetLOCalVersionInfo(ref loCalVer);
             LOCalVersion = loCalVer;
             try
             {
@@ -1341,9 +1341,9 @@ namespace Mobius_USB_Interface_Krakatoa
                     loCalInformation.DAC = new int[46];
                     loCalInformation.Power = new int[46];
 
-                    if (mobius2 != null)
+                    if (mobius != null)
                     {
-                        isLoCalDataAvailable = mobius2.ReceiveLOCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_LO_CAL, ref loCalInformation);
+                        isLoCalDataAvailable = mobius.ReceiveLOCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_LO_CAL, ref loCalInformation);
 
                         if (isLoCalDataAvailable == true)
                         {
@@ -1359,9 +1359,9 @@ namespace Mobius_USB_Interface_Krakatoa
                     loCalInformation.DAC = new int[20];
                     loCalInformation.Power = new int[20];
 
-                    if (mobius2 != null)
+                    if (mobius != null)
                     {
-                        isLoCalDataAvailable = mobius2.ReceiveLOCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_LO_CAL, ref loCalInformation);
+                        isLoCalDataAvailable = mobius.ReceiveLOCalData(Mobius_USB_Interface.PC_TRIG_ACTION.PC_TRIG_LO_CAL, ref loCalInformation);
 
                         if (isLoCalDataAvailable == true)
                         {
@@ -1424,12 +1424,12 @@ namespace Mobius_USB_Interface_Krakatoa
         private void LoadALCCalFrequencyPowerOffsetData()
         {
             Mobius_USB_Interface.PowerCalFrequencySweep powerCalInfo = new Mobius_USB_Interface.PowerCalFrequencySweep();
-            string aLCCalPath = powerCalInfo.DependenciesFolderPath + @"\ALCCalibrationFrequencyPowerOffset.xml";
+            string alcCalPath = powerCalInfo.DependenciesFolderPath + @"\ALCCalibrationFrequencyPowerOffset.xml";
 
             //If the configuration has already been loaded, dont reload it.
-            if (m_ALCCalFreqAndOffsetTable.Count == 0 && File.Exists(aLCCalPath) == true)
+            if (m_ALCCalFreqAndOffsetTable.Count == 0 && File.Exists(alcCalPath) == true)
             {
-                powerCalInfo.LoadALCCalFrequencyPowerOffsetData(aLCCalPath, ref this.m_ALCCalFreqAndOffsetTable);
+                powerCalInfo.LoadALCCalFrequencyPowerOffsetData(alcCalPath, ref this.m_ALCCalFreqAndOffsetTable);
             }
             else if (m_ALCCalFreqAndOffsetTable.Count == 0)
             {
@@ -1445,12 +1445,12 @@ namespace Mobius_USB_Interface_Krakatoa
         private void LoadALCCalPowerDacData()
         {
             Mobius_USB_Interface.PowerCalFrequencySweep powerCalInfo = new Mobius_USB_Interface.PowerCalFrequencySweep();
-            string aLCCalPath = powerCalInfo.DependenciesFolderPath + @"\ALCCalibrationPowerDac.xml";
+            string alcCalPath = powerCalInfo.DependenciesFolderPath + @"\ALCCalibrationPowerDac.xml";
 
             //If the configuration has already been loaded, dont reload it.
-            if (m_ALCCalPowerAndDACTable.Count == 0 && File.Exists(aLCCalPath) == true)
+            if (m_ALCCalPowerAndDACTable.Count == 0 && File.Exists(alcCalPath) == true)
             {
-                powerCalInfo.LoadALCCalPowerDacData(aLCCalPath, ref this.m_ALCCalPowerAndDACTable);
+                powerCalInfo.LoadALCCalPowerDacData(alcCalPath, ref this.m_ALCCalPowerAndDACTable);
             }
             else if (m_ALCCalPowerAndDACTable.Count == 0)
             {
@@ -1474,55 +1474,55 @@ namespace Mobius_USB_Interface_Krakatoa
             // Port 0 and port 1 always get a dictionary entry, which is empty if the file is
             // missing. This means that later index [0]/[1] lookups in PowerList do not throw
             // KeyNotFound. A loaded entry replaces the existing one only when it holds data.
-            Mobius_USB_Interface.PowerCalPowerSweep userPowerCalFrequencySweepInfoPort1 = new Mobius_USB_Interface.PowerCalPowerSweep();
-            Mobius_USB_Interface.PowerCalPowerSweep userPowerCalFrequencySweepInfoPort2 = new Mobius_USB_Interface.PowerCalPowerSweep();
+            Mobius_USB_Interface.PowerCalPowerSweep userPowerCalPowerSweepInfoPort1 = new Mobius_USB_Interface.PowerCalPowerSweep();
+            Mobius_USB_Interface.PowerCalPowerSweep userPowerCalPowerSweepInfoPort2 = new Mobius_USB_Interface.PowerCalPowerSweep();
 
-            string powerCalPath = userPowerCalFrequencySweepInfoPort1.DependenciesFolderPath + @"\Serialization\Ch1_Port1LinearCal.xml";
+            string powerCalPath = userPowerCalPowerSweepInfoPort1.DependenciesFolderPath + @"\Serialization\Ch1_Port1LinearCal.xml";
 
             //Hardcoding the Dictionary with Port numbers
             if (false == m_UserPowerCalPowerSweepInfo.ContainsKey(0))
             {
-                m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalFrequencySweepInfoPort1);
+                m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalPowerSweepInfoPort1);
             }
 
             if (File.Exists(powerCalPath) == true)
             {
-                userPowerCalFrequencySweepInfoPort1.LoadPowerCalFrequencyOffsetData(powerCalPath);
-                if (userPowerCalFrequencySweepInfoPort1.CWFrequencyPowerOffsetList.Count != 0)
+                userPowerCalPowerSweepInfoPort1.LoadPowerCalFrequencyOffsetData(powerCalPath);
+                if (userPowerCalPowerSweepInfoPort1.CWFrequencyPowerOffsetList.Count != 0)
                 {
                     if (false == m_UserPowerCalPowerSweepInfo.ContainsKey(0))
                     {
-                        m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalFrequencySweepInfoPort1);
+                        m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalPowerSweepInfoPort1);
                     }
                     else
                     {
                         m_UserPowerCalPowerSweepInfo.Remove(0);
-                        m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalFrequencySweepInfoPort1);
+                        m_UserPowerCalPowerSweepInfo.Add(0, userPowerCalPowerSweepInfoPort1);
                     }
                 }
             }
 
-            powerCalPath = userPowerCalFrequencySweepInfoPort2.DependenciesFolderPath + @"\Serialization\Ch1_Port2LinearCal.xml";
+            powerCalPath = userPowerCalPowerSweepInfoPort2.DependenciesFolderPath + @"\Serialization\Ch1_Port2LinearCal.xml";
 
             //Hardcoding the Dictionary with Port numbers
             if (false == m_UserPowerCalPowerSweepInfo.ContainsKey(1))
             {
-                m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalFrequencySweepInfoPort2);
+                m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalPowerSweepInfoPort2);
             }
 
             if (File.Exists(powerCalPath) == true)
             {
-                userPowerCalFrequencySweepInfoPort2.LoadPowerCalFrequencyOffsetData(powerCalPath);
-                if (userPowerCalFrequencySweepInfoPort2.CWFrequencyPowerOffsetList.Count != 0)
+                userPowerCalPowerSweepInfoPort2.LoadPowerCalFrequencyOffsetData(powerCalPath);
+                if (userPowerCalPowerSweepInfoPort2.CWFrequencyPowerOffsetList.Count != 0)
                 {
                     if (false == m_UserPowerCalPowerSweepInfo.ContainsKey(1))
                     {
-                        m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalFrequencySweepInfoPort2);
+                        m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalPowerSweepInfoPort2);
                     }
                     else
                     {
                         m_UserPowerCalPowerSweepInfo.Remove(1);
-                        m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalFrequencySweepInfoPort2);
+                        m_UserPowerCalPowerSweepInfo.Add(1, userPowerCalPowerSweepInfoPort2);
                     }
                 }
             }
@@ -1630,7 +1630,7 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public void FrequencyList(DspConst.FREQ_LIST fls, DspConst.MEAS_CONFIGURATION config, DspConst.DATA_POINT_ATTRIBUTES datapointattributes, bool saveFreqList, bool[] applyUserPowerCal, bool TSFixedGainMode, Int64 TSDACValue, Mobius_USB_Interface.InternalSourceStatus internalSrcStatus, Mobius_USB_Interface.MultipleSourceEquationData multipleSrcEquationData)
         {
-            mobius2.ResetUSBFifos();
+            mobius.ResetUSBFifos();
 
             float[] powerArray = new float[2];
             powerArray[0] = config.Single_Src_Power[0];
@@ -1655,11 +1655,11 @@ namespace Mobius_USB_Interface_Krakatoa
             Mobius_USB_Interface.HardwareConfiguration hwConfig = null;
             if (LOFreqAndDACTable.Count != 0)
             {
-                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(noOfPoints, LOFreqAndDACTable, mobius2.FrequencyPlanRevision);
+                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(noOfPoints, LOFreqAndDACTable, mobius.FrequencyPlanRevision);
             }
             else
             {
-                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(noOfPoints, mobius2.FrequencyPlanRevision);
+                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(noOfPoints, mobius.FrequencyPlanRevision);
             }
 
             if (hwConfig != null)
@@ -1719,7 +1719,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     bandIndex[i] = hwConfig.FrequencyList[i].IF_Chain.IF_BAND_NUM;
                 }
 
-                mobius2.LoadRcvrFreq(noOfPoints, relative_freq, bandIndex);
+                mobius.LoadRcvrFreq(noOfPoints, relative_freq, bandIndex);
 
                 if (autoIfNormation == true)
                 {
@@ -1744,7 +1744,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 #region Frequency-list download logic
                 int freqMessageSize = hwConfig.NumberOfBytesInList();
-                mobius2.WriteMsgData(Mobius_USB_Interface.CommandType.CONFIG, Mobius_USB_Interface.MessageType.ISR_OUT_DATA_READY,
+                mobius.WriteMsgData(Mobius_USB_Interface.CommandType.CONFIG, Mobius_USB_Interface.MessageType.ISR_OUT_DATA_READY,
                     ref hwConfig.DataBuffer, ref freqMessageSize);
                 #endregion
             }
@@ -1765,7 +1765,7 @@ namespace Mobius_USB_Interface_Krakatoa
         /// </summary>
         public void PowerList(DspConst.POWER_LIST[] pwls, int a_NumOfPorts, DspConst.MEAS_CONFIGURATION config, DspConst.DATA_POINT_ATTRIBUTES datapointattributes, bool savePowerList, bool[] applyUserPowerCal, bool TSFixedGainMode, Int64 TSDACValue, Mobius_USB_Interface.InternalSourceStatus internalSrcStatus, Mobius_USB_Interface.MultipleSourceEquationData multipleSrcEquationData)
         {
-            mobius2.ResetUSBFifos();
+            mobius.ResetUSBFifos();
 
             //length for data
             int dataLength = 0;
@@ -1795,11 +1795,11 @@ namespace Mobius_USB_Interface_Krakatoa
             Mobius_USB_Interface.HardwareConfiguration hwConfig = null;
             if (LOFreqAndDACTable.Count != 0)
             {
-                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(powerPointsNeeded, LOFreqAndDACTable, mobius2.FrequencyPlanRevision);
+                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(powerPointsNeeded, LOFreqAndDACTable, mobius.FrequencyPlanRevision);
             }
             else
             {
-                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(powerPointsNeeded, mobius2.FrequencyPlanRevision);
+                hwConfig = new Mobius_USB_Interface.HardwareConfiguration(powerPointsNeeded, mobius.FrequencyPlanRevision);
             }
 
             if (hwConfig != null)
@@ -1855,7 +1855,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 #region Power-list download logic
                 int powerListMessageSize = hwConfig.NumberOfBytesInList();
-                mobius2.WriteMsgData(Mobius_USB_Interface.CommandType.CONFIG, Mobius_USB_Interface.MessageType.ISR_OUT_DATA_READY,
+                mobius.WriteMsgData(Mobius_USB_Interface.CommandType.CONFIG, Mobius_USB_Interface.MessageType.ISR_OUT_DATA_READY,
                     ref hwConfig.DataBuffer, ref powerListMessageSize);
                 #endregion
             }
@@ -1881,7 +1881,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public void FrequencyIndex(DspConst.FREQ_INDEX freqIndex)
         {
-            if (!mobius2.InputFreqIndexList(freqIndex))
+            if (!mobius.InputFreqIndexList(freqIndex))
             {
                 throw new Exception("Error writing FREQ_Index configuration.");
             }
@@ -1923,9 +1923,9 @@ namespace Mobius_USB_Interface_Krakatoa
                     ifGainRanging.GR[3] = Convert.ToByte(ifGrConfig.IF_GR_value[1]);
                 }
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
-                    mobius2.SendIFGainRangingInformation(ref ifGainRanging);
+                    mobius.SendIFGainRangingInformation(ref ifGainRanging);
                 }
 
             }
@@ -1940,7 +1940,7 @@ namespace Mobius_USB_Interface_Krakatoa
             // The first call skips the FIFO reset. Every later call flushes the FIFOs.
             if (!isFirstTime)
             {
-                mobius2.ResetUSBFifos();
+                mobius.ResetUSBFifos();
             }
             isFirstTime = false;
         }
@@ -1969,7 +1969,7 @@ namespace Mobius_USB_Interface_Krakatoa
                     segSweepConfig.IFBW[i] = config.SegmentParam[i].SegIFBW;
                 }
 
-                if (!mobius2.SendSegmentedSweepConfigInformation(segSweepConfig))
+                if (!mobius.SendSegmentedSweepConfigInformation(segSweepConfig))
                 {
                     throw new Exception("Error writing the segmented sweep configuration;");
                 }
@@ -1984,7 +1984,7 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Mobius_USB_Interface.DATA_POINT_ATTRIBUTES dataPointAttributes = new Mobius_USB_Interface.DATA_POINT_ATTRIBUTES();
             // A sweep type that is not mapped is sent as Unassigned.
-            Mobius_USB_Interface.SweepType sweeptype = Mobius_USB_Interface.SweepType.Unassigned; 
+            Mobius_USB_Interface.SweepType mobiusSweepType = Mobius_USB_Interface.SweepType.Unassigned; 
             try
             {
                 dataPointAttributes.CW_Mode = dataPointAttributesInfo.CW_Mode;
@@ -1994,22 +1994,22 @@ namespace Mobius_USB_Interface_Krakatoa
                 dataPointAttributes.PwrTotalPoints = dataPointAttributesInfo.PwrTotalPoints;
                 dataPointAttributes.SinglePwr_Mode = dataPointAttributesInfo.SinglePwr_Mode;
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
                     if (sweepType == DspConst.SWEEP_TYPE.FREQUENCY_SWEEP)
                     {
-                        sweeptype = Mobius_USB_Interface.SweepType.Frequency;
+                        mobiusSweepType = Mobius_USB_Interface.SweepType.Frequency;
                     }
                     else if (sweepType == DspConst.SWEEP_TYPE.POWER_SWEEP)
                     {
-                        sweeptype = Mobius_USB_Interface.SweepType.Power;
+                        mobiusSweepType = Mobius_USB_Interface.SweepType.Power;
                     }
                     else if ((sweepType == DspConst.SWEEP_TYPE.SEGMENTED_SWEEP_LINEAR) || (sweepType == DspConst.SWEEP_TYPE.SEGMENTED_SWEEP_LOG))
                     {
-                        sweeptype = Mobius_USB_Interface.SweepType.Segmented;
+                        mobiusSweepType = Mobius_USB_Interface.SweepType.Segmented;
                     }
 
-                    mobius2.SendDataPointAttributeInformation(sweeptype, ref dataPointAttributes);
+                    mobius.SendDataPointAttributeInformation(mobiusSweepType, ref dataPointAttributes);
                 }
 
             }
@@ -2037,9 +2037,9 @@ namespace Mobius_USB_Interface_Krakatoa
                 measConfig.Delay_Per_Point_En = (Byte)measurementConfiguration.Delay_Per_Point_En;
                 measConfig.Delay_Per_Point_usec = (UInt32)measurementConfiguration.Delay_Per_Point_usec;
 
-                if (mobius2 != null)
+                if (mobius != null)
                 {
-                    mobius2.SendMeasurementConfigurationInformation(ref measConfig);
+                    mobius.SendMeasurementConfigurationInformation(ref measConfig);
                 }
             }
             catch (Exception)
@@ -2053,7 +2053,7 @@ namespace Mobius_USB_Interface_Krakatoa
             // A value of zero or less leaves the current packet size unchanged.
             if (config.PointCollectNeeded > 0)
             {
-                mobius2.PacketSize = config.PointCollectNeeded;
+                mobius.PacketSize = config.PointCollectNeeded;
             }
 
             // SweepDelay arrives in seconds and is sent in microseconds: 0.0025 s becomes 2500.
@@ -2063,7 +2063,7 @@ namespace Mobius_USB_Interface_Krakatoa
             UInt32 SweepDelay = Convert.ToUInt32(SweepDelaySecs);
             try
             {
-                mobius2.SetDelayPerPoint(config.EnableDelayPerPoint, SweepDelay);
+                mobius.SetDelayPerPoint(config.EnableDelayPerPoint, SweepDelay);
             }
             catch (Exception x)
             {
@@ -2083,7 +2083,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 // The hardware timestamp is updated only when normalization is switched on.
                 if (value == true)
                 {
-                    mobius2.UpdateDateTimeStamp();
+                    mobius.UpdateDateTimeStamp();
                 }
                 this.isIfNormalizationNeeded = value;
             }
@@ -2111,7 +2111,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public void SendSerialNumber(UInt32 serialNum)
         {
-            if (!mobius2.SendSerialNumber(serialNum))
+            if (!mobius.SendSerialNumber(serialNum))
             {
                 throw new Exception("Error writing in SendSerialNumber");
             }
@@ -2119,7 +2119,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public void UpdateFirmware(string pathname, UInt32 type)
         {
-            if (!mobius2.UpdateFirmware(pathname, type))
+            if (!mobius.UpdateFirmware(pathname, type))
             {
                 throw new Exception("Error updating firmware");
             }
@@ -2127,7 +2127,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public void UpdateFirmware(List<string> pathNames, UInt32 type)
         {
-            if (! mobius2.UpdateFirmware(pathNames, type))
+            if (! mobius.UpdateFirmware(pathNames, type))
             {
                 throw new Exception("Error updating firmware");
             }
@@ -2135,7 +2135,7 @@ namespace Mobius_USB_Interface_Krakatoa
 
         public void PowerIndex(DspConst.POWER_INDEX config, DspConst.PORT_NUM_TYPE port)
         {
-            if (!mobius2.InputPowerIndexList(config, port))
+            if (!mobius.InputPowerIndexList(config, port))
             {
                 throw new Exception("Error writing Power index list");
             }
