@@ -669,16 +669,16 @@ namespace Mobius_USB_Interface
       MultipleSourceEquationData multipleSrcEquationData
     )
     {
-      float[][] SrcPower1_ALCPower = new float[2][]; // 2D array for power version 1
-      float[][] NewSrcPower_ALCPower = new float[2][]; // 2D array for power versin 2
+      float[][] alcSrcPower = new float[2][]; // 2D array for power version 1
+      float[][] requestedSrcPower = new float[2][]; // 2D array for power versin 2
 
       isSegmentedSweep = (config.SweepType == 2); //used during segmented sweep
 
-      SrcPower1_ALCPower[0] = new float[a_uiNumberOfPoints];
-      SrcPower1_ALCPower[1] = new float[a_uiNumberOfPoints];
+      alcSrcPower[0] = new float[a_uiNumberOfPoints];
+      alcSrcPower[1] = new float[a_uiNumberOfPoints];
 
-      NewSrcPower_ALCPower[0] = new float[1];
-      NewSrcPower_ALCPower[1] = new float[1];
+      requestedSrcPower[0] = new float[1];
+      requestedSrcPower[1] = new float[1];
 
       bool PowerCalNotApplied = false;
 
@@ -692,8 +692,8 @@ namespace Mobius_USB_Interface
 
 
 
-      SrcPower1_ALCPower[0][0] = SrcPower[0];
-      SrcPower1_ALCPower[1][0] = SrcPower[1];
+      alcSrcPower[0][0] = SrcPower[0];
+      alcSrcPower[1][0] = SrcPower[1];
 
       if (!PowerCalNotApplied)
       {
@@ -707,21 +707,21 @@ namespace Mobius_USB_Interface
         switch (powerCalMode)
         {
           case PowerCalMode.ALCCalFreqSweep:
-            FindDACValueForCurrentFrequency(0, dataFreqSrc1, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, SrcPower1_ALCPower, powerCalMode);
-            FindDACValueForCurrentFrequency(1, dataFreqSrc2, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, SrcPower1_ALCPower, powerCalMode);
+            FindDACValueForCurrentFrequency(0, dataFreqSrc1, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, alcSrcPower, powerCalMode);
+            FindDACValueForCurrentFrequency(1, dataFreqSrc2, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, alcSrcPower, powerCalMode);
             break;
 
           case PowerCalMode.PowerCalFreqSweep:
             {
               // The single requested power is wrapped as a one-element array, because the offset
               // routine reads index 0 unless segmented.
-              NewSrcPower_ALCPower[0][0] = SrcPower[0];
-              NewSrcPower_ALCPower[1][0] = SrcPower[1];
-              FindOffsetFromPowerCalTable(0, dataFreqSrc1, PowerCalFreqAndOffsetTable[0].FrequencyPowerOffsetList, NewSrcPower_ALCPower[0], a_uiNumberOfPoints, out SrcPower1_ALCPower[0], powerCalMode, ApplyPowerCal[0]);
-              FindOffsetFromPowerCalTable(1, dataFreqSrc2, PowerCalFreqAndOffsetTable[1].FrequencyPowerOffsetList, NewSrcPower_ALCPower[1], a_uiNumberOfPoints, out SrcPower1_ALCPower[1], powerCalMode, ApplyPowerCal[1]);
+              requestedSrcPower[0][0] = SrcPower[0];
+              requestedSrcPower[1][0] = SrcPower[1];
+              FindOffsetFromPowerCalTable(0, dataFreqSrc1, PowerCalFreqAndOffsetTable[0].FrequencyPowerOffsetList, requestedSrcPower[0], a_uiNumberOfPoints, out alcSrcPower[0], powerCalMode, ApplyPowerCal[0]);
+              FindOffsetFromPowerCalTable(1, dataFreqSrc2, PowerCalFreqAndOffsetTable[1].FrequencyPowerOffsetList, requestedSrcPower[1], a_uiNumberOfPoints, out alcSrcPower[1], powerCalMode, ApplyPowerCal[1]);
 
-              FindDACValueForCurrentFrequency(0, dataFreqSrc1, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, SrcPower1_ALCPower, powerCalMode);
-              FindDACValueForCurrentFrequency(1, dataFreqSrc2, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, SrcPower1_ALCPower, powerCalMode);
+              FindDACValueForCurrentFrequency(0, dataFreqSrc1, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, alcSrcPower, powerCalMode);
+              FindDACValueForCurrentFrequency(1, dataFreqSrc2, ALCCalFreqAndOffsetTable, ALCCalPowerAndDACTable, a_uiNumberOfPoints, alcSrcPower, powerCalMode);
             }
             break;
         }
@@ -748,7 +748,7 @@ namespace Mobius_USB_Interface
       float LocalPowerOffset = 0;
       List<FREQ_POWER_POWEROFFSET>[] PowerCalFreqOffsetList = new List<FREQ_POWER_POWEROFFSET>[2];
       int k = 0;
-      float[] temp = new float[a_NumOfPoints];
+      float[] segmentPower = new float[a_NumOfPoints];
       int NumOfSegments = 0;
       a_NewSrcPower = new float[a_NumOfPoints];
 
@@ -782,7 +782,7 @@ namespace Mobius_USB_Interface
         {
           for (int i = 0; i < segmentedSweepConfig.SegmentPts[k]; i++)
           {
-            temp[i + InitialIndex] = segmentedSweepConfig.SegmentParam[k].Int_SegPwr[a_bPortNum];
+            segmentPower[i + InitialIndex] = segmentedSweepConfig.SegmentParam[k].Int_SegPwr[a_bPortNum];
           }
           InitialIndex += segmentedSweepConfig.SegmentPts[k];
           k++;
@@ -799,7 +799,7 @@ namespace Mobius_USB_Interface
             FindOffsetPerFrequency(dataFreq.Freq[i], PowerCalFreqOffsetList[a_bPortNum], out LocalPowerOffset);
             if (isSegmentationSweep == true)
             {
-              a_NewSrcPower[i] = LocalPowerOffset + temp[i];
+              a_NewSrcPower[i] = LocalPowerOffset + segmentPower[i];
             }
             else
             {
@@ -818,7 +818,7 @@ namespace Mobius_USB_Interface
         for (int i = 0; i < a_NumOfPoints; i++)
         {
           if (isSegmentationSweep == true)
-            a_NewSrcPower[i] = temp[i];
+            a_NewSrcPower[i] = segmentPower[i];
           else
             a_NewSrcPower[i] = a_SrcPower[0];
         }
@@ -1538,9 +1538,9 @@ namespace Mobius_USB_Interface
       int i = 0;
 
       List<POWER_DAC> ALCCalPowerDACList = new List<POWER_DAC>();
-      List<POWER_DAC> NewALCCalPowerDACList = new List<POWER_DAC>();
+      List<POWER_DAC> bandPowerDACList = new List<POWER_DAC>();
       List<FREQ_POWER_POWEROFFSET> ALCCalFreqOffsetList = new List<FREQ_POWER_POWEROFFSET>();
-      List<FREQ_POWER_POWEROFFSET> NewFreqOffsetList = new List<FREQ_POWER_POWEROFFSET>();
+      List<FREQ_POWER_POWEROFFSET> bandFreqOffsetList = new List<FREQ_POWER_POWEROFFSET>();
 
       ushort bPortNum = (ushort)(a_bPortNum == PortNumber.Port1 ? 0 : 1);
       float l_fOffset;
@@ -1593,7 +1593,7 @@ namespace Mobius_USB_Interface
 
       while (i < ALCCalFreqOffsetList.Count && ALCCalFreqOffsetList[i].band == l_iBandNum)
       {
-        NewFreqOffsetList.Add(ALCCalFreqOffsetList[i++]);
+        bandFreqOffsetList.Add(ALCCalFreqOffsetList[i++]);
       }
 
       i = 0;
@@ -1621,22 +1621,22 @@ namespace Mobius_USB_Interface
 
       while (i < ALCCalPowerDACList.Count && ALCCalPowerDACList[i].band == l_iBandNum)
       {
-        NewALCCalPowerDACList.Add(ALCCalPowerDACList[i++]);
+        bandPowerDACList.Add(ALCCalPowerDACList[i++]);
       }
 
       // Both sources use the offset rows of the selected port's band, each evaluated at its own
       // frequency.
-      FindOffsetPerFrequency(dSrc1Freq, NewFreqOffsetList, out l_fOffset);
+      FindOffsetPerFrequency(dSrc1Freq, bandFreqOffsetList, out l_fOffset);
       SrcPower[0] = SrcPower[0] + l_fOffset;
-      FindOffsetPerFrequency(dSrc2Freq, NewFreqOffsetList, out l_fOffset);
+      FindOffsetPerFrequency(dSrc2Freq, bandFreqOffsetList, out l_fOffset);
       SrcPower[1] = SrcPower[1] + l_fOffset;
 
 
       // Point index 0 is passed, so the clamped DAC is also stored in AlcDACValues[port][0]. The
       // unclamped return value is what gets sent, held within the 16 bits it is sent in, so that a
       // DAC the source cannot level at stays out of range instead of wrapping.
-      AlcDac[0] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(0, SrcPower[0], NewALCCalPowerDACList, 0, a_CalMode)));
-      AlcDac[1] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(1, SrcPower[1], NewALCCalPowerDACList, 0, a_CalMode)));
+      AlcDac[0] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(0, SrcPower[0], bandPowerDACList, 0, a_CalMode)));
+      AlcDac[1] = Math.Max(0, Math.Min(UInt16.MaxValue, FindDACValuePerPower(1, SrcPower[1], bandPowerDACList, 0, a_CalMode)));
 
       ChangePowerBasedOnDAC(AlcDac, dSrc1Freq, dSrc2Freq, dLOFreq, false, internalSrcStatus);
 
