@@ -111,8 +111,8 @@ namespace Mobius_USB_Interface
       AlcDACValues = new long[2][];
      
 
-      AlcDACValues[0] = new long[(int)NumFreqListPoints];
-      AlcDACValues[1] = new long[(int)NumFreqListPoints];
+      AlcDACValues[0] = new long[NumFreqListPoints];
+      AlcDACValues[1] = new long[NumFreqListPoints];
 
 
       dataFreqSrc1.Freq = new double[NumberOfPoints];
@@ -146,8 +146,8 @@ namespace Mobius_USB_Interface
 
       AlcDACValues = new long[2][];
 
-      AlcDACValues[0] = new long[(int)NumFreqListPoints];
-      AlcDACValues[1] = new long[(int)NumFreqListPoints];
+      AlcDACValues[0] = new long[NumFreqListPoints];
+      AlcDACValues[1] = new long[NumFreqListPoints];
 
       dataFreqSrc1.Freq = new double[NumberOfPoints];
       dataFreqSrc2.Freq = new double[NumberOfPoints];
@@ -459,7 +459,7 @@ namespace Mobius_USB_Interface
             }
             else
             {
-              SrcPower[j][i] = (float)pwls[j].PwrList[i];
+              SrcPower[j][i] = pwls[j].PwrList[i];
             }
           }
 
@@ -559,7 +559,7 @@ namespace Mobius_USB_Interface
               if (SinglePwr_Mode[j] == 1)
                 SrcPower[j] = Single_Src_Power[j];
               else
-                SrcPower[j] = (float)pwls[j].PwrList[i];
+                SrcPower[j] = pwls[j].PwrList[i];
             }
 
             FrequencyList[i].PointNum = (uint)i;

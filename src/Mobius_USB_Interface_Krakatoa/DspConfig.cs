@@ -256,7 +256,7 @@ namespace Mobius_USB_Interface_Krakatoa
            
            try
            {
-              mobius.WriteSrcPowerLevel((float)PowerLevel);
+              mobius.WriteSrcPowerLevel(PowerLevel);
            }
            catch (Exception e)
            {
@@ -599,8 +599,8 @@ namespace Mobius_USB_Interface_Krakatoa
             Mobius_USB_Interface.HardwareConfiguration.FREQ_DAC loFrequencyDacInfo = new Mobius_USB_Interface.HardwareConfiguration.FREQ_DAC();            
             for (int count = 0; count < size; count++)
             {
-                loFrequencyDacInfo.Dac = (int)DAC[count];
-                loFrequencyDacInfo.Frequency = (long)Frequency[count];
+                loFrequencyDacInfo.Dac = DAC[count];
+                loFrequencyDacInfo.Frequency = Frequency[count];
                 loFrequencyDacInfo.Power = Power[count]/100f;
                 LOFreqAndDACTable.Add(loFrequencyDacInfo);
             }
@@ -620,8 +620,8 @@ namespace Mobius_USB_Interface_Krakatoa
                 for (count = 0; count < size; count++)
                 {
                     powerDacInfo.power = power[count] / 100f;
-                    powerDacInfo.dac = (int)DAC[count];
-                    powerDacInfo.band = (int)band[count];
+                    powerDacInfo.dac = DAC[count];
+                    powerDacInfo.band = band[count];
                     powerDacInfo.port = portNumber;
                     ALCCalPowerDacList.Add(powerDacInfo);
                 }
@@ -794,7 +794,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 alcCalInfo.CalTemperature = calTemp;
                 // Availability is read again here, so the flag sent reflects the stored per-port
                 // state.
-                GetALCAvailable((int)portNumber, ref isAlcCalAvailable);
+                GetALCAvailable(portNumber, ref isAlcCalAvailable);
                 alcCalInfo.isALCCalAvailable = Convert.ToByte(isAlcCalAvailable);
                 alcCalInfo.portNumber = (short)portNumber;
 
