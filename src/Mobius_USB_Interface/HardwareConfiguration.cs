@@ -583,8 +583,7 @@ namespace Mobius_USB_Interface
 
           // The array stays pinned by the fixed block for the whole copy. DataBuffer ends up
           // holding point 0's 192 bytes first, then point 1's, and so on.
-          COMPUTE_SETTING_STRUCT* ptr = indexList;
-          Byte* bytePtr = (Byte*)ptr;
+          Byte* bytePtr = (Byte*)indexList;
 
           for (i = 0; i < this.NumDataBufferBytes; i++)
           {
@@ -1490,8 +1489,7 @@ namespace Mobius_USB_Interface
           }
 
 
-          COMPUTE_SETTING_STRUCT* ptr = indexList;
-          Byte* bytePtr = (Byte*)ptr;
+          Byte* bytePtr = (Byte*)indexList;
 
           for (i = 0; i < this.NumDataBufferBytes; i++)
           {

@@ -1649,9 +1649,6 @@ namespace Mobius_USB_Interface_Krakatoa
 
             uint noOfPoints = datapointattributes.FreqTotalPoints;
 
-            float[] singlePortPower = new float[2];
-            singlePortPower = config.Single_Src_Power;
-
             Mobius_USB_Interface.HardwareConfiguration hwConfig = null;
             if (LOFreqAndDACTable.Count != 0)
             {
@@ -1699,7 +1696,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     // Without ALC or user cal, the plain overload uses only the per-port source
                     // powers.
-                    hwConfig.ComputeFrequencyList(singlePortPower, noOfPoints, (UInt16)config.Measuremt_Direction, fls, TSFixedGainMode, TSDACValue, internalSrcStatus, multipleSrcEquationData);
+                    hwConfig.ComputeFrequencyList(config.Single_Src_Power, noOfPoints, (UInt16)config.Measuremt_Direction, fls, TSFixedGainMode, TSDACValue, internalSrcStatus, multipleSrcEquationData);
                 }
 
                 UInt64[] relative_freq = new UInt64[noOfPoints];
@@ -2059,8 +2056,7 @@ namespace Mobius_USB_Interface_Krakatoa
             // SweepDelay arrives in seconds and is sent in microseconds: 0.0025 s becomes 2500.
             // Convert.ToUInt32 rounds the value, and throws if it is negative or above
             // UInt32.MaxValue, outside the try.
-            double SweepDelaySecs = (config.SweepDelay * 1e6);
-            UInt32 SweepDelay = Convert.ToUInt32(SweepDelaySecs);
+            UInt32 SweepDelay = Convert.ToUInt32(config.SweepDelay * 1e6);
             try
             {
                 mobius.SetDelayPerPoint(config.EnableDelayPerPoint, SweepDelay);
