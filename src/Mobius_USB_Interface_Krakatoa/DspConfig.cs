@@ -409,7 +409,7 @@ namespace Mobius_USB_Interface_Krakatoa
                         Frequency[size] = (long)ALCCalFrequencyPowerOffsetList[count].frequency;
                         // The cast to int truncates toward zero after scaling, so 0.129 becomes 12
                         // rather than 13.
-                        offset[size] = (int)(ALCCalFrequencyPowerOffsetList[count].powerOffset * 100);
+                        offset[size] = (int)(ALCCalFrequencyPowerOffsetList[count].powerOffset * FloatMultiplier);
                         band[size] = (ALCCalFrequencyPowerOffsetList[count].band);
                         size++;
                     }
@@ -450,7 +450,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 for (count = 0; count < LOFreqAndDACTable.Count; count++)
                 {
                     frequency[size] = (long)LOFreqAndDACTable[count].Frequency;
-                    power[size] = (int)(LOFreqAndDACTable[count].Power * 100);
+                    power[size] = (int)(LOFreqAndDACTable[count].Power * FloatMultiplier);
                     dac[size] = (int)(LOFreqAndDACTable[count].Dac);  
                     size++;
                 }
@@ -467,7 +467,7 @@ namespace Mobius_USB_Interface_Krakatoa
             }
 
             timeStamp = LoTimeTempInfo.TimeStamp;
-            temp = (int)(LoTimeTempInfo.TemperatureSensor * 100);            
+            temp = (int)(LoTimeTempInfo.TemperatureSensor * FloatMultiplier);            
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     if (ALCCalPowerDacList[count].port == portNumber)
                     {
-                        power[size] = (int)(ALCCalPowerDacList[count].power * 100);
+                        power[size] = (int)(ALCCalPowerDacList[count].power * FloatMultiplier);
                         DAC[size] = (int)(ALCCalPowerDacList[count].dac);
                         band[size] = (ALCCalPowerDacList[count].band);
                         size++;
@@ -523,7 +523,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 }
                 alcDacLimit = AlcBandList[0].AlcDacLimit; //Same for all the band configuration
                 timeStamp = AlcTimeTempInfo[(int)portNumber].TimeStamp; // This is the TimeStamp when the ALCCalibration is done.
-                temp = (int)(AlcTimeTempInfo[(int)portNumber].TemperatureSensor * 100); //This is the temp at the time of Alc calibration                
+                temp = (int)(AlcTimeTempInfo[(int)portNumber].TemperatureSensor * FloatMultiplier); //This is the temp at the time of Alc calibration                
             }
 
             size = count;
@@ -576,7 +576,7 @@ namespace Mobius_USB_Interface_Krakatoa
                 for (count = 0; count < size; count++)
                 {
                     ALCFreqPowerOffsetInfo.frequency = Frequency[count];
-                    ALCFreqPowerOffsetInfo.powerOffset = offset[count] / 100f;
+                    ALCFreqPowerOffsetInfo.powerOffset = offset[count] / (float)FloatMultiplier;
                     ALCFreqPowerOffsetInfo.band = band[count];
                     ALCFreqPowerOffsetInfo.port = portNumber;
                     ALCCalFrequencyPowerOffsetList.Add(ALCFreqPowerOffsetInfo);
@@ -601,12 +601,12 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 loFrequencyDacInfo.Dac = DAC[count];
                 loFrequencyDacInfo.Frequency = Frequency[count];
-                loFrequencyDacInfo.Power = Power[count]/100f;
+                loFrequencyDacInfo.Power = Power[count]/(float)FloatMultiplier;
                 LOFreqAndDACTable.Add(loFrequencyDacInfo);
             }
 
             LoTimeTempInfo.TimeStamp = timeStamp;
-            LoTimeTempInfo.TemperatureSensor = temp / 100f; // Float multipliers                   
+            LoTimeTempInfo.TemperatureSensor = temp / (float)FloatMultiplier; // Float multipliers                   
         }
 
         private void PopulatePowerDACData(short portNumber, int[] power, int[] DAC, int[] band, int size)
@@ -619,7 +619,7 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 for (count = 0; count < size; count++)
                 {
-                    powerDacInfo.power = power[count] / 100f;
+                    powerDacInfo.power = power[count] / (float)FloatMultiplier;
                     powerDacInfo.dac = DAC[count];
                     powerDacInfo.band = band[count];
                     powerDacInfo.port = portNumber;
@@ -659,7 +659,7 @@ namespace Mobius_USB_Interface_Krakatoa
             }
 
             AlcTimeTempInfo[portNum].TimeStamp = timeStamp;
-            AlcTimeTempInfo[portNum].TemperatureSensor = temp / 100f; // Float multipliers                   
+            AlcTimeTempInfo[portNum].TemperatureSensor = temp / (float)FloatMultiplier; // Float multipliers                   
         }
 
         #region Alternate ALC and LO Solution
@@ -821,11 +821,11 @@ namespace Mobius_USB_Interface_Krakatoa
             {
                 Mobius_USB_Interface.TIME_STAMP_STRUCT loTimeStamp = new Mobius_USB_Interface.TIME_STAMP_STRUCT();
 
-                long[] Frequency = new long[46];
+                long[] Frequency = new long[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
 
-                int[] Power = new int[46];
+                int[] Power = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
 
-                int[] DAC = new int[46];
+                int[] DAC = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
 
                 int calTemp = 0;
 
@@ -1333,13 +1333,13 @@ namespace Mobius_USB_Interface_Krakatoa
 
                 // Version 1000 uses the 46-point layout. Any other version uses the 20-point
                 // layout.
-                if (LOCalVersion == 1000)
+                if (LOCalVersion == Mobius_USB_Interface.LOCONSTANTS.LO_CAL_VERSION)
                 {
                     Mobius_USB_Interface.LOCalStruct_46Pts loCalInformation = new Mobius_USB_Interface.LOCalStruct_46Pts();
 
-                    loCalInformation.Frequency = new long[46];
-                    loCalInformation.DAC = new int[46];
-                    loCalInformation.Power = new int[46];
+                    loCalInformation.Frequency = new long[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
+                    loCalInformation.DAC = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
+                    loCalInformation.Power = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_46_PTS_SIZE];
 
                     if (mobius != null)
                     {
@@ -1355,9 +1355,9 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     Mobius_USB_Interface.LOCalStruct_20Pts loCalInformation = new Mobius_USB_Interface.LOCalStruct_20Pts();
 
-                    loCalInformation.Frequency = new long[20];
-                    loCalInformation.DAC = new int[20];
-                    loCalInformation.Power = new int[20];
+                    loCalInformation.Frequency = new long[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_20_PTS_SIZE];
+                    loCalInformation.DAC = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_20_PTS_SIZE];
+                    loCalInformation.Power = new int[Mobius_USB_Interface.LOCONSTANTS.LO_FREQ_DAC_TABLE_20_PTS_SIZE];
 
                     if (mobius != null)
                     {
@@ -1706,11 +1706,11 @@ namespace Mobius_USB_Interface_Krakatoa
                 {
                     if (hwConfig.FrequencyList[i].IF_Chain.IF_BAND_NUM == 0)
                     {
-                        relative_freq[i] = hwConfig.FrequencyList[i].Synth_LO.freq - 9710000;
+                        relative_freq[i] = hwConfig.FrequencyList[i].Synth_LO.freq - Mobius_USB_Interface.HardwareConfiguration.NOMINAL_IF_FREQ;
                     }
                     else
                     {
-                        relative_freq[i] = hwConfig.FrequencyList[i].Synth_LO.freq - 8990000;
+                        relative_freq[i] = hwConfig.FrequencyList[i].Synth_LO.freq - Mobius_USB_Interface.HardwareConfiguration.ALTERNATED_IF_FREQ;
                     }
 
                     bandIndex[i] = hwConfig.FrequencyList[i].IF_Chain.IF_BAND_NUM;
@@ -1904,7 +1904,7 @@ namespace Mobius_USB_Interface_Krakatoa
         {
             Mobius_USB_Interface.IF_GAIN_RANGING_STRUCT ifGainRanging = new Mobius_USB_Interface.IF_GAIN_RANGING_STRUCT();
 
-            ifGainRanging.GR = new Byte[4];
+            ifGainRanging.GR = new Byte[(int)Mobius_USB_Interface.IF_CHANNELS_ENUM.MAX_CHAN_COUNT];
 
             try
             {
@@ -1947,13 +1947,13 @@ namespace Mobius_USB_Interface_Krakatoa
             // array. Points to collect are capped at 20 per segment.
             Mobius_USB_Interface.SEGMENT_SWEEP_CONFIG segSweepConfig = new Mobius_USB_Interface.SEGMENT_SWEEP_CONFIG();
 
-            segSweepConfig.Pts = new int[50];
-            segSweepConfig.PtsToCollect = new UInt32[50];
-            segSweepConfig.Number_Avg = new UInt32[50];
-            segSweepConfig.IFBW = new UInt32[50];
+            segSweepConfig.Pts = new int[Mobius_USB_Interface.SEGMENTEDSWEEP.MAX_SEGMENTS];
+            segSweepConfig.PtsToCollect = new UInt32[Mobius_USB_Interface.SEGMENTEDSWEEP.MAX_SEGMENTS];
+            segSweepConfig.Number_Avg = new UInt32[Mobius_USB_Interface.SEGMENTEDSWEEP.MAX_SEGMENTS];
+            segSweepConfig.IFBW = new UInt32[Mobius_USB_Interface.SEGMENTEDSWEEP.MAX_SEGMENTS];
             try
             {
-                for (int i = 0; i < 50; i++)
+                for (int i = 0; i < Mobius_USB_Interface.SEGMENTEDSWEEP.MAX_SEGMENTS; i++)
                 {
                     segSweepConfig.Pts[i] = config.SegmentPts[i];
                     segSweepConfig.PtsToCollect[i] = config.PointsToCollect[i];
