@@ -48,11 +48,11 @@ namespace Mobius_USB_Interface
     /// Per-synthesizer state from the previous point, indexed by IntSourceIdx (5 paths). It lets
     /// BandDly count PLL band changes across a sweep.
     /// </summary>
-    private ulong[] prev_l_ulPLL1Freq = new ulong[5];
-    private ulong[] prev_l_ulPLL2Freq = new ulong[5];
-    private byte[] prev_pll_ref = new byte[5];
-    private byte[] prev_div_8 = new byte[5];
-    private byte[] DlyCnt = new byte[5];
+    private ulong[] prev_l_ulPLL1Freq = new ulong[(int)IntSourceIdx.Total_SrcIdx_Cnt];
+    private ulong[] prev_l_ulPLL2Freq = new ulong[(int)IntSourceIdx.Total_SrcIdx_Cnt];
+    private byte[] prev_pll_ref = new byte[(int)IntSourceIdx.Total_SrcIdx_Cnt];
+    private byte[] prev_div_8 = new byte[(int)IntSourceIdx.Total_SrcIdx_Cnt];
+    private byte[] DlyCnt = new byte[(int)IntSourceIdx.Total_SrcIdx_Cnt];
 
     DspConst.FREQ_LIST dataFreqSrc1 = new DspConst.FREQ_LIST();
     DspConst.FREQ_LIST dataFreqSrc2 = new DspConst.FREQ_LIST();
@@ -2447,41 +2447,41 @@ namespace Mobius_USB_Interface
       // Its delay count advances only when that parked pair changes.
       if (ActInact == SrcActiveInactive.InActive)
       {
-        if (a_tSource.freq <= (ulong)FreqUnits.MHZ * 2700)
+        if (a_tSource.freq <= (ulong)FreqBands.FREQ_START_SECOND_INACT * (ulong)FreqUnits.MHZ)
         {
           a_tSource.Clock_Div8_SW = 0;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 3100;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 7200;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_SECOND_INACT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_SEVENTH_INACT * (ulong)FreqUnits.MHZ;
         }
-        else if (a_tSource.freq > (ulong)FreqUnits.MHZ * 2700 && a_tSource.freq <= (ulong)FreqUnits.MHZ * 4000)
+        else if (a_tSource.freq > (ulong)FreqBands.FREQ_START_SECOND_INACT * (ulong)FreqUnits.MHZ && a_tSource.freq <= (ulong)FreqBands.FREQ_START_THIRD * (ulong)FreqUnits.MHZ)
         {
           a_tSource.Clock_Div8_SW = 0;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 2500;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 7200;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_FISRT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_SEVENTH_INACT * (ulong)FreqUnits.MHZ;
         }
-        else if (a_tSource.freq > (ulong)FreqUnits.MHZ * 4000 && a_tSource.freq <= (ulong)FreqUnits.MHZ * 4050)
+        else if (a_tSource.freq > (ulong)FreqBands.FREQ_START_THIRD * (ulong)FreqUnits.MHZ && a_tSource.freq <= (ulong)FreqBands.FREQ_4050 * (ulong)FreqUnits.MHZ)
         {
           a_tSource.Clock_Div8_SW = 0;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 2500;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 7200;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_FISRT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_SEVENTH_INACT * (ulong)FreqUnits.MHZ;
         }
-        else if (a_tSource.freq > (ulong)FreqUnits.MHZ * 4050 && a_tSource.freq <= (ulong)FreqUnits.MHZ * 6000)
+        else if (a_tSource.freq > (ulong)FreqBands.FREQ_4050 * (ulong)FreqUnits.MHZ && a_tSource.freq <= (ulong)FreqBands.FREQ_END_THIRD * (ulong)FreqUnits.MHZ)
         {
           a_tSource.Clock_Div8_SW = 1;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 3100;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 8000;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_SECOND_INACT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_EIGHTH_INACT * (ulong)FreqUnits.MHZ;
         }
-        else if (a_tSource.freq > (ulong)FreqUnits.MHZ * 6000 && a_tSource.freq <= (ulong)FreqUnits.MHZ * 7550)
+        else if (a_tSource.freq > (ulong)FreqBands.FREQ_END_THIRD * (ulong)FreqUnits.MHZ && a_tSource.freq <= (ulong)FreqBands.FREQ_END_THIRD_INACT * (ulong)FreqUnits.MHZ)
         {
           a_tSource.Clock_Div8_SW = 1;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 2500;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 8000;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_FISRT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_EIGHTH_INACT * (ulong)FreqUnits.MHZ;
         }
         else
         {
           a_tSource.Clock_Div8_SW = 0;
-          l_ullPLL1Freq = (ulong)FreqUnits.MHZ * 2500;
-          l_ullPLL2Freq = (ulong)FreqUnits.MHZ * 7200;
+          l_ullPLL1Freq = (ulong)FreqBands.PLL1_FREQ_START_FISRT * (ulong)FreqUnits.MHZ;
+          l_ullPLL2Freq = (ulong)FreqBands.PLL2_FREQ_START_SEVENTH_INACT * (ulong)FreqUnits.MHZ;
         }
 
         // The new board divides PLL1 by 16 before the DDS and the old board by 32, so both
@@ -2907,7 +2907,7 @@ namespace Mobius_USB_Interface
       ulong l_ullPLL1Freq;
 
       a_tSource.PLL_Ref = 0;
-      if (a_tSource.freq < (ulong)FreqUnits.MHZ * 1900)
+      if (a_tSource.freq < (ulong)FreqBands.FREQ_END_FIRST * (ulong)FreqUnits.MHZ)
       {
         a_tSource.Clock_Div8_SW = 0;
         if (srcRev == SrcBoardRevisonType.NewPhaseDetectorFreq)		   
