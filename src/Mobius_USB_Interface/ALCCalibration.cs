@@ -44,7 +44,7 @@ namespace Mobius_USB_Interface
         private UInt32 m_Version;
         private bool m_UnleveledSent;
         private bool m_CalFailed;
-        private float m_NumOfTransactions;
+        private float m_PercentPerStep;
         protected string m_SerialNumber;
         protected int m_PowerMeterAddress;
         private AC_MiddleTierPublic.MTEnum.PowerMeterChannel m_ALCCalChannel;
@@ -255,9 +255,9 @@ namespace Mobius_USB_Interface
             double StepFrequency = 0;
             STATUS status = STATUS.Successful;
 
-            bool NotRead = false;
+            bool finished = false;
 
-            while (NotRead == false)
+            while (finished == false)
             {
                 r.Read();
 
@@ -302,7 +302,7 @@ namespace Mobius_USB_Interface
                                     ALCBand.BandEnd = (double)r.ReadElementContentAsDouble() * 1E6;
                                     // BandEnd is expected to be the last child, because reading
                                     // stops once it is found.
-                                    NotRead = true;
+                                    finished = true;
                                     break;
                                 default:
                                     break;
@@ -310,7 +310,7 @@ namespace Mobius_USB_Interface
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        NotRead = true;
+                        finished = true;
                         break;
                 }
             }
@@ -359,9 +359,9 @@ namespace Mobius_USB_Interface
             double StepFrequency = 0;
             STATUS status = STATUS.Successful;
 
-            bool NotRead = false;
+            bool finished = false;
 
-            while (NotRead == false)
+            while (finished == false)
             {
                 r.Read();
 
@@ -411,7 +411,7 @@ namespace Mobius_USB_Interface
                                     break;
                                 case "BandEnd":
                                     ALCBand.BandEnd = (double)r.ReadElementContentAsDouble() * 1E6;
-                                    NotRead = true;
+                                    finished = true;
                                     break;
                                 default:
                                     break;
@@ -419,7 +419,7 @@ namespace Mobius_USB_Interface
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        NotRead = true;
+                        finished = true;
                         break;
                 }
             }
@@ -461,10 +461,10 @@ namespace Mobius_USB_Interface
         {
             STATUS status = STATUS.Successful;
 
-            bool NotRead = false;
+            bool finished = false;
             double frequency = 0;
             string element_name;
-            while (NotRead == false)
+            while (finished == false)
             {
                 r.Read();
 
@@ -507,14 +507,14 @@ namespace Mobius_USB_Interface
                             case "BandEnd":
                                 frequency = (double)r.ReadElementContentAsDouble() * 1E6;
                                 ALCBand.BandEnd = frequency;
-                                NotRead = true;
+                                finished = true;
                                 break;
                             default:
                                 break;
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        NotRead = true;
+                        finished = true;
                         break;
                 }
             }
@@ -545,13 +545,13 @@ namespace Mobius_USB_Interface
         protected bool readBandContent(XmlReader r)
         {
             bool returnValue = true;
-            bool NotRead = false;
+            bool finished = false;
             HardwareConfiguration.ALC_BAND_SETTING_STRUCT ALCBand = new HardwareConfiguration.ALC_BAND_SETTING_STRUCT();
             ALCBand.Frequency = new List<double>();
             // The loop stops at the first end tag after a band has been read, so each call
             // consumes one band element. The status returned by the band readers is ignored, so a
             // band with no frequencies is still added.
-            while (NotRead == false)
+            while (finished == false)
             {
                 r.Read();
 
@@ -593,7 +593,7 @@ namespace Mobius_USB_Interface
                         }
                         break;
                     case XmlNodeType.EndElement:
-                        NotRead = true;
+                        finished = true;
                         break;
                 }
             }
@@ -604,7 +604,7 @@ namespace Mobius_USB_Interface
         /// This function is used to calculate the Number of transactions.
         /// This will be then divide to 100 so that progress bar can reflect the reality of the sweep.
         /// </summary>
-        private void CalculateNumberOfTransactions()
+        private void CalculatePercentPerStep()
         {
             Int64 totalSweepDacs = 0;
 
@@ -620,7 +620,7 @@ namespace Mobius_USB_Interface
             // times this value reaches about 100 at the end. For example, one band stepping from
             // 0xD000 down to 0x3800 by 0x280 gives 0x9800 / 0x280 + 1 = 61 + 1 = 62 steps; with 10
             // frequencies that is 72, so each step adds 100 / 73, about 1.37 percent.
-            m_NumOfTransactions = (100 / (float)(totalSweepDacs + 1));
+            m_PercentPerStep = (100 / (float)(totalSweepDacs + 1));
         }
 
         /// <summary>
@@ -830,7 +830,7 @@ namespace Mobius_USB_Interface
               status = STATUS.Fail;
             }
 
-            CalculateNumberOfTransactions();
+            CalculatePercentPerStep();
 
             return status;
         }
@@ -842,11 +842,11 @@ namespace Mobius_USB_Interface
         /// </summary>
         private STATUS GetBandTableConfiguration(string pathName)
         {
-            bool NotRead = false;
+            bool finished = false;
             bool EnterBands = false;
             STATUS status = STATUS.Successful;
             Int32 NumberOfBands = 0;
-            string s_TempValue = String.Empty;
+            string dacHexText = String.Empty;
 
             AlcBandSettingList.Clear();
 
@@ -871,7 +871,7 @@ namespace Mobius_USB_Interface
                 // The first loop reads DAC limits and ranges until the first end tag. The band
                 // readers copy from DacRange, so these values must be parsed before any band is
                 // read.
-                while (NotRead == false)
+                while (finished == false)
                 {
                     r.Read();
                     switch (r.NodeType)
@@ -883,52 +883,52 @@ namespace Mobius_USB_Interface
                                 {
                                     case "DACMax":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
+                                            dacHexText = r.ReadElementContentAsString();
                                             // DAC values in the file are plain hex digits.
                                             // AllowHexSpecifier does not accept a 0x prefix.
-                                            AlcDacLimit.Max = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            AlcDacLimit.Max = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                         }
                                         break;
                                     case "DACMin":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            AlcDacLimit.Min = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            AlcDacLimit.Min = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                         }
                                         break;
                                     case "DACStart":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStart = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStart = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "DACStep":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStep = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStep = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "DACStop":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStop = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStop = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "DACStartFG":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStartFG = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStartFG = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "DACStepFG":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStepFG = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStepFG = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "DACStopFG":
                                         {
-                                            s_TempValue = r.ReadElementContentAsString();
-                                            DacRange.DACStopFG = Int32.Parse(s_TempValue, System.Globalization.NumberStyles.AllowHexSpecifier);
+                                            dacHexText = r.ReadElementContentAsString();
+                                            DacRange.DACStopFG = Int32.Parse(dacHexText, System.Globalization.NumberStyles.AllowHexSpecifier);
                                             break;
                                         }
                                     case "P_Default":
@@ -952,7 +952,7 @@ namespace Mobius_USB_Interface
                     }
                 }
 
-                while (NotRead == false)
+                while (finished == false)
                 {
                     r.Read();
                     switch (r.NodeType)
@@ -981,7 +981,7 @@ namespace Mobius_USB_Interface
                             }
                             break;
                         case XmlNodeType.EndElement:
-                            NotRead = true;
+                            finished = true;
                             break;
                     }
                 }
@@ -1016,7 +1016,7 @@ namespace Mobius_USB_Interface
                 status = STATUS.Fail;
             }
 
-            CalculateNumberOfTransactions();
+            CalculatePercentPerStep();
 
             return status;
         }
@@ -1071,7 +1071,7 @@ namespace Mobius_USB_Interface
               	ALCCalChannel = AC_MiddleTierPublic.MTEnum.PowerMeterChannel.A;
               	// With both ports the same bands are swept twice, so each step has to count for
               	// half as much for the bar to end near 100 rather than 200.
-              	m_NumOfTransactions = m_NumOfTransactions / 2;//since two ports are calibrated we need to divide it by 2
+              	m_PercentPerStep = m_PercentPerStep / 2;//since two ports are calibrated we need to divide it by 2
             }
             else
             {
@@ -1140,11 +1140,11 @@ namespace Mobius_USB_Interface
                     AlcTimeTempInfo[(Int32)port].TimeStamp.Second = (UInt32)DateStamp.Second;
                     
                     Int32 MinMax;
-                    Int32 counter;
+                    Int32 linearityBand;
                     float Power;
 		    //First, we need to find each bands' dac start and dac stop.
 		    //Then use SetDACValue method and PowerMeteeGetPower method.
-                    for (counter = 0; counter < AlcBandSettingList.Count; counter++)
+                    for (linearityBand = 0; linearityBand < AlcBandSettingList.Count; linearityBand++)
                     {
                         if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return (Int32)STATUS.Fail; }
 
@@ -1152,8 +1152,8 @@ namespace Mobius_USB_Interface
 			                     // loop still goes on to the remaining bands and the flatness
 			                     // pass.
 			                     ret = LinearityCharacterization(port, 
-                                                        AlcBandSettingList[counter].CenterFrequency,
-                                                        counter,
+                                                        AlcBandSettingList[linearityBand].CenterFrequency,
+                                                        linearityBand,
                                                         out MinMax,
                                                         out Power);
 
@@ -1164,12 +1164,12 @@ namespace Mobius_USB_Interface
                     }
 
 				//Then use SetDACValue method to make Flatness dac according to band.
-                Int32 StartCounter;
+                Int32 flatnessBand;
                 // The flatness pass must run after every linearity sweep of this port has filled
                 // PowerAndDACTable, because FindClosestDACForDefaultPower reads from that table.
-                for (StartCounter = 0; StartCounter < AlcBandSettingList.Count; StartCounter++)
+                for (flatnessBand = 0; flatnessBand < AlcBandSettingList.Count; flatnessBand++)
                 {
-                    FrequencyResponseCharacterizationAndOffsets(StartCounter, port);
+                    FrequencyResponseCharacterizationAndOffsets(flatnessBand, port);
                 }
                 if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return (Int32)STATUS.Fail; }
 
@@ -1232,7 +1232,7 @@ namespace Mobius_USB_Interface
             // strictly closer than that to P_Default are accepted, and each later one must be
             // strictly closer than the previous best.
             Int32 MIN = (Int32)AlcPowerSpec.P_Spec_Min * -1;
-            float AbsPowerSpecMin = (float)MIN;
+            float smallestPowerDiff = (float)MIN;
             List<float> Powers = new List<float>();
             Int32 counter = 0;
 
@@ -1249,9 +1249,9 @@ namespace Mobius_USB_Interface
             {
                 float powerTemp = (float)power;
                 float differentialPower = (float)Math.Abs(DacRange.P_Default - powerTemp);
-                if (differentialPower < AbsPowerSpecMin)
+                if (differentialPower < smallestPowerDiff)
                 {
-                    AbsPowerSpecMin = differentialPower;
+                    smallestPowerDiff = differentialPower;
                     a_fPowerDefault = powerTemp;
                     // This relies on Powers and PAndDList being built from the same dictionary's
                     // Values, so that counter indexes the same step in both.
@@ -1270,11 +1270,11 @@ namespace Mobius_USB_Interface
             double frequency;
             float NewPower;
             float fDefaultPower;
-            Dictionary<double, float> Freq_AND_Pow = new Dictionary<double, float>();
+            Dictionary<double, float> freqAndOffset = new Dictionary<double, float>();
 
-            using (HardwareConfiguration MyComputation = new HardwareConfiguration((UInt32)1,m_Mobius.FrequencyPlanRevision))
+            using (HardwareConfiguration hwConfig = new HardwareConfiguration((UInt32)1,m_Mobius.FrequencyPlanRevision))
             {
-            MyComputation.AlcBandList = AlcBandList;
+            hwConfig.AlcBandList = AlcBandList;
 
             HardwareConfiguration.FREQ_POWER_POWEROFFSET PFP = new HardwareConfiguration.FREQ_POWER_POWEROFFSET();
 
@@ -1287,13 +1287,13 @@ namespace Mobius_USB_Interface
 
                 frequency = AlcBandSettingList[a_iBandNum].Frequency[iPtCnt];
 
-                NewPower = SetDACValue(a_PortNum, DACatDefaultPower, frequency, MyComputation);
+                NewPower = SetDACValue(a_PortNum, DACatDefaultPower, frequency, hwConfig);
 
                 // The offset is the power at the closest-default DAC minus the power now measured
                 // at this frequency. For example, if the default power is 0.4 dBm and the reading
                 // is -1.1 dBm, the offset is 1.5 dB. A duplicate frequency within one band makes
                 // Dictionary.Add throw.
-                Freq_AND_Pow.Add(frequency, fDefaultPower - NewPower);
+                freqAndOffset.Add(frequency, fDefaultPower - NewPower);
                 
                 PFP.band = a_iBandNum;
                 PFP.port = (byte) a_PortNum;
@@ -1304,33 +1304,33 @@ namespace Mobius_USB_Interface
                 m_FrequencyPowerOffsetList.Add(PFP);
 
                 if (CalPercentageChangeEvent != null)
-                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
+                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_PercentPerStep));
             }
 
-            FreqAndOffsetTable.Add(Freq_AND_Pow);
+            FreqAndOffsetTable.Add(freqAndOffset);
             }
         }
 
         internal float SetDACValue(HardwareConfiguration.PortNumber a_PortNum, Int64 a_lDacValue,
-            double a_dFrequency, HardwareConfiguration a_MyComputation)
+            double a_dFrequency, HardwareConfiguration a_HwConfig)
         {
             float Power = 0;
             PC_TRIG_ACTION ePcAction;
 
             RETURN_STATUS_INFO retStatus;
             Int32 BandNumber = 0;
-            InternalSourceStatus ss = InternalSourceStatus.Source1Auto_Source2Auto;
+            InternalSourceStatus internalSrcStatus = InternalSourceStatus.Source1Auto_Source2Auto;
             Int64[] Dacs = new Int64[2];
 
             // The same DAC value goes to both entries, so the setting does not depend on which
             // port is being driven.
             Dacs[0] = a_lDacValue;
             Dacs[1] = a_lDacValue;
-            ss = InternalSourceStatus.Unassigned;
+            internalSrcStatus = InternalSourceStatus.Unassigned;
 
             // Only the out value is taken from this call, and BandNumber is not used later in this
             // method.
-            a_MyComputation.FindCorrespondingBand(a_dFrequency, out BandNumber);
+            a_HwConfig.FindCorrespondingBand(a_dFrequency, out BandNumber);
 
             try
             {
@@ -1344,13 +1344,13 @@ namespace Mobius_USB_Interface
                 }
 
                 PowerMeter.SetFrequency(a_dFrequency);
-                a_MyComputation.ChangePowerBasedOnDAC(Dacs, a_dFrequency, a_dFrequency, a_dFrequency, false, ss);
+                a_HwConfig.ChangePowerBasedOnDAC(Dacs, a_dFrequency, a_dFrequency, a_dFrequency, false, internalSrcStatus);
                 
-                Int32 iByteCount = a_MyComputation.NumberOfBytesInList();
+                Int32 iByteCount = a_HwConfig.NumberOfBytesInList();
                 
                 m_Mobius.WriteMsgData(CommandType.CONFIG,
                                       MessageType.ISR_OUT_DATA_READY,
-                                      ref a_MyComputation.DataBuffer,
+                                      ref a_HwConfig.DataBuffer,
                                       ref iByteCount);
 
                 
@@ -1405,9 +1405,9 @@ namespace Mobius_USB_Interface
                 Step = -AlcBandSettingList[a_iBandNum].DACStep;
             }
 
-            using (HardwareConfiguration MyComputation = new HardwareConfiguration((UInt32)1,m_Mobius.FrequencyPlanRevision))
+            using (HardwareConfiguration hwConfig = new HardwareConfiguration((UInt32)1,m_Mobius.FrequencyPlanRevision))
             {
-            MyComputation.AlcBandList = AlcBandList;
+            hwConfig.AlcBandList = AlcBandList;
 
             Dictionary<string, HardwareConfiguration.POWER_DAC> PAndD = new Dictionary<string, HardwareConfiguration.POWER_DAC>();
 
@@ -1420,7 +1420,7 @@ namespace Mobius_USB_Interface
 
                 if (CheckAbortCal()) { return status; }
 
-                NewPower = SetDACValue(a_PortNum, DacValue, a_dFrequency, MyComputation);
+                NewPower = SetDACValue(a_PortNum, DacValue, a_dFrequency, hwConfig);
 
                 PD.band = a_iBandNum; PD.port = (byte)a_PortNum; PD.dac = DacValue; PD.power = NewPower;
 
@@ -1433,15 +1433,15 @@ namespace Mobius_USB_Interface
                 m_PowerDacList.Add(PD);
                 // Closed-loop bands step downward (Step is negative) from DACStart to DACStop, and
                 // fixed-gain bands step upward. The sign chosen above must match the direction
-                // that NeedToStop tests.
+                // that ContinueSweep tests.
                 DacValue += Step;
                                
 
 
                 if (CalPercentageChangeEvent != null)
-                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_NumOfTransactions));
+                    CalPercentageChangeEvent(this, new AC_MiddleTierPublic.OneParamEventArg<float>((ProgressBarCounter++) * m_PercentPerStep));
 
-            } while (NeedToStop(DacValue, DacStop, fixedGain) == true);
+            } while (ContinueSweep(DacValue, DacStop, fixedGain) == true);
 
             PowerAndDACTable.Add(PAndD);
 
@@ -1453,12 +1453,12 @@ namespace Mobius_USB_Interface
         }
 
         /// <summary>
-        /// Despite its name, this returns true while the sweep should keep going. Fixed gain
+        /// Returns true while the sweep should keep going. Fixed gain
         /// continues while the DAC is at or below the stop value, and closed loop continues while
         /// it is at or above it. The do-while always takes at least one reading, even when the
         /// start value is already past the stop value.
         /// </summary>
-        internal bool NeedToStop(Int64 a_DacValue, Int64 a_DacStop, bool a_bFixedGain)
+        internal bool ContinueSweep(Int64 a_DacValue, Int64 a_DacStop, bool a_bFixedGain)
         {
             if (a_bFixedGain)
                 return (a_DacValue <= a_DacStop);
@@ -1597,16 +1597,16 @@ namespace Mobius_USB_Interface
 
                     XMLHelper.WriteXMLElementInt("BandNumber", i, w);
 
-                    List<float> PowOffset = new List<float>();
+                    List<float> powers = new List<float>();
                     List<Int64> Dacs = new List<Int64>();
 
-                    GetListOfPowers(i, ref PowOffset);
+                    GetListOfPowers(i, ref powers);
                     GetListOfDACs(i, ref Dacs);
 
                     for (int ctr = 0; ctr < PowerAndDACTable[i].Count; ctr++)
                     {
                         XMLHelper.WriteXMLElementString("Index" + Index++, 
-                                                         PowOffset[ctr].ToString(System.Globalization.CultureInfo.InvariantCulture) + 
+                                                         powers[ctr].ToString(System.Globalization.CultureInfo.InvariantCulture) + 
                                                          ", " +
                                                          Dacs[ctr].ToString("X") + 
                                                          ", " + 
