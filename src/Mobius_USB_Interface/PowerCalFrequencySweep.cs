@@ -183,7 +183,7 @@ namespace Mobius_USB_Interface
         public int Perform_PowerSearch()
         {
             double dFrequency = 0;
-            float fSrcPower = 0;
+            float fFoundPowerOffset = 0;
             // The result stays FAILED unless every point passes and no -100 offset is found.
             int nRetVal = (int)ReturnVal.FAILED; //Default failed value = 1
             PortNumber port;
@@ -197,7 +197,7 @@ namespace Mobius_USB_Interface
             // A single FREQ_POWER_POWEROFFSET value is reused for every point, and each Add stores
             // its current fields. A point that skips the measurement therefore keeps the
             // powerOffset and port of the last measured point.
-            FREQ_POWER_POWEROFFSET fbc = new FREQ_POWER_POWEROFFSET();
+            FREQ_POWER_POWEROFFSET pointEntry = new FREQ_POWER_POWEROFFSET();
 
             // Set the information about the port number - this will be used more generically in future
             short port_num = this.PortNumber == MTEnum.PortNumberEnum.PORT_1 ? (short)HardwareConfiguration.PortNumber.Port1 :
@@ -299,10 +299,10 @@ namespace Mobius_USB_Interface
                         // Points above the sensor's maximum frequency are only recorded, not
                         // measured, until the last point. The last point is then measured at the
                         // sensor's maximum frequency. That offset is left in the shared
-                        // fbc.powerOffset for every point added after it.
+                        // pointEntry.powerOffset for every point added after it.
                         if (bUpperLimitExceededFlag && i != (NumberOfPoints - 1))
                         {
-                            fbc.frequency = dFrequency;
+                            pointEntry.frequency = dFrequency;
                         }
                         else
                         {
@@ -317,13 +317,13 @@ namespace Mobius_USB_Interface
                                 {
                                     lowerLimitExtrapolationHandled = true;
                                     // The hardware is driven at the sensor's lowest frequency,
-                                    // which is the nearest point the sensor can measure. fbc keeps
+                                    // which is the nearest point the sensor can measure. pointEntry keeps
                                     // the requested frequency.
                                     dFrequency = PowerMeter.MinFrequency * 1e6;
                                 }
                                 else if (bUpperLimitExceededFlag)
                                 {
-                                    fbc.frequency = dFrequency;
+                                    pointEntry.frequency = dFrequency;
                                     // The point is measured at the sensor's maximum frequency and
                                     // stored at the requested one.
                                     dFrequency = PowerMeter.MaxFrequency * 1e6;
@@ -332,7 +332,7 @@ namespace Mobius_USB_Interface
                                 if (!SetHardwarePowerLevelandReadSensor_Newton(dFrequency,
                                                                    SourcePower,
                                                                    this.TargetPower,
-                                                                   out fSrcPower,
+                                                                   out fFoundPowerOffset,
                                                                    this.m_ALCCalPowerDacList,
                                                                    this.m_ALCFrequencyPowerOffsetList,
                                                                    this.m_AlcBandList,
@@ -364,19 +364,19 @@ namespace Mobius_USB_Interface
                                     nRetVal = (int)ReturnVal.FAILED;
                                     return nRetVal;
                                 }
-                                fbc.powerOffset = fSrcPower;
+                                pointEntry.powerOffset = fFoundPowerOffset;
                                 // The running offset carries over as the starting guess for the
                                 // next frequency.
-                                fRunningPowerOffset = fSrcPower;
+                                fRunningPowerOffset = fFoundPowerOffset;
                             }
 
-                            fbc.port = port_num;
-                            fbc.frequency = m_FrequencyList[i];
+                            pointEntry.port = port_num;
+                            pointEntry.frequency = m_FrequencyList[i];
                         }
 
-                        // The struct is added by value, so later changes to fbc do not alter
+                        // The struct is added by value, so later changes to pointEntry do not alter
                         // entries already in the list.
-                        m_FrequencyPowerOffsetList.Add(fbc);
+                        m_FrequencyPowerOffsetList.Add(pointEntry);
 
                         //Check to see if the lower limit is exceeded and extrapolation was done. Only then should the offset
                         //have to be over write.
@@ -390,7 +390,7 @@ namespace Mobius_USB_Interface
                                 FREQ_POWER_POWEROFFSET fpp = new FREQ_POWER_POWEROFFSET();
                                 fpp.power = m_FrequencyPowerOffsetList[j].power;
                                 fpp.frequency = m_FrequencyPowerOffsetList[j].frequency;
-                                fpp.powerOffset = fbc.powerOffset;
+                                fpp.powerOffset = pointEntry.powerOffset;
 
                                 // Remove deletes the first entry that is equal to this one, not
                                 // necessarily index j. With duplicate entries an earlier one could
@@ -421,12 +421,12 @@ namespace Mobius_USB_Interface
 
                     //This is for saving data to file into dependencies folder.
                     String calFileName = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "FlatnessCal.xml";
-                    String strSerializeFilePath = DependenciesFolderPath + "\\" + "Serialization";
+                    String strSerializationFolder = DependenciesFolderPath + "\\" + "Serialization";
                     // Directory creation errors are swallowed by MakeSurePathExists, and the
                     // return values are ignored here. A missing Serialization folder only shows up
                     // when saveCalDataFile fails to create the file.
                     this.MakeSurePathExists(DependenciesFolderPath);
-                    this.MakeSurePathExists(strSerializeFilePath);
+                    this.MakeSurePathExists(strSerializationFolder);
 
                     for (int i = 0; i < m_FrequencyPowerOffsetList.Count; i++)
                     {
@@ -589,7 +589,7 @@ namespace Mobius_USB_Interface
         public int PerformSegmentedSweepPowerSearch()
         {
             double dFrequency = 0;
-            float fSrcPower = 0;
+            float fFoundPowerOffset = 0;
             int nRetVal = (int)ReturnVal.FAILED; //Default failed value = 1
             PortNumber port;
 
@@ -599,7 +599,7 @@ namespace Mobius_USB_Interface
 
             bool lowerLimitExtrapolationHandled = false;
 
-            FREQ_POWER_POWEROFFSET fbc = new FREQ_POWER_POWEROFFSET();
+            FREQ_POWER_POWEROFFSET pointEntry = new FREQ_POWER_POWEROFFSET();
 
             // Set the information about the port number - this will be used more generically in future
             short port_num = this.PortNumber == MTEnum.PortNumberEnum.PORT_1 ? (short)HardwareConfiguration.PortNumber.Port1 :
@@ -684,7 +684,7 @@ namespace Mobius_USB_Interface
 
                         if (bUpperLimitExceededFlag && i != (NumberOfPoints - 1))
                         {
-                            fbc.frequency = dFrequency;
+                            pointEntry.frequency = dFrequency;
                         }
                         else
                         {
@@ -697,18 +697,18 @@ namespace Mobius_USB_Interface
                                 }
                                 else if (bUpperLimitExceededFlag)
                                 {
-                                    fbc.frequency = dFrequency;
+                                    pointEntry.frequency = dFrequency;
                                     dFrequency = PowerMeter.MaxFrequency * 1e6;
                                 }
 
                                 // Only the port 1 and port 2 branches measure. For any other port,
-                                // fbc keeps its previous offset.
+                                // pointEntry keeps its previous offset.
                                 if (port == HardwareConfiguration.PortNumber.Port1)
                                 {
                                     if (!SetHardwarePowerLevelandReadSensor_Newton(dFrequency,
                                                                        this.m_SegmentedFrequencyPowerList[i].m_fPort1SrcPower,
                                                                        this.TargetPower,
-                                                                       out fSrcPower,
+                                                                       out fFoundPowerOffset,
                                                                        this.m_ALCCalPowerDacList,
                                                                        this.m_ALCFrequencyPowerOffsetList,
                                                                        this.m_AlcBandList,
@@ -740,8 +740,8 @@ namespace Mobius_USB_Interface
                                         return nRetVal;
                                     }
                                     
-                                    fbc.powerOffset = fSrcPower;
-                                    fRunningPowerOffset = fSrcPower;
+                                    pointEntry.powerOffset = fFoundPowerOffset;
+                                    fRunningPowerOffset = fFoundPowerOffset;
                                 }
                                 else if (port == HardwareConfiguration.PortNumber.Port2)
                                 {
@@ -749,7 +749,7 @@ namespace Mobius_USB_Interface
                                     if (!SetHardwarePowerLevelandReadSensor_Newton(dFrequency,
                                                                       this.m_SegmentedFrequencyPowerList[i].m_fPort2SrcPower,
                                                                       this.TargetPower,
-                                                                      out fSrcPower,
+                                                                      out fFoundPowerOffset,
                                                                       this.m_ALCCalPowerDacList,
                                                                       this.m_ALCFrequencyPowerOffsetList,
                                                                       this.m_AlcBandList,
@@ -782,16 +782,16 @@ namespace Mobius_USB_Interface
                                     }
 
                                    
-                                    fbc.powerOffset = fSrcPower;
-                                    fRunningPowerOffset = fSrcPower;
+                                    pointEntry.powerOffset = fFoundPowerOffset;
+                                    fRunningPowerOffset = fFoundPowerOffset;
 
                                 }
                             }
-                            fbc.port = port_num;
-                            fbc.frequency = m_SegmentedFrequencyPowerList[i].m_dFrequency;
+                            pointEntry.port = port_num;
+                            pointEntry.frequency = m_SegmentedFrequencyPowerList[i].m_dFrequency;
                         }
 
-                        m_FrequencyPowerOffsetList.Add(fbc);
+                        m_FrequencyPowerOffsetList.Add(pointEntry);
                         //Check to see if the lower limit is exceeded and extrapolation was done. Only then should the offset
                         //have to be over write.
                         if ((below_minFreq && !needExtrapolation) || lowerLimitExtrapolationHandled)
@@ -803,7 +803,7 @@ namespace Mobius_USB_Interface
                                 FREQ_POWER_POWEROFFSET fpp = new FREQ_POWER_POWEROFFSET();
                                 fpp.power = m_FrequencyPowerOffsetList[j].power;
                                 fpp.frequency = m_FrequencyPowerOffsetList[j].frequency;
-                                fpp.powerOffset = fbc.powerOffset;
+                                fpp.powerOffset = pointEntry.powerOffset;
 
                                 m_FrequencyPowerOffsetList.Remove(m_FrequencyPowerOffsetList[j]);
                                 m_FrequencyPowerOffsetList.Insert(j, fpp);
@@ -827,9 +827,9 @@ namespace Mobius_USB_Interface
 
                     //This is for saving data to file into dependencies folder.
                     String calFileName = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "FlatnessCal.xml";
-                    String strSerializeFilePath = DependenciesFolderPath + "\\" + "Serialization";
+                    String strSerializationFolder = DependenciesFolderPath + "\\" + "Serialization";
                     this.MakeSurePathExists(DependenciesFolderPath);
-                    this.MakeSurePathExists(strSerializeFilePath);
+                    this.MakeSurePathExists(strSerializationFolder);
 
                     for (int i = 0; i < m_FrequencyPowerOffsetList.Count; i++)
                     {
@@ -982,7 +982,7 @@ namespace Mobius_USB_Interface
         #region Save Cal Data to File Methods
         /// <summary>
         /// Writes the header fields, then one "IndexN" element per point. Each holds "frequency,
-        /// offset, target" in that order, which readContentAsStringList is expected to parse back.
+        /// offset, target" in that order, which ReadOffsetTableRows is expected to parse back.
         /// m_FrequencyPowerOffsetList must hold NumberOfPoints entries.
         /// </summary>
         public override void saveCalDataFile(String strFileName)
@@ -1158,7 +1158,7 @@ namespace Mobius_USB_Interface
                                     break;
                                 case "FrequencyAndPowerOffsetTable":
                                     // The list is refilled from the table's IndexN elements.
-                                    readContentAsStringList(xmlReader, ref m_FrequencyPowerOffsetList);
+                                    ReadOffsetTableRows(xmlReader, ref m_FrequencyPowerOffsetList);
                                     break;
 
                                 default:

@@ -328,10 +328,10 @@ namespace Mobius_USB_Interface
                     // The port goes into the file name, for example "Ch1_Port1LinearCal.xml"
                     // for port one, the file DspConfig loads.
                     string strFilePath = DependenciesFolderPath + "\\Serialization\\Ch1_" + port + "LinearCal.xml";
-                    string strBinFilePath = DependenciesFolderPath + "\\Serialization";
+                    string strSerializationFolder = DependenciesFolderPath + "\\Serialization";
 
                     MakeSurePathExists(DependenciesFolderPath);
-                    MakeSurePathExists(strBinFilePath);
+                    MakeSurePathExists(strSerializationFolder);
                     //Put in a check of the power offset table to see if there are any -100 table entries
                     for (int i = 0; i < m_CWFrequencyPowerOffsetList.Count; i++)
                     {
@@ -580,7 +580,7 @@ namespace Mobius_USB_Interface
                                 case "PowerSweepFrequencyAndPowerOffsetTable":
                                     // The helper fills the list from the table's row strings,
                                     // which use the format written by saveCalDataFile.
-                                    readContentAsStringList(reader, ref m_CWFrequencyPowerOffsetList);
+                                    ReadOffsetTableRows(reader, ref m_CWFrequencyPowerOffsetList);
                                     break;
                             }
 

@@ -260,7 +260,7 @@ namespace Mobius_USB_Interface
         /// rows are "frequency, offset, target power" and PowerCalPowerSweep rows are "frequency,
         /// offset, source power, target power". The rows get the port of the file just read.
         /// </summary>
-        protected void readContentAsStringList(XmlReader reader, ref List<FREQ_POWER_POWEROFFSET> list)
+        protected void ReadOffsetTableRows(XmlReader reader, ref List<FREQ_POWER_POWEROFFSET> list)
         {
             foreach (string[] fields in ReadIndexRows(reader))
             {
