@@ -299,7 +299,7 @@ namespace Mobius_USB_Interface
                                     }
                                     break;
                                 case "BandEnd":
-                                    ALCBand.BandEnd = (double)r.ReadElementContentAsDouble() * 1E6;
+                                    ALCBand.BandEnd = r.ReadElementContentAsDouble() * 1E6;
                                     // BandEnd is expected to be the last child, because reading
                                     // stops once it is found.
                                     finished = true;
@@ -410,7 +410,7 @@ namespace Mobius_USB_Interface
                                     }
                                     break;
                                 case "BandEnd":
-                                    ALCBand.BandEnd = (double)r.ReadElementContentAsDouble() * 1E6;
+                                    ALCBand.BandEnd = r.ReadElementContentAsDouble() * 1E6;
                                     finished = true;
                                     break;
                                 default:
@@ -505,7 +505,7 @@ namespace Mobius_USB_Interface
                                 }
                                 break;
                             case "BandEnd":
-                                frequency = (double)r.ReadElementContentAsDouble() * 1E6;
+                                frequency = r.ReadElementContentAsDouble() * 1E6;
                                 ALCBand.BandEnd = frequency;
                                 finished = true;
                                 break;
@@ -613,7 +613,7 @@ namespace Mobius_USB_Interface
                 // The count is (|DACStop - DACStart| / DACStep + 1) linearity steps plus one
                 // flatness step per frequency. A DACStep of zero here throws
                 // DivideByZeroException, which is not caught in this method.
-                totalSweepDacs += Math.Abs((Int64)(AlcBandSettingList[i].DACStop - AlcBandSettingList[i].DACStart)) / (Int64)AlcBandSettingList[i].DACStep + 1
+                totalSweepDacs += Math.Abs(AlcBandSettingList[i].DACStop - AlcBandSettingList[i].DACStart) / AlcBandSettingList[i].DACStep + 1
                               + AlcBandSettingList[i].Frequency.Count;
             }
             // Spreads 100 percent across every expected sweep step so that ProgressBarCounter
@@ -1247,8 +1247,8 @@ namespace Mobius_USB_Interface
             DACatDefaultPower = 0;
             foreach (float power in Powers)
             {
-                float powerTemp = (float)power;
-                float differentialPower = (float)Math.Abs(DacRange.P_Default - powerTemp);
+                float powerTemp = power;
+                float differentialPower = Math.Abs(DacRange.P_Default - powerTemp);
                 if (differentialPower < smallestPowerDiff)
                 {
                     smallestPowerDiff = differentialPower;
@@ -1359,7 +1359,7 @@ namespace Mobius_USB_Interface
                 // returned as though the source were levelled.
                 if (retStatus != RETURN_STATUS_INFO.NIOS_RET_PC_LEVEL)
                 {
-                    AC_EventLog.ManagedEventLog.GetInstance().WriteErrorFromSource(AC_EventLog.ManagedEventLog.LogSources.VirtualNA, "ConfigureALCCalibration " + (RETURN_STATUS_INFO)retStatus);
+                    AC_EventLog.ManagedEventLog.GetInstance().WriteErrorFromSource(AC_EventLog.ManagedEventLog.LogSources.VirtualNA, "ConfigureALCCalibration " + retStatus);
                 }
 
                 // The source is given 500 ms to settle before the meter is read. Each sweep step
@@ -1507,7 +1507,7 @@ namespace Mobius_USB_Interface
             
             for (int i = 0; i < PAndD.Count; i++)
             {
-                a_Powers.Add((float)PAndD[i].power);
+                a_Powers.Add(PAndD[i].power);
             }
         }
 
@@ -1518,7 +1518,7 @@ namespace Mobius_USB_Interface
             PAndD = new List<HardwareConfiguration.POWER_DAC>(this.PowerAndDACTable[a_iBandNum].Values);
             for (int i = 0; i < PAndD.Count; i++)
             {
-                a_DACs.Add((Int64)PAndD[i].dac);
+                a_DACs.Add(PAndD[i].dac);
             }
         }
 
@@ -1582,7 +1582,7 @@ namespace Mobius_USB_Interface
                                                          ", " + 
                                                          i + 
                                                          ", " + 
-                                                         ((Int32)a_iPortNum).ToString(), 
+                                                         a_iPortNum.ToString(), 
                                                         w);
                     }
                 }
@@ -1612,7 +1612,7 @@ namespace Mobius_USB_Interface
                                                          ", " + 
                                                          i + 
                                                          ", " + 
-                                                         ((Int32)a_iPortNum).ToString(), 
+                                                         a_iPortNum.ToString(), 
                                                         w);
                     }
                 }
