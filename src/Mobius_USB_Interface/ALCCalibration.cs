@@ -210,8 +210,7 @@ namespace Mobius_USB_Interface
 
 
                 PowerMeter.SetFrequency(2.5E9);
-                string val = PowerMeter.GetPower();
-                float power = float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
+                float power = float.Parse(PowerMeter.GetPower(), System.Globalization.CultureInfo.InvariantCulture);
                 for (Int16 i = 0; i <= 10; i++)
                 {
                     if (CheckAbortCal()) { PowerMeter.PowerMeterCloseSession(); return; }
@@ -544,7 +543,6 @@ namespace Mobius_USB_Interface
         /// </summary>
         protected bool readBandContent(XmlReader r)
         {
-            bool returnValue = true;
             bool finished = false;
             HardwareConfiguration.ALC_BAND_SETTING_STRUCT ALCBand = new HardwareConfiguration.ALC_BAND_SETTING_STRUCT();
             ALCBand.Frequency = new List<double>();
@@ -597,7 +595,7 @@ namespace Mobius_USB_Interface
                         break;
                 }
             }
-            return returnValue;
+            return true;
         }
 
         /// <summary>
@@ -959,9 +957,7 @@ namespace Mobius_USB_Interface
                     {
                         case XmlNodeType.Element:
                             {
-                                string tagname;
-                                tagname = r.Name;
-                                switch (tagname)
+                                switch (r.Name)
                                 {
                                     case "NumOfBands":
                                         {
@@ -1247,12 +1243,11 @@ namespace Mobius_USB_Interface
             DACatDefaultPower = 0;
             foreach (float power in Powers)
             {
-                float powerTemp = power;
-                float differentialPower = Math.Abs(DacRange.P_Default - powerTemp);
+                float differentialPower = Math.Abs(DacRange.P_Default - power);
                 if (differentialPower < smallestPowerDiff)
                 {
                     smallestPowerDiff = differentialPower;
-                    a_fPowerDefault = powerTemp;
+                    a_fPowerDefault = power;
                     // This relies on Powers and PAndDList being built from the same dictionary's
                     // Values, so that counter indexes the same step in both.
                     DACatDefaultPower = PAndDList[counter].dac;
@@ -1366,9 +1361,8 @@ namespace Mobius_USB_Interface
                 // takes at least this long.
                 System.Threading.Thread.Sleep(500);
 
-                string val = PowerMeter.GetPower();
                 // The meter answers with a dot decimal separator, whatever the current culture.
-                Power = float.Parse(val, System.Globalization.CultureInfo.InvariantCulture);
+                Power = float.Parse(PowerMeter.GetPower(), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception e)
             {

@@ -1052,11 +1052,8 @@ namespace Mobius_USB_Interface
                     switch (xmlReader.NodeType)
                     {
                         case XmlNodeType.Element:
-                            // Get the element name
-                            String strNodeName = xmlReader.Name;
-
                             // Based on the XML file tags, perform certain actions
-                            switch (strNodeName)
+                            switch (xmlReader.Name)
                             {
                                 case "PortNum":
                                     // A stored value of 1 maps to PORT_1. Any other value maps to
@@ -1129,11 +1126,8 @@ namespace Mobius_USB_Interface
                     switch (xmlReader.NodeType)
                     {
                         case XmlNodeType.Element:
-                            // Get the element name
-                            String strNodeName = xmlReader.Name;
-
                             // Based on the XML file tags, perform certain actions
-                            switch (strNodeName)
+                            switch (xmlReader.Name)
                             {
                                 case "PortNum":
                                     // Header values are read and discarded. This moves the reader

@@ -223,8 +223,7 @@ namespace Mobius_USB_Interface
             try
             {
                 // Need to put the Power Sensor into remote control mode
-                bool bPowerSensorHandshakeRstv = PowerSensorHandshake();
-                if (bPowerSensorHandshakeRstv)
+                if (PowerSensorHandshake())
                 {
                     // Set Measurement Configuration for the corresponding Port and the Power Search
                     MEAS_CONFIGURATION meas_config = new MEAS_CONFIGURATION();
@@ -432,8 +431,7 @@ namespace Mobius_USB_Interface
                 // One row per entry of the offset list, that is per power point.
                 for (uint i = 0; i < m_CWFrequencyPowerOffsetList.Count; i++)
                 {
-                    string strIndex = "Index" + i.ToString();
-                    XMLHelper.WriteXMLElementString(strIndex, CWFrequencyPowerOffsetList[((int)i)].frequency.ToString(CultureInfo.InvariantCulture) +
+                    XMLHelper.WriteXMLElementString("Index" + i.ToString(), CWFrequencyPowerOffsetList[((int)i)].frequency.ToString(CultureInfo.InvariantCulture) +
                         ", " + m_CWFrequencyPowerOffsetList[((int)i)].powerOffset.ToString(CultureInfo.InvariantCulture) +
                         ", " + m_CWFrequencyPowerOffsetList[((int)i)].power.ToString(CultureInfo.InvariantCulture) +
                         ", " + m_CWFrequencyPowerOffsetList[((int)i)].targetpower.ToString(CultureInfo.InvariantCulture)
@@ -469,8 +467,7 @@ namespace Mobius_USB_Interface
                 {
                     reader.Read();
 
-                    XmlNodeType nodeType = reader.NodeType;
-                    switch (nodeType)
+                    switch (reader.NodeType)
                     {
                         case XmlNodeType.Element:
                             switch (reader.Name)
@@ -541,41 +538,40 @@ namespace Mobius_USB_Interface
                 {
                     reader.Read();
 
-                    XmlNodeType nodeType = reader.NodeType;
-                    switch (nodeType)
+                    switch (reader.NodeType)
                     {
                         case XmlNodeType.Element:
                             switch (reader.Name)
                             {
                                 case "PortNum":
-                                    int templocal1 = reader.ReadElementContentAsInt();
+                                    reader.ReadElementContentAsInt();
                                     break;
                                 case "TargetStartPower":
-                                    float templocal2 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "TargetStopPower":
-                                    float templocal3 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "StartPower":
-                                    float templocal4 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "StopPower":
-                                    float templocal5 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "SourceAtten":
-                                    float templocal6 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "PCPS_Version":
-                                    int templocal7a = reader.ReadElementContentAsInt();
+                                    reader.ReadElementContentAsInt();
                                     break;
                                 case "PowerPoints":
-                                    int templocal7 = reader.ReadElementContentAsInt();
+                                    reader.ReadElementContentAsInt();
                                     break;
                                 case "NumFreqPts":
-                                    int templocal8 = reader.ReadElementContentAsInt();
+                                    reader.ReadElementContentAsInt();
                                     break;
                                 case "PowerOffset":
-                                    float templocal9 = reader.ReadElementContentAsFloat();
+                                    reader.ReadElementContentAsFloat();
                                     break;
                                 case "PowerSweepFrequencyAndPowerOffsetTable":
                                     // The helper fills the list from the table's row strings,
