@@ -1083,7 +1083,7 @@ namespace Mobius_USB_Interface
                 m_CalFailed = false;
 				ProgressBarCounter = 0;
                 MEAS_CONFIGURATION ms_cfg = new MEAS_CONFIGURATION();
-                ms_cfg.Application = 0;
+                ms_cfg.Application = (int)ApplicationType.Normal;
                 ms_cfg.Number_Avg = 1;
                 // A short 8-point sweep is requested so that the measurement stream never overruns
                 // while the source is being re-levelled.
@@ -1102,11 +1102,11 @@ namespace Mobius_USB_Interface
 
                     if (port == HardwareConfiguration.PortNumber.Port1) /* we need to set it always */
                     {
-	                    ms_cfg.Measuremt_Direction = 1;
+	                    ms_cfg.Measuremt_Direction = (int)MeasurementDirection.Measurement_Forward;
                     }
                     else if (port == HardwareConfiguration.PortNumber.Port2)
                     {
-	                    ms_cfg.Measuremt_Direction = 2;
+	                    ms_cfg.Measuremt_Direction = (int)MeasurementDirection.Measurement_Reverse;
                     }
 
 				    if (m_Mobius != null)

@@ -490,9 +490,8 @@ namespace Mobius_USB_Interface
         /// </summary>
         public override int Perform()
         {
-            // This starts at 0, which matches PASSED, so an unmatched SweepType is reported as
-            // success.
-            int nRetVal = 0;
+            // This starts at PASSED, so an unmatched SweepType is reported as success.
+            int nRetVal = (int)ReturnVal.PASSED;
 
             try
             {

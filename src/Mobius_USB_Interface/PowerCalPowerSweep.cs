@@ -212,7 +212,7 @@ namespace Mobius_USB_Interface
             string fileName = String.Empty;
             double frequency = 0.0;
             float foundpoweroffset = 0.0f;
-            int retcode = 0;
+            int retcode = (int)ReturnVal.PASSED;
             // Stored port index is 0 for port one and 1 for any other port.
             int portindex = this.PortNumber == MTEnum.PortNumberEnum.PORT_ONE ? 0 : 1;
             HardwareConfiguration.FREQ_POWER_POWEROFFSET freqPower = new HardwareConfiguration.FREQ_POWER_POWEROFFSET();
@@ -227,7 +227,7 @@ namespace Mobius_USB_Interface
                 {
                     // Set Measurement Configuration for the corresponding Port and the Power Search
                     MEAS_CONFIGURATION meas_config = new MEAS_CONFIGURATION();
-                    meas_config.Application = 0;      // Normal application;
+                    meas_config.Application = (int)ApplicationType.Normal;      // Normal application;
                     meas_config.Number_Avg = 1;			// Number of average set to one, so that only 1 measurement is taken;
                     meas_config.PointsToCollect = 8;	// Set 8 points to collect which is less than 50; Note:  The use of 8 points may be unnecessary.  
                     meas_config.Single_Sweep = 0;	// don't need it for power search. Set to no. 
@@ -238,9 +238,9 @@ namespace Mobius_USB_Interface
 
                     HardwareConfiguration.PortNumber port = (this.PortNumber == MTEnum.PortNumberEnum.PORT_ONE) ? HardwareConfiguration.PortNumber.Port1 : HardwareConfiguration.PortNumber.Port2;
                     if (port == HardwareConfiguration.PortNumber.Port1)
-                        meas_config.Measuremt_Direction = 1;
+                        meas_config.Measuremt_Direction = (int)MeasurementDirection.Measurement_Forward;
                     else if (port == HardwareConfiguration.PortNumber.Port2)
-                        meas_config.Measuremt_Direction = 2;
+                        meas_config.Measuremt_Direction = (int)MeasurementDirection.Measurement_Reverse;
 
                     // Without an instrument layer the measurement configuration is not sent, but
                     // the sweep still runs.
@@ -270,7 +270,7 @@ namespace Mobius_USB_Interface
                                     this.CalAbortCompleteEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.AbortNormal));
                                 }
                             }
-                            retcode = 1;
+                            retcode = (int)ReturnVal.FAILED;
                             return retcode;
                         }
                         // The CW frequency is clamped to the power sensor's range. MinFrequency
@@ -308,7 +308,7 @@ namespace Mobius_USB_Interface
                                 if (this.PowerCalStatusEvent != null)
                                     this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Error));
                             }
-                            retcode = 1; ;
+                            retcode = (int)ReturnVal.FAILED; ;
                             return retcode;
                         }
                         freqPower.powerOffset = foundpoweroffset;
@@ -340,7 +340,7 @@ namespace Mobius_USB_Interface
                         {
                             if (this.PowerCalStatusEvent != null)
                                 this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Error));
-                            return 1;
+                            return (int)ReturnVal.FAILED;
                         }
 
                     }
@@ -348,14 +348,14 @@ namespace Mobius_USB_Interface
 
                     if (this.PowerCalStatusEvent != null)
                         this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Ready));
-                    retcode = 0;
+                    retcode = (int)ReturnVal.PASSED;
                     return retcode;
                 }
                 else
                 {
                     if (this.PowerCalStatusEvent != null)
                         this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Handshake));
-                    retcode = 1;
+                    retcode = (int)ReturnVal.FAILED;
                     return retcode;
                 }
             }
@@ -363,7 +363,7 @@ namespace Mobius_USB_Interface
             {
                 // Exceptions become a return of 1 plus an Error status, so callers get a code
                 // instead of an exception.
-                retcode = 1;
+                retcode = (int)ReturnVal.FAILED;
                 if (this.PowerCalStatusEvent != null)
                     this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Error));
             }
@@ -385,14 +385,14 @@ namespace Mobius_USB_Interface
         /// </summary>
         public override int Perform()
         {
-            int retcode = 0;
+            int retcode = (int)ReturnVal.PASSED;
             try
             {
                 retcode = Perform_PowerSearch();
             }
             catch (Exception)
             {
-                retcode = 1;
+                retcode = (int)ReturnVal.FAILED;
                 if (this.PowerCalStatusEvent != null)
                 {
                     this.PowerCalStatusEvent(this, new OneParamEventArg<MTEnum.CalStatus>(MTEnum.CalStatus.Error));
