@@ -542,7 +542,7 @@ namespace Mobius_USB_Interface
     {
         public byte GR_Type;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)IF_CHANNELS_ENUM.MAX_CHAN_COUNT)]
         public byte[] GR;
 
         public byte reserved1;
@@ -597,7 +597,7 @@ namespace Mobius_USB_Interface
         /// <summary>
         /// One parameter block per PwrLvlType entry (High, Low, Medium: TotalPowerLvlCount = 3).
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = (int)PwrLvlType.TotalPowerLvlCount)]
         public FlatPwrCal_Param[] PwrCal;
 
         public short TemperatureSensor;
@@ -669,8 +669,7 @@ namespace Mobius_USB_Interface
     }
 
     /// <summary>
-    /// Must match the literal 50 used as SizeConst in SEGMENT_SWEEP_CONFIG. The two are not linked
-    /// by the compiler.
+    /// Used as SizeConst for the arrays in SEGMENT_SWEEP_CONFIG.
     /// </summary>
     public struct SEGMENTEDSWEEP
     {
@@ -694,16 +693,16 @@ namespace Mobius_USB_Interface
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct SEGMENT_SWEEP_CONFIG
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 50)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SEGMENTEDSWEEP.MAX_SEGMENTS)]
         public int[] Pts;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 50)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SEGMENTEDSWEEP.MAX_SEGMENTS)]
         public uint[] PtsToCollect;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 50)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SEGMENTEDSWEEP.MAX_SEGMENTS)]
         public uint[] Number_Avg;
 
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 50)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SEGMENTEDSWEEP.MAX_SEGMENTS)]
         public uint[] IFBW;
     }
 
