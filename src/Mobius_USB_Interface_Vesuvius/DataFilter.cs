@@ -3430,8 +3430,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
                     if ((tempData.GainSettingBitmap & 0x3) == 1 && bEnableQDataUse)
                     {
-                        int pointNumber = tempData.PointNumber;
-                        int qIndex = freqIndexList[pointNumber];
+                        int qIndex = freqIndexList[tempData.PointNumber];
                         if (qIndex < q_S21.Length)
                         {
                             Complex temp = new Complex(tracePointData.b2.real, tracePointData.b2.imag);
@@ -3469,8 +3468,7 @@ namespace Mobius_USB_Interface_Vesuvius
 
                     if ((tempData.GainSettingBitmap & 0x3) == 1 && bEnableQDataUse)
                     {
-                        int pointNumber = tempData.PointNumber;
-                        int qIndex = freqIndexList[pointNumber];
+                        int qIndex = freqIndexList[tempData.PointNumber];
                         if (qIndex < q_S12.Length)
                         {
                             Complex temp = new Complex(tracePointData.b1.real, tracePointData.b1.imag);
